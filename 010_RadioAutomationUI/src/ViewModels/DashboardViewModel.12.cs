@@ -1,0 +1,7 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace RadioAutomation.UI.ViewModels;
+
+public partial class DashboardViewModel : ObservableObject
+{
+}
