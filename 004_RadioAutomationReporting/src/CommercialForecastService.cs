@@ -21,8 +21,7 @@ public class CommercialForecastService
     public async Task<IReadOnlyList<CommercialForecastRow>> GetAsync(DateTime from, DateTime to)
     {
         var allCampaigns = await _campaignRepository.GetAllAsync();
-        // Only "comercial" entries count as realized, so tracks logged as "track" never show up
-        // here.
+        // Only "comercial" entries (items that played for a campaign) count as realized.
         var allLogs = await _playLogRepository.QueryAsync(from: from, to: to, itemType: "comercial");
 
         var logsByCampaign = allLogs

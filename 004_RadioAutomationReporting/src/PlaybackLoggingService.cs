@@ -67,7 +67,7 @@ public sealed class PlaybackLoggingService : IDisposable
         await _playLogRepository.AddAsync(new PlayLogEntry
         {
             PlayedAt = DateTime.Now,
-            ItemType = "track",
+            ItemType = item.CampaignId is not null ? "comercial" : "track",
             TrackId = played?.TrackId ?? item.TrackId,
             CampaignId = item.CampaignId,
             ClientId = item.ClientId,

@@ -40,6 +40,6 @@ public sealed class EndOfSongDetector
 
         // This is true only after the level has stayed above the threshold for 0.5 s in a row
         // within the window.
-        return _gate.UpdateAbove(level, _threshold, nowUtc, sustainSeconds: 0.5);
+        return _gate.UpdateAbove(level, _threshold, nowUtc, seconds: 0.5);
     }
 }

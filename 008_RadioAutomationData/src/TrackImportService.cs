@@ -1,5 +1,6 @@
 using System.Security.Cryptography;
 using TagLib;
+using File = System.IO.File;
 using RadioAutomation.Core.Interfaces;
 using RadioAutomation.Core.Models;
 

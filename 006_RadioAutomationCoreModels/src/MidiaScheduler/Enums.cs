@@ -1,22 +1,16 @@
 namespace RadioAutomation.Core.Models.MidiaScheduler;
 
-public enum MsProgramKind { Programa, Programete }
+public enum MsProgramKind { Programa, Programete, Program = Programa }
 
 /// <summary>
 /// Values are implicit, numbered from zero in declaration order, so default(MsRecurrence) is
 /// UmaVez; inserting or reordering members changes every later number.
 /// </summary>
-public enum MsRecurrence { UmaVez, TodoDia, DiasDaSemana, TodoMes }
+public enum MsRecurrence { UmaVez, TodoDia, DiasDaSemana, TodoMes, Once = UmaVez, Daily = TodoDia, Weekly = DiasDaSemana, Monthly = TodoMes }
 
-public enum MsSlotRole { Bloco, Abertura, SaidaBloco, VoltaBloco, Encerramento, Audio }
+public enum MsSlotRole { Bloco, Abertura, SaidaBloco, VoltaBloco, Encerramento, Audio, Block = Bloco, Opening = Abertura, BlockOut = SaidaBloco, BlockReturn = VoltaBloco, Closing = Encerramento }
 
-public enum MsProgrammeteSource { ArquivoFixo, MaisRecenteDaPasta, AleatorioSemRepetir }
-
-/// <summary>Origens possíveis de um step gerado pelos segmentos (ordem = display da lista).</summary>
-public enum MsStepKind { Musica, Comercial, Chamada, HoraCerta, Vinheta }
-
-/// <summary>Pasta de biblioteca de onde a música será sorteada.</summary>
-public enum MsSourceKind { Musicas, Comerciais, Chamadas, Vinhetas, Emergencia }
+public enum MsProgrammeteSource { ArquivoFixo, MaisRecenteDaPasta, AleatorioSemRepetir, Definida = ArquivoFixo, FixedFile = ArquivoFixo, LatestEdition = MaisRecenteDaPasta, RandomEdition = AleatorioSemRepetir }
 
 public enum MsUiMode { Simples, Profissional, Classico }
 

@@ -4,6 +4,9 @@ public enum MsEventKind
 {
     Entrada,
     Programete,
+    CueTone = Entrada,
+    Audio = Entrada,
+    Program = Programete,
 }
 
 public class MsEvent

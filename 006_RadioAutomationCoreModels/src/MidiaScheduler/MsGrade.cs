@@ -13,12 +13,16 @@ public enum MsGradeEntryKind
     Encerramento,
     Bumper,
     Desconhecido,
+    HoraCerta,
 }
 
 public enum MsEntryTiming
 {
     AguardarMusica,
     ForcarAlmoco,
+    WaitForBoundary = AguardarMusica,
+    Soft = AguardarMusica,
+    Absolute = ForcarAlmoco,
 }
 
 /// <summary>Compara textos tratando sequências de dígitos como números e o restante sem distinguir maiúsculas.</summary>

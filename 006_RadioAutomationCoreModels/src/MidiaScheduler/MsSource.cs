@@ -1,5 +1,6 @@
 namespace RadioAutomation.Core.Models.MidiaScheduler;
 
+/// <summary>Pasta de biblioteca de onde a música será sorteada.</summary>
 public enum MsSourceKind
 {
     Show,
@@ -12,6 +13,16 @@ public enum MsSourceKind
     Institutional,
     Bumper,
     Programete,
+    Musicas = Music,
+    Musica = Music,
+    Comerciais = Commercial,
+    Chamadas = Call,
+    Promo = Call,
+    Vinhetas = Art,
+    Jingle = Art,
+    Emergencia = Fallback,
+    EmergencyPlaylist = Fallback,
+    Campanha = Entry,
 }
 
 public class MsSource

@@ -1,5 +1,6 @@
 namespace RadioAutomation.Core.Models.MidiaScheduler;
 
+/// <summary>Origens possíveis de um step gerado pelos segmentos (ordem = display da lista).</summary>
 public enum MsStepKind
 {
     Musica,
@@ -9,6 +10,8 @@ public enum MsStepKind
     Programete,
     VinhetaArte,
     Complemento,
+    HoraCerta,
+    Vinheta = VinhetaArte,
 }
 
 public class MsBlockStep

@@ -1,0 +1,8 @@
+namespace RadioAutomation.Core.Enums;
+
+public enum CategoryKind
+{
+    Music,
+    Vinheta,
+    Exclusion,
+}

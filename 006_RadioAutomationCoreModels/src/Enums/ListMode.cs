@@ -1,0 +1,10 @@
+namespace RadioAutomation.Core.Enums;
+
+public enum ListMode
+{
+    Playlist,
+    Repeat,
+    Stop,
+    TelevisionTail,
+    TelevisionServices,
+}

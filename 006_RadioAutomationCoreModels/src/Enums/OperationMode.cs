@@ -1,0 +1,9 @@
+namespace RadioAutomation.Core.Enums;
+
+public enum OperationMode
+{
+    Auto,
+    Live,
+    Silent,
+    Automation = Auto,
+}

@@ -1,0 +1,7 @@
+namespace RadioAutomation.Core.Enums;
+
+public enum PlaylistKind
+{
+    Simple,
+    Event,
+}

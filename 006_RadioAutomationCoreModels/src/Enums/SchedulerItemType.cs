@@ -1,0 +1,33 @@
+namespace RadioAutomation.Core.Enums;
+
+public enum SchedulerItemType
+{
+    Audio,
+    Program,
+    Vinheta,
+    Comercial,
+    Playlist,
+    Block,
+    Streaming,
+    Command,
+    Sequence,
+    Microfone,
+    Category,
+    Rotation,
+    WaitingRoom,
+    KeepWarm,
+    Imaging,
+    Adverts,
+    Unknown,
+    Track = Audio,
+    Topic = Program,
+    Jingle = Vinheta,
+    SweeperOrJingle = Vinheta,
+    CommercialCampaign = Comercial,
+    Announcement = Comercial,
+    InternalPlaylistBlock = Block,
+    RadioCommand = Command,
+    RunCommand = Command,
+    List = Sequence,
+    PlaylistExecution = Sequence,
+}

@@ -1,0 +1,8 @@
+namespace RadioAutomation.Core.Enums;
+
+public enum StreamingSourceKind
+{
+    HttpShoutcast,
+    ShoutcastOut,
+    Transcoded,
+}

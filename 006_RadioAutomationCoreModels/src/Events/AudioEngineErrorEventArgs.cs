@@ -1,0 +1,6 @@
+namespace RadioAutomation.Core.Events;
+
+public class AudioEngineErrorEventArgs : EventArgs
+{
+    public string Message { get; init; } = string.Empty;
+}

@@ -1,0 +1,10 @@
+namespace RadioAutomation.Core.Events;
+
+public enum CartPlaybackState
+{
+    Playing,
+    Stopped,
+    Ended,
+    Error,
+    Started = Playing,
+}

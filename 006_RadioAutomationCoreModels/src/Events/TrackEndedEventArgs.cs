@@ -1,0 +1,7 @@
+namespace RadioAutomation.Core.Events;
+
+public class TrackEndedEventArgs : EventArgs
+{
+    public int? PlaylistItemId { get; init; }
+    public bool CompletedNormally { get; init; }
+}

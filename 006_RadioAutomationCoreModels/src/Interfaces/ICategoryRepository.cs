@@ -1,0 +1,8 @@
+using RadioAutomation.Core.Models;
+
+namespace RadioAutomation.Core.Interfaces;
+
+public interface ICategoryRepository
+{
+    Task<IReadOnlyList<Category>> GetAllAsync();
+}

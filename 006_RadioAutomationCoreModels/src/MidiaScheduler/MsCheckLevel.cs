@@ -1,0 +1,8 @@
+namespace RadioAutomation.Core.Models.MidiaScheduler;
+
+public enum MsCheckLevel
+{
+    Ok,
+    Warning,
+    Error,
+}
