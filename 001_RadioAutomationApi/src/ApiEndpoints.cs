@@ -19,13 +19,13 @@ public static class ApiEndpoints
             .WithTags("RadioAutomation");
 
         // Status da emissora
-        group.MapGet("/status", (IAudioEngine engine) =>
+        group.MapGet("/status", (IAudioEngine engine, IScheduler scheduler) =>
         {
             var info = engine.OnAir;
             return Results.Ok(new
             {
                 isPlaying = engine.IsPlaying,
-                mode = engine.Mode.ToString(),
+                mode = scheduler.Mode.ToString(),
                 title = info?.Title,
                 artist = info?.Artist,
                 positionMs = (int?)info?.Position.TotalMilliseconds,

@@ -126,6 +126,8 @@ public sealed class ApiHostService : IHostedService, IDisposable
                     services.AddSingleton(_rootProvider.GetRequiredService<IPlayLogRepository>());
                     services.AddSingleton(_rootProvider.GetRequiredService<IClientRepository>());
                     services.AddSingleton(_rootProvider.GetRequiredService<ICampaignRepository>());
+                    services.AddSingleton(_rootProvider.GetRequiredService<ICartPlaybackController>());
+                    services.AddSingleton(_rootProvider.GetRequiredService<ICartRepository>());
 
                     // Central de Controle (Pad Pro) no mesmo host e no mesmo banco.
                     var dataDir = Environment.GetEnvironmentVariable("RADIOAUTOMATION_DATA_DIR");

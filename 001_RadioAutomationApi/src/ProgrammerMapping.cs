@@ -140,6 +140,78 @@ public static class ProgrammerMapping
         return d;
     }
 
+    /// <summary>Converte a definição técnica de volta no DTO (inverso de ToDefinition).</summary>
+    public static EventDto ToDto(SchedulerDefinition d)
+    {
+        var (extraHours, intervalMinutes) = ParseExtras(d.RecurrenceConfig);
+        var dto = new EventDto
+        {
+            Id = d.Id,
+            Name = d.Name,
+            Time = d.StartTime.ToString("hh\\:mm"),
+            HardTime = d.IsHardTime,
+            MaxDelayMinutes = d.MaxDelayMinutes,
+            Priority = d.Priority,
+            ValidFrom = d.ValidFrom,
+            ValidUntil = d.ValidUntil,
+            Enabled = d.Enabled,
+            OwnWindow = d.OwnWindow,
+            LockPlayerControls = d.LockPlayerControls,
+            EventGroup = d.EventGroup,
+            TargetName = d.TargetName,
+            ExtraHours = extraHours,
+            IntervalMinutes = intervalMinutes
+        };
+
+        switch (d.ItemType)
+        {
+            case SchedulerItemType.Command:
+                dto.Kind = "comando";
+                var (cmd, minutes) = SchedulerCommandPayload.Parse(d.TargetPayload);
+                dto.Command = cmd.ToString();
+                dto.Minutes = minutes;
+                var (folder, count) = SchedulerCommandPayload.ParseFolder(d.TargetPayload);
+                if (folder.Length > 0) dto.Folder = folder;
+                if (count > 0) dto.Count = count;
+                var path = SchedulerCommandPayload.ParseLoadListPath(d.TargetPayload);
+                if (path.Length > 0) dto.Path = path;
+                break;
+            case SchedulerItemType.List:
+                dto.Kind = "lista";
+                dto.ListId = d.TargetId;
+                dto.Count = ReadCount(d.TargetPayload);
+                break;
+            case SchedulerItemType.Jingle:
+                dto.Kind = "vinheta";
+                dto.TrackId = d.TargetId;
+                break;
+            case SchedulerItemType.Topic:
+                dto.Kind = d.TargetPayload == "programete" ? "programete" : "programa";
+                dto.TrackId = d.TargetId;
+                break;
+            default:
+                dto.Kind = "arquivo";
+                dto.TrackId = d.TargetId;
+                break;
+        }
+
+        if (!string.IsNullOrWhiteSpace(d.RecurrenceConfig))
+        {
+            try
+            {
+                using var cfg = JsonDocument.Parse(d.RecurrenceConfig);
+                if (d.RecurrenceType == SchedulerRecurrenceType.Weekly && cfg.RootElement.TryGetProperty("days", out var days))
+                    dto.Days = days.EnumerateArray().Select(e => e.GetInt32()).ToArray();
+                if (d.RecurrenceType == SchedulerRecurrenceType.Date && cfg.RootElement.TryGetProperty("date", out var date))
+                    dto.Date = date.GetString();
+            }
+            catch (JsonException)
+            {
+            }
+        }
+        return dto;
+    }
+
     /// <summary>Junta o específico de recorrência com horários extras e intervalo no mesmo JSON.</summary>
     private static string? MergeExtras(string? typeSpecificJson, IReadOnlyList<int> extraHours, int? intervalMinutes)
     {

@@ -233,7 +233,7 @@ public sealed class DtmfTriggerService : IDisposable
 
                 case DtmfAction.StopSatellite:
                     CancelReturn();
-                    _engine.StopSatelliteNow(returnOnAir: true);
+                    _engine.StopSatelliteNow(resume: true);
                     Report($"Tom {code} → satélite fora do ar, programação da rádio de volta.");
                     break;
 
@@ -275,7 +275,7 @@ public sealed class DtmfTriggerService : IDisposable
         }
 
         // Folder playback has priority over a satellite on air and does not schedule any return.
-        if (_line.IsActive) _engine.StopSatelliteNow(returnOnAir: false);
+        if (_line.IsActive) _engine.StopSatelliteNow(resume: false);
         var played = await _engine.PlayFolderHandler(rule.Folder);
         Report(played
             ? $"Tom {code} → tocando a pasta {Path.GetFileName(rule.Folder.TrimEnd('\\', '/'))}."
@@ -322,9 +322,9 @@ public sealed class DtmfTriggerService : IDisposable
         // Prioridade total ao comutador: o satélite atual sai do ar na hora, sem voltar.
         var satelliteWasOn = _line.IsActive;
         var relayWas = _engine.CurrentRelay();
-        // Stopped without returnOnAir, so the engine does not bring the satellite back by itself;
+        // Stopped without resume, so the engine does not bring the satellite back by itself;
         // the delayed task below decides that.
-        if (satelliteWasOn) _engine.StopSatelliteNow(returnOnAir: false);
+        if (satelliteWasOn) _engine.StopSatelliteNow(resume: false);
 
         var vinheta = _engine.VinhetasFolderProvider();
         if (vinheta is not null)
@@ -374,15 +374,15 @@ public sealed class DtmfTriggerService : IDisposable
                         // A relay with no end time gets eight hours. Example: end time 14:00 and
                         // now 13:59:57 leaves 3 s, below the 5 s floor, so the network stream is
                         // not reopened.
-                        var duracao = relay.until is { } until ? until - DateTime.Now : TimeSpan.FromHours(8);
+                        var duracao = relay.PlannedEnd is { } until ? until - DateTime.Now : TimeSpan.FromHours(8);
                         if (duracao <= TimeSpan.FromSeconds(5))
                         {
                             Report("Fim do bloco comercial: o horário da transmissão da rede já tinha acabado, a programação da rádio continua.");
                             return;
                         }
-                        var ok = await _engine.StartRelayNowAsync(relay.source, relay.origin, duracao);
-                        Report(ok ? $"Fim do bloco comercial: stream \"{relay.source}\" de volta ao ar."
-                                  : $"Fim do bloco comercial: não consegui reconectar o stream \"{relay.source}\"; a programação da rádio continua.", ok: ok);
+                        var ok = await _engine.StartRelayNowAsync(relay.Name, relay.Url, duracao);
+                        Report(ok ? $"Fim do bloco comercial: stream \"{relay.Name}\" de volta ao ar."
+                                  : $"Fim do bloco comercial: não consegui reconectar o stream \"{relay.Name}\"; a programação da rádio continua.", ok: ok);
                     }
                 }
                 catch (OperationCanceledException) { /* apareceu outro comando no meio */ }

@@ -39,6 +39,28 @@ public static class StudioLinkService
             .TrimEnd('=').Replace('+', '-').Replace('/', '_');
     }
 
+    /// <summary>O inverso de <see cref="MakeCode"/>; null quando o código não é válido.</summary>
+    public static StudioLink? ParseCode(string? code)
+    {
+        var text = code?.Trim();
+        if (string.IsNullOrEmpty(text) || !text.StartsWith(Prefix, StringComparison.Ordinal)) return null;
+        var b64 = text[Prefix.Length..].Replace('-', '+').Replace('_', '/');
+        b64 = b64.PadRight(b64.Length + (4 - b64.Length % 4) % 4, '=');
+        try
+        {
+            using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b64)));
+            string? S(string p) => doc.RootElement.ValueKind == JsonValueKind.Object
+                && doc.RootElement.TryGetProperty(p, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+            var api = S("api");
+            var key = S("key");
+            return string.IsNullOrWhiteSpace(api) || key is null ? null : new StudioLink(api, key);
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException)
+        {
+            return null;
+        }
+    }
+
     public static List<RemoteRequest> ParseRequests(string json)
     {
         var list = new List<RemoteRequest>();

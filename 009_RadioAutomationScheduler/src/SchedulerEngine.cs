@@ -756,7 +756,7 @@ public sealed class SchedulerEngine : IScheduler, IDisposable
             case SchedulerCommand.PlayFolder:
             {
                 // Configuração inline na definição.
-                string folderPath = SchedulerCommandPayload.ParseFolder(definition.TargetPayload).folder;
+                string folderPath = SchedulerCommandPayload.ParseFolder(definition.TargetPayload).Folder;
                 bool folderOk = PlayFolderHandler is { } playFolder
                                 && await playFolder(folderPath);
                 await _repository.UpdateOccurrenceStatusAsync(occurrence.Id,

@@ -1,6 +1,5 @@
 using Dapper;
 using Microsoft.Data.Sqlite;
-using RadioAutomation.Core.Data;
 using RadioAutomation.PadPro.Protocol;
 
 namespace RadioAutomation.PadPro.Data;
@@ -8,7 +7,11 @@ namespace RadioAutomation.PadPro.Data;
 /// <summary>
 /// Summary row for a pad profile, where ChannelCount is the number of channels the profile has.
 /// </summary>
-public sealed record PadProfileInfo(string ProfileId, string Name, int ChannelCount);
+public sealed record PadProfileInfo(string ProfileId, string Name, int ChannelCount)
+{
+    /// <summary>The row as Dapper reads it: snake_case columns, SQLite INTEGER as long.</summary>
+    public PadProfileInfo(string profile_id, string name, long channel_count) : this(profile_id, name, (int)channel_count) { }
+}
 
 public sealed class PadChannel
 {
@@ -30,6 +33,8 @@ public sealed class PadChannel
     public float Pan { get; set; }
     public bool Muted { get; set; }
     public bool On { get; set; } = true;
+    /// <summary>Column on_state, read into On.</summary>
+    public bool OnState { set => On = value; }
     public bool Available { get; set; } = true;
 }
 

@@ -23,6 +23,9 @@ public sealed class PadRepository
 
     public PadRepository(string connectionString) => _connectionString = connectionString;
 
+    // The SELECT * reads below return snake_case columns (profile_id -> ProfileId).
+    static PadRepository() => DefaultTypeMap.MatchNamesWithUnderscores = true;
+
     private SqliteConnection Open() => new(_connectionString);
 
     // ─── Migrations ──────────────────────────────────────────────────

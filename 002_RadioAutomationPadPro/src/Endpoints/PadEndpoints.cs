@@ -127,7 +127,7 @@ public static class PadEndpoints
         {
             var newRevision = await repo.IncrementRevisionAsync(profileId, req?.PublishedBy);
             var evt = PadEvent.ConfigPublished(profileId, newRevision);
-            await hub.BroadcastAsync(evt);
+            await hub.BroadcastAsync(evt, CancellationToken.None);
             return Results.Ok(new { revision = newRevision });
         });
 

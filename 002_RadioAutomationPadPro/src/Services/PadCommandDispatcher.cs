@@ -313,7 +313,7 @@ public sealed class PadCommandDispatcher
     private void ApplyChannelToEngine(PadChannel channel)
     {
         // Mapeia canais do FADERPRO para IAudioEngine
-        if (channel.ChannelId == "master")
+        if (channel.SourceRef == "master")
             _engine.MasterVolume = channel.On ? channel.Volume : 0f;
     }
 
@@ -323,7 +323,7 @@ public sealed class PadCommandDispatcher
         var results = await _trackRepo.SearchAsync(
             payload.Query,
             payload.CategoryId,
-            take: 300);
+            limit: 300);
 
         _hub.EnqueueEvent(PadEvent.Ok(PadEventType.QUEUE_CHANGED, new
         {

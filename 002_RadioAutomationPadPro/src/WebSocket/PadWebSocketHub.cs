@@ -19,7 +19,7 @@ public sealed class PadWebSocketHub : IDisposable
     private readonly IAudioEngine _engine;
     private readonly PadDeviceService _deviceService;
     private readonly PadStateBuilder _stateBuilder;
-    private readonly PadCommandDispatcher _dispatcher;
+    private readonly IServiceProvider _services;
     private readonly Channel<PadEvent> _broadcastChannel;
 
     private const int MaxCommandMessageBytes = 1024 * 1024;
@@ -34,12 +34,12 @@ public sealed class PadWebSocketHub : IDisposable
         IAudioEngine engine,
         PadDeviceService deviceService,
         PadStateBuilder stateBuilder,
-        PadCommandDispatcher dispatcher)
+        IServiceProvider services)
     {
         _engine = engine;
         _deviceService = deviceService;
         _stateBuilder = stateBuilder;
-        _dispatcher = dispatcher;
+        _services = services;
 
         // Holds at most 512 pending events; when full the oldest is discarded, so a stalled
         // broadcast loop drops stale position updates instead of blocking engine callbacks.
@@ -190,7 +190,7 @@ public sealed class PadWebSocketHub : IDisposable
         {
             try
             {
-                await _dispatcher.DispatchAsync(cmd, tablet.DeviceId);
+                await _services.GetRequiredService<PadCommandDispatcher>().DispatchAsync(cmd, tablet.DeviceId);
             }
             catch (Exception ex)
             {

@@ -13,7 +13,7 @@ internal static class MixerFormat
 
 internal static class SampleProviderConversion
 {
-    public static ISampleProvider ToMasterFormat(ISampleProvider source)
+    public static ISampleProvider ToMasterFormat(this ISampleProvider source)
     {
         var master = MixerFormat.Master;
         ISampleProvider result = source;

@@ -50,6 +50,7 @@ internal class MonthlyStrategy : IRecurrenceStrategy
 
     private sealed class Config
     {
+        [JsonPropertyName("day")]
         public int DayOfMonth { get; set; } = 1;
     }
 }

@@ -17,6 +17,8 @@ internal static class RecurrenceStrategyResolver
             SchedulerRecurrenceType.Once => Once,
             SchedulerRecurrenceType.Daily => Daily,
             SchedulerRecurrenceType.Weekdays => Weekdays,
+            SchedulerRecurrenceType.Weekly => Weekdays,
+            SchedulerRecurrenceType.Biweekly => Weekdays,
             SchedulerRecurrenceType.BusinessHours => Weekdays,
             SchedulerRecurrenceType.Monthly => Monthly,
             SchedulerRecurrenceType.SpecificDate => SpecificDate,

@@ -40,7 +40,7 @@ internal class WeekdaysStrategy : IRecurrenceStrategy
         try
         {
             var config = JsonSerializer.Deserialize<Config>(json, JsonOptions);
-            // Weekdays is bound case-insensitively, so "weekdays" or "Weekdays" both work.
+            // The list is read from the "days" key that every writer of the config uses.
             return config?.Weekdays == null ? new HashSet<int>() : new HashSet<int>(config.Weekdays);
         }
         catch (JsonException)
@@ -51,6 +51,7 @@ internal class WeekdaysStrategy : IRecurrenceStrategy
 
     private sealed class Config
     {
+        [JsonPropertyName("days")]
         public int[]? Weekdays { get; set; }
     }
 }
