@@ -27,7 +27,6 @@ async function api(method, path, body) {
     say(error);
     throw new Error(error);
   }
-  say('');
   return data;
 }
 
@@ -110,6 +109,7 @@ const loaders = {
 };
 
 function show(name) {
+  say('');
   document.querySelectorAll('section').forEach(s => s.classList.toggle('hidden', s.id !== name));
   document.querySelectorAll('#nav button[data-s]').forEach(b => b.classList.toggle('active', b.dataset.s === name));
   loaders[name]().catch(() => {});

@@ -1,0 +1,70 @@
+using RadioAutomation.Core.Enums;
+using RadioAutomation.Core.Interfaces;
+using RadioAutomation.Core.Models;
+
+namespace RadioAutomation.Tests.Scheduler;
+
+public class ListAndProgrammingTests
+{
+    private static async Task<int> MusicCategoryAsync(SchedulerHost host)
+        => (await host.Get<ICategoryRepository>().GetAllAsync()).First().Id;
+
+    [Fact]
+    public async Task Random_folder_and_category_commands_expand_to_tracks_under_separation()
+    {
+        using var host = new SchedulerHost();
+        var category = await MusicCategoryAsync(host);
+        var played = await host.TrackAsync("acervo/Banda A - Um.wav", 1000, category);
+        await host.TrackAsync("acervo/Banda A - Dois.wav", 1000, category);
+        var free = await host.TrackAsync("acervo/Banda B - Tres.wav", 1000, category);
+        await host.TrackAsync("pasta/Banda A - Quatro.wav");
+        var freeFile = host.Wav("pasta/Banda C - Cinco.wav");
+        await host.Get<IPlayLogRepository>().AddAsync(new PlayLogEntry
+        {
+            TrackId = played.Id, PlayedAt = DateTime.Now.AddMinutes(-10), ItemType = "track",
+            TitleSnapshot = "Um", ArtistSnapshot = "Banda A", Source = "test", Status = "tocado"
+        });
+        using var lists = host.ListCommands();
+
+        var folderItem = await lists.AddToListAsync(new ListCommand(ListCommandKind.PlayFolder, Path: Path.Combine(host.Dir, "pasta")));
+        var categoryItem = await lists.AddToListAsync(new ListCommand(ListCommandKind.PlayCategory, ListId: category));
+        await lists.ExpandItemNowAsync(folderItem.Id);
+        await lists.ExpandItemNowAsync(categoryItem.Id);
+
+        var items = await host.OnAirItemsAsync();
+        Assert.Equal(2, items.Count);
+        // The folder command keeps its line and gets the track; the category command becomes the track.
+        Assert.Equal((folderItem.Id, freeFile), (items[0].Id, items[0].Track!.FilePath));
+        Assert.Equal((PlaylistItemType.Track, free.Id), (items[1].ItemType, items[1].TrackId!.Value));
+    }
+
+    [Fact]
+    public async Task Programming_engine_fills_the_on_air_list_from_the_default_clock()
+    {
+        using var host = new SchedulerHost();
+        var category = await MusicCategoryAsync(host);
+        var opening = await host.TrackAsync("abertura.wav", 2000);
+        var song = await host.TrackAsync("Banda - Musica.wav", 3000, category);
+        var clockId = await host.Get<IProgrammingRepository>().SaveClockAsync(new Clock
+        {
+            Name = "Hora",
+            Items =
+            [
+                new ClockItem { Position = 0, Kind = ClockItemKind.FixedFile, TrackId = opening.Id },
+                new ClockItem { Position = 1, Kind = ClockItemKind.Category, CategoryId = category }
+            ]
+        });
+        var programming = host.Get<IProgrammingService>();
+        await programming.SetDefaultClockIdAsync(clockId);
+
+        Assert.Equal(2, await programming.FillPlaylistAsync(TimeSpan.FromMinutes(1)));
+
+        var items = await host.OnAirItemsAsync();
+        Assert.Equal(opening.Id, items[0].TrackId);
+        Assert.Equal(ListCommandKind.PlayCategory, ListCommandPayload.Parse(items[1].CommandPayload)!.Kind);
+        // The planned category slot is resolved by the list commands when it is about to play.
+        using var lists = host.ListCommands();
+        await lists.ExpandItemNowAsync(items[1].Id);
+        Assert.Equal([opening.Id, song.Id], (await host.OnAirItemsAsync()).Select(i => i.TrackId!.Value));
+    }
+}
