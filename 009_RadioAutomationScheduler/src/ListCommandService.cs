@@ -1007,7 +1007,7 @@ public sealed class ListCommandService : IListCommandService, IDisposable
 
         if (items.Count == 0) return null;
 
-        var id = await _playlists.CreatePlaylistAsync(name, PlaylistKind.Simple);
+        var id = await _playlists.CreatePlaylistAsync(name, PlaylistKind.Event);
         // Items are built with playlist id 0 and get the real id only after the playlist is
         // created.
         foreach (var it in items) it.PlaylistId = id;

@@ -170,8 +170,10 @@ public sealed class MidiaSchedulerBridge : IDisposable
         foreach (var entry in due)
         {
             _queuedThrough = entry.Start;
-            var track = File.Exists(entry.FilePath) ? await _import.ImportFileAsync(entry.FilePath) : null;
-            if (track is null)
+            // A time check in the grid has no file: the studio says the time with its own command.
+            var timeCheck = entry.Kind == MsGradeEntryKind.HoraCerta;
+            var track = !timeCheck && File.Exists(entry.FilePath) ? await _import.ImportFileAsync(entry.FilePath) : null;
+            if (track is null && !timeCheck)
             {
                 if (!_missingFiles.Contains(entry.FilePath)) _missingFiles.Add(entry.FilePath);
                 AddError($"Arquivo não encontrado: {entry.FilePath}");
@@ -186,9 +188,10 @@ public sealed class MidiaSchedulerBridge : IDisposable
             var item = new PlaylistItem
             {
                 PlaylistId = playlist.Id,
-                ItemType = PlaylistItemType.Audio,
-                TrackId = track.Id,
+                ItemType = timeCheck ? PlaylistItemType.Command : PlaylistItemType.Audio,
+                TrackId = track?.Id,
                 Track = track,
+                CommandPayload = timeCheck ? ListCommandPayload.Build(new ListCommand(ListCommandKind.HoraCerta)) : null,
                 PlannedStart = entry.Start
             };
             item.Id = await _playlists.AddItemAsync(item);

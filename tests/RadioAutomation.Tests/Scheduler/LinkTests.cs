@@ -108,14 +108,17 @@ public class LinkTests
         var grade = new MsGradeFile
         {
             Date = DateOnly.FromDateTime(noon),
-            Items = [Entry(1, -3, a), Entry(2, -1, a), Entry(3, 1, missing), Entry(4, 3, b), Entry(5, 3600, b)]
+            Items = [Entry(1, -3, a), Entry(2, -1, a), Entry(3, 1, missing), Entry(4, 3, b),
+                new() { Seq = 5, Start = noon.AddSeconds(5), Kind = MsGradeEntryKind.HoraCerta, DurationMs = 1000 }, Entry(6, 3600, b)]
         };
         await exchange.WriteGradeAsync(folder, grade);
 
-        Assert.Equal(new MidiaSchedulerTickResult(2, false), await bridge.TickAsync(autoMode: true, fillDue: true));
+        Assert.Equal(new MidiaSchedulerTickResult(3, false), await bridge.TickAsync(autoMode: true, fillDue: true));
 
         var items = await host.OnAirItemsAsync();
-        Assert.Equal([a, b], items.Select(i => i.Track!.FilePath));
+        Assert.Equal([a, b, null], items.Select(i => i.Track?.FilePath));
+        // The grid's time check has no file: it becomes the studio's own time command.
+        Assert.Equal(ListCommandKind.HoraCerta, ListCommandPayload.Parse(items[2].CommandPayload)!.Kind);
         var status = (await exchange.ReadStatusAsync(folder))!;
         Assert.Equal(grade.Revision, status.ImportedGrades[grade.Date.ToString("yyyy-MM-dd")]);
         Assert.Equal([missing], status.MissingFiles);
