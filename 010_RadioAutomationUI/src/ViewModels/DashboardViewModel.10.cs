@@ -3,12 +3,8 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using RadioAutomation.Core.Audio;
 using RadioAutomation.Core.Enums;
 using RadioAutomation.Core.Models;
-using RadioAutomation.Infrastructure.Licensing;
-using RadioAutomation.Scheduler.Assistant;
-using RadioAutomation.UI.Services;
 using System.Collections.ObjectModel;
 
 namespace RadioAutomation.UI.ViewModels;

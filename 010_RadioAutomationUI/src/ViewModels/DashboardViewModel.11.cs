@@ -11,17 +11,10 @@ using RadioAutomation.Core.Models;
 using RadioAutomation.Core.Enums;
 using RadioAutomation.Core.Services;
 using RadioAutomation.Reporting;
-using RadioAutomation.Reporting.Models;
-using RadioAutomation.Reporting.Services;
 using RadioAutomation.Data;
-using RadioAutomation.Data.Models;
 using RadioAutomation.Data.Repositories;
-using RadioAutomation.Audio.Services;
 using RadioAutomation.Licensing;
 using RadioAutomation.Scheduler;
-using RadioAutomation.Scheduler.Models;
-using RadioAutomation.UI.Models;
-using RadioAutomation.UI.Services;
 using RadioAutomation.UI.Views;
 
 namespace RadioAutomation.UI.ViewModels;

@@ -7,9 +7,7 @@ using RadioAutomation.Core.Enums;
 using RadioAutomation.Core.Events;
 using RadioAutomation.Core.Interfaces;
 using RadioAutomation.Core.Models;
-using RadioAutomation.Infrastructure.Import;
 using RadioAutomation.Scheduler;
-using RadioAutomation.UI.Services;
 using RadioAutomation.UI.Views;
 
 namespace RadioAutomation.UI.ViewModels;

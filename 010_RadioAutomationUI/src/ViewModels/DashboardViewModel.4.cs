@@ -129,11 +129,11 @@ public partial class DashboardViewModel
         {
             // The query covers only today, so the panel empties at midnight on the next refresh.
             var entries = await repo.QueryAsync(DateTime.Today);
-            var items = entries.OrderByDescending(e => e.StartedAt).Take(HistoryMax).Select(e => new HistoryItemVm(e)).ToList();
+            var items = entries.OrderByDescending(e => e.PlayedAt).Take(HistoryMax).Select(e => new HistoryItemVm(e)).ToList();
             HistoryItems = new System.Collections.ObjectModel.ObservableCollection<HistoryItemVm>(items);
             // The commercial count runs over all of today's entries, not only the HistoryMax
             // shown, so the summary can exceed the visible rows.
-            var count = entries.Count(e => e.Category?.Equals("Comercial", StringComparison.OrdinalIgnoreCase) == true);
+            var count = entries.Count(e => e.ItemType?.Equals("Comercial", StringComparison.OrdinalIgnoreCase) == true);
             HistorySummaryText = entries.Count == 0
                 ? "Nada tocou hoje ainda"
                 : $"Hoje: {entries.Count} execuções" + (count > 0 ? $" · {count} comerciais" : string.Empty);

@@ -9,7 +9,6 @@ using RadioAutomation.Core.Enums;
 using RadioAutomation.Core.Events;
 using RadioAutomation.Core.Interfaces;
 using RadioAutomation.Core.Models;
-using RadioAutomation.Infrastructure.Hardware;
 using RadioAutomation.Scheduler;
 
 namespace RadioAutomation.UI.ViewModels;

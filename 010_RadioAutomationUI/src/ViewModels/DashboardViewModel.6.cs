@@ -383,7 +383,7 @@ public partial class DashboardViewModel : ObservableObject
     /// </summary>
     public async Task AddRandomFromFolderPathAsync(string folder)
     {
-        await AddCommandAsync(new ListCommand(ListCommandKind.RandomFolder, Value: folder));
+        await AddCommandAsync(new ListCommand(ListCommandKind.RandomFolder, Path: folder));
         EnsureRepeatForRandomFolder();
     }
 
@@ -410,7 +410,7 @@ public partial class DashboardViewModel : ObservableObject
         var dialog = new OpenFolderDialog { Title = "Pasta de onde sai uma faixa aleatória (inclui as subpastas)" };
         if (dialog.ShowDialog() == true)
         {
-            await AddCommandAsync(new ListCommand(ListCommandKind.RandomFolder, Value: dialog.FolderName));
+            await AddCommandAsync(new ListCommand(ListCommandKind.RandomFolder, Path: dialog.FolderName));
             EnsureRepeatForRandomFolder();
         }
     }
@@ -467,7 +467,7 @@ public partial class DashboardViewModel : ObservableObject
         var index = ListDialogs.Choose(Owner, title, "Escolha a lista:",
             lists.Select(l => $"{l.Name} ({l.Count} músicas)").ToList(), "OK");
         // The index matches lists because the choices were built from it in the same order.
-        if (index is { } i) await AddCommandAsync(new ListCommand(kind, Target: lists[i].Name, RecordId: lists[i].Id));
+        if (index is { } i) await AddCommandAsync(new ListCommand(kind, Name: lists[i].Name, ListId: lists[i].Id));
     }
 
     /// <summary>Rotacionar: uma faixa diferente de cada vez.</summary>
@@ -482,7 +482,7 @@ public partial class DashboardViewModel : ObservableObject
     {
         var dialog = new OpenFileDialog { Title = title, Filter = filter };
         if (dialog.ShowDialog() == true)
-            await AddCommandAsync(new ListCommand(kind, Value: dialog.FileName));
+            await AddCommandAsync(new ListCommand(kind, Path: dialog.FileName));
     }
 
     /// <summary>Aviso com o texto de um arquivo.</summary>

@@ -48,6 +48,7 @@ public partial class DashboardViewModel : ObservableObject
         if (IsMicOn)
         {
             _liveMic.Stop();
+            IsMicOn = false;
             // Releases the duck only when this toggle created it; a duck taken by an announcement
             // or anything else stays in place when the microphone goes off.
             if (_micDuckOwnsDuck)
@@ -59,6 +60,7 @@ public partial class DashboardViewModel : ObservableObject
         else
         {
             _liveMic.Start();
+            IsMicOn = true;
             // Abaixa o som agora e devolve o nível quando o locutor desligar o microfone.
             if (_micDuckPercent > 0 && _audioEngine.IsPlaying && !_audioEngine.IsDucked)
             {

@@ -42,14 +42,14 @@ public partial class DashboardViewModel : ObservableObject
             {
                 // The coordinates are saved alongside the name so later refreshes need no new city
                 // lookup.
-                await store.SetAsync("temperatura.cidade", found.Value.name);
+                await store.SetAsync("temperatura.cidade", found.Value.Name);
                 await store.SetAsync("temperatura.latitude",
-                    TemperatureService.FormatCoordinate(found.Value.latitude));
+                    TemperatureService.FormatCoordinate(found.Value.Latitude));
                 await store.SetAsync("temperatura.longitude",
-                    TemperatureService.FormatCoordinate(found.Value.longitude));
+                    TemperatureService.FormatCoordinate(found.Value.Longitude));
             }
-            WeatherCity = found.Value.name;
-            WeatherStatus = "Cidade salva: " + found.Value.name;
+            WeatherCity = found.Value.Name;
+            WeatherStatus = "Cidade salva: " + found.Value.Name;
             // The old reading is cleared before refreshing so it is not shown against the new
             // city.
             WeatherText = "...";

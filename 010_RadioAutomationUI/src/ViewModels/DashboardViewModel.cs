@@ -8,7 +8,6 @@ using RadioAutomation.Core.Services;
 using RadioAutomation.Reporting;
 using RadioAutomation.Licensing;
 using RadioAutomation.UI.Views;
-using RadioAutomation.UI.Resources;
 using System.Windows;
 using System.Windows.Threading;
 
@@ -83,41 +82,23 @@ public partial class DashboardViewModel : ObservableObject
     [ObservableProperty]
     private bool isStopAfterCurrentEnabled;
     
-    [ObservableProperty]
-    private PlaylistItemViewModel? selectedPlaylistItem;
 
-    [ObservableProperty]
-    private CartBank selectedBank;
 
     
-    [ObservableProperty]
-    private bool isTransportLocked;
-    [ObservableProperty]
-    private bool isDucked;
-    [ObservableProperty]
-    private string? duckHotkey;
     
-    [ObservableProperty]
-    private string? lastErrorMessage;
 
     
     [ObservableProperty]
     private bool isAutoVinheta;
 
     
-    [ObservableProperty]
-    private string? schedulerAlertMessage;
 
     
-    [ObservableProperty]
-    private string? updateAvailableMessage;
 
     // URL de download do último release (preenchida durante CheckUpdates).
     private string? _updateDownloadUrl;
 
     
-    [ObservableProperty]
-    private string? importStatusText;
 
     // ---- Cart categories per bank (Mídia Studio "Páginas") ----
     public const int CartSlotsPerBank = 40;
@@ -129,11 +110,7 @@ public partial class DashboardViewModel : ObservableObject
         "#4CAF50", "#E53935", "#FB8C00", "#1E88E5", "#8E24AA",
         "#00897B", "#F06292", "#5D4037", "#FDD835", "#00ACC1"
     };
-    [ObservableProperty]
-    private string? licenseWarningMessage;
 
-    [ObservableProperty]
-    private bool isDemo;
 
     // Demo limits
     public const int DemoMaxPlaylistTracks = 10;
@@ -155,11 +132,7 @@ public static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".m4
     private static readonly TimeSpan OutgoingShowTime = TimeSpan.FromSeconds(4);
     private string? _deckItemKey;
 
-    [ObservableProperty]
-    private bool isDtmfListening;
 
-    [ObservableProperty]
-    private ActiveEventViewModel? activeEvent;
     /// <summary>
     /// Minutes before a timed event at which the alert is raised.
     /// </summary>
@@ -169,14 +142,6 @@ public static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".m4
     /// </summary>
     private DateTime? _nextEventAt;
     private int? _nextEventDefId;
-    [ObservableProperty]
-    private bool eventAlertActive;
-    [ObservableProperty]
-    private bool eventAlertOn;
-    [ObservableProperty]
-    private bool nowBoxPlaying;
-    [ObservableProperty]
-    private bool nowBoxAlert;
     /// <summary>
     /// Volume to return to when the general fade ends; null means no fade is in progress.
     /// </summary>
@@ -221,27 +186,12 @@ public static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".m4
     private int _clipHold; // sustain de clip em ticks de UI
 
     // -------------------- VU medidor real (DSP) ------------------------
-    [ObservableProperty]
-    private bool isClipping;
 
-    [ObservableProperty]
-    private double vuLeft;
 
-    [ObservableProperty]
-    private double vuRight;
 
-    [ObservableProperty]
-    private double vuPeakLeft;
 
-    [ObservableProperty]
-    private double vuPeakRight;
 
-    /// <summary>Nível bruto (dBFS) para o gráfico de histórico do VU.</summary>
-    [ObservableProperty]
-    private double vuRawLeft;
 
-    [ObservableProperty]
-    private double vuRawRight;
 
     private DispatcherTimer? _vuTimer;
     /// <summary>
@@ -270,12 +220,7 @@ public static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".m4
     private const string DuckVolumeSetting = "duck.volume";
     private bool _speakingTime;
 
-    [ObservableProperty]
-    private string? timeHotkey;
 
-    // Sinalização SELETIVA por rádio (RS-485 via FT245) — por destino.
-    [ObservableProperty]
-    private bool isRelayActive;
 
     // ------------------------------------------------------------------
     // Eventos cronológicos (agendados por horário — Mídia Studio style)
@@ -324,17 +269,9 @@ public static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".m4
 
     #region Dashboard companion state (playback)
 
-    [ObservableProperty]
-    private ListMode selectedListMode;
 
-    [ObservableProperty]
-    private bool autoDelete;
 
-    [ObservableProperty]
-    private bool playOnDoubleClick;
 
-    [ObservableProperty]
-    private bool showFullPath;
 
     /// <summary>
     /// Snapshot of the list when last saved or loaded; comparing against it shows unsaved changes.
@@ -376,11 +313,7 @@ public static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".m4
     // + fontes/compressão (inspirado no FormatControl.cs)
     // ------------------------------------------------------------------
 
-    [ObservableProperty]
-    private int explorerRefreshTick;
 
-    [ObservableProperty]
-    private bool useMidiaScheduler;
 
     /// <summary>
     /// Set while the scheduler choice is loading, so the change handler does not treat the load as
@@ -398,8 +331,243 @@ public static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".m4
     private const string TagsSetting = "lista.ver.tags";
     private const string TagFormatSetting = "lista.ver.tagformato";
     private DispatcherTimer? _weatherTimer;
-    [ObservableProperty]
-    private bool showTags;
 
     #endregion
+
+    // ---- Tela do ar: o que toca, o próximo e o relógio ----
+    [ObservableProperty] private string onAirTitle = string.Empty;
+    [ObservableProperty] private string onAirArtist = string.Empty;
+    [ObservableProperty] private string onAirCategory = string.Empty;
+    [ObservableProperty] private double onAirDurationSeconds = 0.01;
+    [ObservableProperty] private string durationText = "--:--";
+    [ObservableProperty] private string elapsedText = "--:--";
+    [ObservableProperty] private string remainingText = "--:--";
+    [ObservableProperty] private string nextTitle = string.Empty;
+    [ObservableProperty] private string nextArtist = string.Empty;
+    [ObservableProperty] private string nextDurationText = string.Empty;
+    [ObservableProperty] private string playlistSummaryText = string.Empty;
+    [ObservableProperty] private string playlistTotalDurationText = string.Empty;
+    [ObservableProperty] private string previewText = string.Empty;
+    [ObservableProperty] private string clockText = string.Empty;
+    [ObservableProperty] private string dateText = string.Empty;
+
+    /// <summary>Volume (%) a que a música desce enquanto um cartucho toca; 0 = não abaixa.</summary>
+    [ObservableProperty] private double cartDuckPercent = 40;
+    private int _cartDuckFadeDownMs = 500;
+    private int _cartDuckFadeUpMs = 1200;
+    /// <summary>Cartuchos tocando sob a atenuação que o caminho dos cartuchos aplicou.</summary>
+    private readonly HashSet<int> _cartDuckIds = new();
+
+    private double _micDuckPercent = 30;
+    private int _micDuckFadeDownMs = 500;
+    private int _micDuckFadeUpMs = 1200;
+    private int _generalFadeMs = 1200;
+    private int _eventAlertMinutes = EventAlertMinutes;
+    private string? _nextEventName;
+
+    /// <summary>Qual mesa está no ar; as mesas trocam de papel a cada faixa nova.</summary>
+    private bool _onAirDeckIsA = true;
+    private string _outgoingTitle = string.Empty;
+    private string _outgoingArtist = string.Empty;
+    private DateTime _outgoingUntilUtc;
+
+    public DeckViewModel PlayerA { get; } = new("A");
+    public DeckViewModel PlayerB { get; } = new("B");
+
+    /// <summary>A lista do ar filtrada pelo texto de busca.</summary>
+    public System.ComponentModel.ICollectionView PlaylistView { get; }
+
+    /// <summary>Linhas marcadas na lista; a tela mantém esta coleção em dia.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<PlaylistItemViewModel> SelectedPlaylistItems { get; } = new();
+
+    public DashboardViewModel(
+        IAudioEngine audioEngine,
+        ICartPlaybackController cartController,
+        IPlaylistRepository playlistRepository,
+        ITrackRepository trackRepository,
+        ICartRepository cartRepository,
+        ITrackImportService trackImportService,
+        IScheduler scheduler,
+        IUpdateCheckService updateCheckService,
+        IServiceProvider serviceProvider,
+        IPreviewPlayer previewPlayer,
+        ILineInputService lineInput,
+        ILiveMicService liveMic,
+        IWebRadioService webRadio,
+        ILicenseService? license = null)
+    {
+        _audioEngine = audioEngine;
+        _cartController = cartController;
+        _playlistRepository = playlistRepository;
+        _trackRepository = trackRepository;
+        _cartRepository = cartRepository;
+        _trackImportService = trackImportService;
+        _scheduler = scheduler;
+        _updateCheckService = updateCheckService;
+        _serviceProvider = serviceProvider;
+        _previewPlayer = previewPlayer;
+        _lineInput = lineInput;
+        _liveMic = liveMic;
+        _webRadio = webRadio;
+        _license = license;
+
+        fKeys = new System.Collections.ObjectModel.ObservableCollection<FKeyVm>(
+            Enumerable.Range(1, 12).Select(n => new FKeyVm("F" + n)));
+        jingles = new();
+        upcomingEvents = new();
+        eventItems = new();
+        recentLists = new();
+        explorerRoot = string.Empty;
+
+        PlaylistView = System.Windows.Data.CollectionViewSource.GetDefaultView(PlaylistItems);
+        PlaylistView.Filter = o => string.IsNullOrWhiteSpace(PlaylistFilterText)
+            || (o is PlaylistItemViewModel vm
+                && vm.TitleArtistLabel.Contains(PlaylistFilterText.Trim(), StringComparison.CurrentCultureIgnoreCase));
+
+        _audioEngine.TrackStarted += OnTrackStarted;
+        _audioEngine.TrackEnded += OnTrackEnded;
+        _audioEngine.PositionChanged += OnPositionChanged;
+        _audioEngine.ErrorOccurred += OnEngineError;
+        _cartController.CartStateChanged += OnCartStateChanged;
+        _scheduler.PlaylistChanged += OnSchedulerPlaylistChanged;
+        _scheduler.UpcomingHardTimeAlert += OnUpcomingHardTimeAlert;
+        _scheduler.EventWindowStarted += OnEventWindowStarted;
+        _updateCheckService.UpdateAvailable += OnUpdateAvailable;
+        if (_license != null)
+            _license.LicenseChanged += (_, _) => Application.Current.Dispatcher.BeginInvoke(UpdateLicenseState);
+        UpdateLicenseState();
+
+        _clockTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+        _clockTimer.Tick += (_, _) =>
+        {
+            var now = DateTime.Now;
+            UpdateClock();
+            UpdateEventAlert();
+            UpdateWinkoInfo(now);
+            UpdatePreviewDisplay();
+            UpdateModeDisplay();
+        };
+    }
+
+    /// <summary>
+    /// Abertura da tela do ar (chamada pela janela ao carregar): lista do ar, cartucheira,
+    /// preferências salvas, relógio e, se pedido, a reprodução automática.
+    /// </summary>
+    public async Task LoadAsync()
+    {
+        UpdateClock();
+        UpdateModeDisplay();
+        AudioStatusText = "Áudio: " + ResolveOutputDeviceLabel();
+        _clockTimer.Start();
+
+        _playlist = await _playlistRepository.GetOrCreateOnAirPlaylistAsync();
+        // "Restaurar a lista ao abrir" desligado: a lista do ar começa vazia.
+        if (Store is { } store && await store.GetAsync(SettingsViewModel.RestoreGridKey) == "0")
+            await _playlistRepository.ReplacePlaylistAsync(_playlist.Id, new List<PlaylistItem>());
+        await ReloadPlaylistAsync();
+        CurrentListName = "Lista sem nome";
+        MarkListSaved();
+
+        CartBanks = new System.Collections.ObjectModel.ObservableCollection<CartBank>(await _cartRepository.GetBanksAsync());
+        SelectedBank = CartBanks.FirstOrDefault();
+
+        // Read before the layout, which is what turns on saving back of every change.
+        await LoadDuckHotkeyAsync();
+        await LoadTimingOptionsAsync();
+        await LoadFKeysAsync();
+        await LoadTagOptionsAsync();
+        await LoadLayoutAsync();
+        await LoadSweepersAsync();
+        SyncDecks();
+        await StartupAutoPlayAsync();
+    }
+
+    /// <summary>Sem licença ativa o programa roda em demonstração, com os limites dela.</summary>
+    private void UpdateLicenseState()
+    {
+        IsDemo = _license?.CurrentLicense == null;
+        LicenseWarningMessage = IsDemo
+            ? $"Versão de demonstração: até {DemoMaxPlaylistTracks} itens na lista e {DemoMaxCarts} vinhetas. Ative a licença em Configurações."
+            : null;
+    }
+
+    /// <summary>A função faz parte do plano da licença ativa? Se não, avisa e devolve false.</summary>
+    internal bool Allowed(string feature, string what)
+    {
+        if (_license?.HasFeature(feature) == true) return true;
+        AskToUnlock($"{what} faz parte da versão completa do programa.");
+        return false;
+    }
+
+    private void AskToUnlock(string message)
+    {
+        MessageBox.Show(Application.Current.MainWindow,
+            message + "\n\nPara liberar, ative a sua licença em Configurações › Licença.",
+            "Versão de demonstração", MessageBoxButton.OK, MessageBoxImage.Information);
+    }
+
+    /// <summary>Demonstração: a lista não passa de <see cref="DemoMaxPlaylistTracks"/> itens.</summary>
+    private bool DemoPlaylistFull(int adding)
+    {
+        if (!IsDemo || PlaylistItems.Count + adding <= DemoMaxPlaylistTracks) return false;
+        AskToUnlock($"No modo demonstração a lista aceita até {DemoMaxPlaylistTracks} itens.");
+        return true;
+    }
+
+    /// <summary>Busca de cartuchos em todas as abas; sem texto, volta à aba selecionada.</summary>
+    private async Task RefreshCartsAsync()
+    {
+        var text = CartSearchText?.Trim();
+        if (string.IsNullOrEmpty(text))
+        {
+            if (SelectedBank != null) await ReloadCartsAsync(SelectedBank.Id);
+            else Carts = new System.Collections.ObjectModel.ObservableCollection<CartViewModel>();
+            return;
+        }
+        var found = new List<CartViewModel>();
+        foreach (var bank in CartBanks.ToList())
+        {
+            var carts = await _cartRepository.GetCartsByBankAsync(bank.Id);
+            found.AddRange(carts
+                .Where(c => c.Name.Contains(text, StringComparison.CurrentCultureIgnoreCase)
+                            || (c.Track?.Title?.Contains(text, StringComparison.CurrentCultureIgnoreCase) ?? false))
+                .Select(c => new CartViewModel(c)));
+        }
+        Carts = new System.Collections.ObjectModel.ObservableCollection<CartViewModel>(found);
+    }
+
+    // ---- Cartucho por cima da música: abaixa enquanto toca ----
+
+    private async Task LoadCartDuckAsync(ISettingsStore store)
+    {
+        if (double.TryParse(await store.GetAsync(CartDuckSetting), out var percent) && percent >= 0 && percent <= 90)
+            CartDuckPercent = percent;
+        if (int.TryParse(await store.GetAsync(CartDuckFadeDownSetting), out var fadeDown) && fadeDown > 0)
+            _cartDuckFadeDownMs = fadeDown;
+        if (int.TryParse(await store.GetAsync(CartDuckFadeUpSetting), out var fadeUp) && fadeUp > 0)
+            _cartDuckFadeUpMs = fadeUp;
+    }
+
+    private void BeginCartDuck(Cart cart)
+    {
+        if (_cartDuckOwnsDuck)
+        {
+            _cartDuckIds.Add(cart.Id);
+            return;
+        }
+        // Só abaixa música que está tocando e ainda não foi atenuada por outro caminho.
+        if (CartDuckPercent <= 0 || !_audioEngine.IsPlaying || _audioEngine.IsDucked) return;
+        _audioEngine.RequestDuck((float)(CartDuckPercent / 100), _cartDuckFadeDownMs, _cartDuckFadeUpMs);
+        _cartDuckOwnsDuck = true;
+        _cartDuckIds.Add(cart.Id);
+        IsDucked = _audioEngine.IsDucked;
+    }
+
+    private void EndCartDuck(int cartId)
+    {
+        if (!_cartDuckIds.Remove(cartId) || !_cartDuckOwnsDuck || _cartDuckIds.Count > 0) return;
+        _cartDuckOwnsDuck = false;
+        _audioEngine.ReleaseDuck();
+        IsDucked = _audioEngine.IsDucked;
+    }
 }

@@ -1,10 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using RadioAutomation.Audio.Interfaces;
 using RadioAutomation.Scheduler;
 using System.Runtime.CompilerServices;
 using NScheduler = RadioAutomation.Scheduler;
-using RadioAutomation.Audio.Models;
 
 namespace RadioAutomation.UI.ViewModels;
 
@@ -22,5 +20,10 @@ public enum DeckState
     Pausa,
     Parado,
     Pronto,
-    Saindo
+    Saindo,
+    /// <summary>On the air and stopped at its start, waiting to run.</summary>
+    Marchando,
+    NoArSilence,
+    Tocando = NoAr,
+    Cue = Marchando
 }

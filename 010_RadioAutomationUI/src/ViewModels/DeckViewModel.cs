@@ -70,6 +70,7 @@ public sealed partial class DeckViewModel : ObservableObject
             DeckState.Parado => "PARADO",
             DeckState.Pronto => "PRONTO",
             DeckState.Saindo => "SAINDO",
+            DeckState.Marchando => "MARCHANDO",
             _ => "VAZIO"
         };
         // IsOnAir is computed rather than generated, so it has to be raised by hand each time

@@ -53,5 +53,6 @@ public sealed class CommercialBlockSpot
 {
     public int Order { get; set; }
     public string Title { get; set; } = "";
+    public string Artist { get; set; } = "";
     public string DurationText { get; set; } = "—";
 }

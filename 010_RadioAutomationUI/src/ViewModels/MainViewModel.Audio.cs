@@ -1,6 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using RadioAutomation.Core.Audio;
-using RadioAutomation.UI.Services;
 using System.Text.Json;
 
 namespace RadioAutomation.UI.ViewModels;

@@ -1,8 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using RadioAutomation.Core.Audio;
-using RadioAutomation.UI.Services;
 using System.Collections.ObjectModel;
 using System.Text.Json;
 

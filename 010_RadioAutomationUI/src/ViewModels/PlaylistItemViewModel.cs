@@ -99,7 +99,8 @@ public partial class PlaylistItemViewModel : ObservableObject
     /// <summary>
     /// These settings are static and shared by every item in the list.
     /// </summary>
-    public static string TagFormat { get; set; } = "%ARTI - %TITL";
+    public static string TagFormat { get; set; } = DefaultTagFormat;
+    public const string DefaultTagFormat = "%ARTI - %TITL";
     /// <summary>True = a coluna "Título" mostra o caminho completo do arquivo (Visualizar > Caminho do arquivo).</summary>
     public static bool ShowFullPath { get; set; }
     /// <summary>True = a coluna "Título" usa a tag formatada (Visualizar > Tags).</summary>

@@ -758,12 +758,12 @@ public partial class SettingsViewModel : ObservableObject
                 return;
             }
             // The city and coordinates are saved immediately, without waiting for Save.
-            _temperatureLatitude = TemperatureService.FormatCoordinate(city.Value.lat);
-            _temperatureLongitude = TemperatureService.FormatCoordinate(city.Value.lon);
+            _temperatureLatitude = TemperatureService.FormatCoordinate(city.Value.Latitude);
+            _temperatureLongitude = TemperatureService.FormatCoordinate(city.Value.Longitude);
             await _settingsStore.SetAsync("temperatura.latitude", _temperatureLatitude);
             await _settingsStore.SetAsync("temperatura.longitude", _temperatureLongitude);
-            await _settingsStore.SetAsync("temperatura.cidade", city.Value.name);
-            TemperatureCityLabel = city.Value.name;
+            await _settingsStore.SetAsync("temperatura.cidade", city.Value.Name);
+            TemperatureCityLabel = city.Value.Name;
             // This runs inside the try, so a failure while testing is reported as a connection
             // error.
             await TestTemperature();
