@@ -181,9 +181,10 @@ public sealed class CartPlaybackController : ICartPlaybackController, IDisposabl
                     voice.VolumeProvider.Volume = voice.TargetVolume * Math.Clamp(progress, 0f, 1f);
                 }
 
-                // Fim: o leitor chegou ao fim do arquivo ou a saída sinalizou fim de stream.
+                // Fim: o leitor chegou ao fim do arquivo ou a saída sinalizou fim de stream. A
+                // marca de fim de stream não se apaga, então a volta do loop olha só o leitor.
                 var readerFinished = voice.Reader.CurrentTime >= voice.Reader.TotalTime;
-                if (readerFinished || voice.Output.ReachedEndOfStream)
+                if (readerFinished || (!voice.Loop && voice.Output.ReachedEndOfStream))
                 {
                     if (voice.Loop)
                     {

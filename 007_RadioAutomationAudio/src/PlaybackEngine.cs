@@ -443,7 +443,8 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
         var mixMs = MixMsFor(current.Item.Track!, next?.Item.Track);
         if (next is not null && mixMs > 0 && source.RemainingMs <= mixMs)
         {
-            StartNext(mixMs, completedNormally: true, now, events);
+            // A faixa mais curta que o crossfade mixa só no tempo que lhe resta.
+            StartNext((int)Math.Max(0, source.RemainingMs), completedNormally: true, now, events);
             return;
         }
 
@@ -460,13 +461,14 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
             StartNext(mixMs, completedNormally: true, now, events);
     }
 
-    /// <summary>Ponto de mixagem: o fade de saída da faixa ou o crossfade configurado; 0 quando a
-    /// faixa no ar ou a próxima é "sem mixar" (toca até o fim).</summary>
+    /// <summary>Ponto de mixagem: a sobreposição do nome do arquivo ("~N.N"), o fade de saída da
+    /// faixa ou o crossfade configurado; 0 quando a faixa no ar ou a próxima é "sem mixar" (toca até
+    /// o fim).</summary>
     private int MixMsFor(Track current, Track? next)
     {
         if (IsNoMix(current) || (next is not null && IsNoMix(next)))
             return 0;
-        return current.FadeOutMs > 0 ? current.FadeOutMs : _crossfadeMs;
+        return TrackNaming.OverlapMs(current.FilePath) ?? (current.FadeOutMs > 0 ? current.FadeOutMs : _crossfadeMs);
     }
 
     private bool IsNoMix(Track track)

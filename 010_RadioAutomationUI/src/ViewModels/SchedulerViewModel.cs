@@ -133,17 +133,17 @@ public partial class SchedulerViewModel : ObservableObject
 
     /// <summary>Tipos exibíveis na UI.</summary>
     public IReadOnlyList<KeyValuePair<SchedulerItemType, string>> ItemTypeOptions { get; } =
-        Enum.GetValues<SchedulerItemType>().Select(v => new KeyValuePair<SchedulerItemType, string>(v, EnumLabelConverter.Label(v))).ToList();
+        Enum.GetValues<SchedulerItemType>().Distinct().Select(v => new KeyValuePair<SchedulerItemType, string>(v, EnumLabelConverter.Label(v))).ToList();
 
     /// <summary>Comandos exibíveis na UI (o sentinela Unknown do enum não é uma escolha válida).</summary>
     public IReadOnlyList<KeyValuePair<SchedulerCommand, string>> CommandOptions { get; } =
-        Enum.GetValues<SchedulerCommand>()
+        Enum.GetValues<SchedulerCommand>().Distinct()
             .Where(c => c != SchedulerCommand.Unknown)
             .Select(c => new KeyValuePair<SchedulerCommand, string>(c, SchedulerCommandPayload.Label(c))).ToList();
 
     /// <summary>Tipos de recorrência exibíveis.</summary>
     public IReadOnlyList<KeyValuePair<SchedulerRecurrenceType, string>> RecurrenceTypeOptions { get; } =
-        Enum.GetValues<SchedulerRecurrenceType>().Select(v => new KeyValuePair<SchedulerRecurrenceType, string>(v, EnumLabelConverter.Label(v))).ToList();
+        Enum.GetValues<SchedulerRecurrenceType>().Distinct().Select(v => new KeyValuePair<SchedulerRecurrenceType, string>(v, EnumLabelConverter.Label(v))).ToList();
 
     [ObservableProperty] private ObservableCollection<Track> availableTracks = new();
     [ObservableProperty] private string formTrackSearch = string.Empty;
