@@ -38,7 +38,7 @@ public partial class App : Application
             _singleInstance = new Mutex(true, "RadioAutomation.UI.SingleInstance", out var first);
             if (!first)
             {
-                MessageBox.Show("O programa já está aberto neste computador.", "Mídia Rádio Studio",
+                MessageBox.Show("O programa já está aberto neste computador.", "RadioAutomation",
                     MessageBoxButton.OK, MessageBoxImage.Information);
                 Shutdown();
                 return;
@@ -59,7 +59,7 @@ public partial class App : Application
         catch (Exception ex)
         {
             Log.Fatal(ex, "O programa não conseguiu abrir");
-            MessageBox.Show("O programa não conseguiu abrir: " + ex.Message, "Mídia Rádio Studio",
+            MessageBox.Show("O programa não conseguiu abrir: " + ex.Message, "RadioAutomation",
                 MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown(1);
         }
