@@ -222,6 +222,37 @@ public class DataTests
     }
 
     [Fact]
+    public async Task StreamingSourcesWatchdogEventsAndLicenceTokenAreKept()
+    {
+        using var host = new DataHost();
+        var sources = host.Get<IStreamingSourceRepository>();
+        var station = new StreamingSource { Name = "Rádio Web", Url = "http://127.0.0.1:8000/ao-vivo" };
+        await sources.UpsertAsync(station);
+        var output = new StreamingSource { Name = "Saída", Kind = StreamingSourceKind.ShoutcastOut, IsOutput = true, Host = "127.0.0.1", Port = 8000 };
+        var outputId = await sources.UpsertAsync(output);
+        output.Mount = "/live";
+        Assert.Equal(outputId, await sources.UpsertAsync(output));
+
+        Assert.Equal(2, (await sources.GetAllAsync()).Count);
+        var savedOutput = Assert.Single(await sources.GetOutputsAsync());
+        Assert.Equal((outputId, StreamingSourceKind.ShoutcastOut, "/live"), (savedOutput.Id, savedOutput.Kind, savedOutput.Mount));
+        await sources.DeleteAsync(station.Id);
+        Assert.Null(await sources.GetByIdAsync(station.Id));
+
+        var watchdog = new WatchdogEvent { Kind = "silencio", Detail = "30 s" };
+        await host.Get<IWatchdogEventRepository>().AddAsync(watchdog);
+        Assert.True(watchdog.Id > 0);
+
+        var cache = host.Get<ILicenseCacheRepository>();
+        await cache.SaveAsync(new CachedLicenseToken { LicenseId = "L1", TokenBlob = "{}", Signature = "s1", OfflineValidUntil = new DateTime(2030, 1, 1) });
+        await cache.SaveAsync(new CachedLicenseToken { LicenseId = "L2", TokenBlob = "{}", Signature = "s2", OfflineValidUntil = new DateTime(2030, 2, 1) });
+        var token = await cache.GetAsync();
+        Assert.Equal(("L2", "s2", new DateTime(2030, 2, 1)), (token!.LicenseId, token.Signature, token.OfflineValidUntil));
+        await cache.ClearAsync();
+        Assert.Null(await cache.GetAsync());
+    }
+
+    [Fact]
     public async Task BackupMakesCopyListsItAndTrimsOldAutomaticOnes()
     {
         using var host = new DataHost();
