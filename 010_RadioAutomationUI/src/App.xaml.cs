@@ -151,6 +151,13 @@ public partial class App : Application
         await host.StartAsync();
         scheduler.Start();
         await dtmf.LoadAsync();
+        // The list's DTMF on/off commands switch the listening as the DTMF window does.
+        var listCommands = (ListCommandService)sp.GetRequiredService<IListCommandService>();
+        listCommands.DtmfChanged += async (_, _) =>
+        {
+            dtmf.Config.Enabled = listCommands.DtmfEnabled;
+            await dtmf.SaveAsync(dtmf.Config);
+        };
 
         var license = sp.GetRequiredService<LicenseService>();
         await license.InitializeAsync();

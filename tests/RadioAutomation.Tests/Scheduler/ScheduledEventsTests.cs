@@ -46,6 +46,44 @@ public class ScheduledEventsTests
             occurrences.Where(o => o.DefinitionId == weekdayId || o.DefinitionId == notTodayId).Select(o => o.OccurrenceAt).Order());
     }
 
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task Hard_time_event_fades_the_item_on_air_plays_at_once_and_the_list_resumes(bool ownWindow)
+    {
+        using var host = new SchedulerHost();
+        var audio = host.Get<IAudioEngine>();
+        audio.ConfigureMixing(crossfadeMs: 200, fadeOutMs: 200, nextFadeMs: 200);
+        var engine = host.Get<SchedulerEngine>();
+        var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        audio.TrackStarted += (_, e) => log.Enqueue($"start {e.Item.TrackId}");
+        audio.TrackEnded += (_, e) => { if (!e.CompletedNormally) log.Enqueue("cut"); };
+        audio.InjectionFinished += (_, _) => log.Enqueue("window done");
+        var first = await host.TrackAsync("first.wav", 3000);
+        var second = await host.TrackAsync("second.wav", 500);
+        var hard = await host.TrackAsync("hard.wav", 500);
+        var playlists = host.Get<IPlaylistRepository>();
+        var onAirId = (await playlists.GetOrCreateOnAirPlaylistAsync()).Id;
+        foreach (var track in new[] { first, second })
+            await playlists.AddItemAsync(new PlaylistItem { PlaylistId = onAirId, ItemType = PlaylistItemType.Track, TrackId = track.Id });
+        await host.Get<ISettingsStore>().SetAsync(SchedulerEngine.EventFadeKey, "500");
+        var day = DateTime.Today.AddDays(1);
+        engine.Clock = () => day.AddHours(8);
+        var definition = Def("hard", hard.Id, SchedulerRecurrenceType.Daily, TimeSpan.FromHours(9));
+        (definition.IsHardTime, definition.OwnWindow) = (true, ownWindow);
+        await engine.CreateDefinitionAsync(definition);
+        audio.SetQueue(await host.OnAirItemsAsync());
+        await audio.PlayAsync();
+
+        engine.Clock = () => day.AddHours(9);
+        await engine.RunTickAsync();
+        for (int i = 0; i < 100 && !log.Contains($"start {second.Id}"); i++) await Task.Delay(50);
+
+        Assert.Equal(ownWindow
+            ? [$"start {first.Id}", "cut", $"start {hard.Id}", "window done", $"start {second.Id}"]
+            : [$"start {first.Id}", "cut", $"start {hard.Id}", $"start {second.Id}"], log);
+    }
+
     [Fact]
     public void Every_recurrence_type_other_code_creates_resolves_to_a_strategy()
     {
