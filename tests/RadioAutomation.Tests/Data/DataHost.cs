@@ -9,12 +9,13 @@ internal sealed class DataHost : IDisposable
     public string Dir { get; } = Path.Combine(Path.GetTempPath(), "data-" + Guid.NewGuid().ToString("N"));
     public ServiceProvider Services { get; }
 
-    public DataHost()
+    /// <param name="parts">Registrations of the parts layered over the data part.</param>
+    public DataHost(Func<IServiceCollection, IServiceCollection>? parts = null)
     {
         Directory.CreateDirectory(Dir);
-        Services = new ServiceCollection()
-            .AddRadioAutomationData(Path.Combine(Dir, "radio.db"), Path.Combine(Dir, "covers"), Path.Combine(Dir, "backups"))
-            .BuildServiceProvider();
+        var services = new ServiceCollection()
+            .AddRadioAutomationData(Path.Combine(Dir, "radio.db"), Path.Combine(Dir, "covers"), Path.Combine(Dir, "backups"));
+        Services = (parts?.Invoke(services) ?? services).BuildServiceProvider();
     }
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();

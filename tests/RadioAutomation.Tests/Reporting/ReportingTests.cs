@@ -7,35 +7,21 @@ using PdfSharp.Pdf.IO;
 using RadioAutomation.Core.Enums;
 using RadioAutomation.Core.Interfaces;
 using RadioAutomation.Core.Models;
+using RadioAutomation.Audio;
 using RadioAutomation.Data;
 using RadioAutomation.Reporting;
+using RadioAutomation.Tests.Audio;
+using RadioAutomation.Tests.Data;
 
 namespace RadioAutomation.Tests.Reporting;
 
 public sealed class ReportingTests : IDisposable
 {
-    private readonly string _dir = Path.Combine(Path.GetTempPath(), "ra-rep-" + Guid.NewGuid().ToString("N"));
-    private readonly IAudioEngine _engine = EngineEvents.Create();
-    private readonly ServiceProvider _services;
+    private readonly DataHost _host = new(s => s.AddRadioAutomationAudio().AddRadioAutomationReporting());
 
-    public ReportingTests()
-    {
-        Directory.CreateDirectory(_dir);
-        _services = new ServiceCollection()
-            .AddRadioAutomationData(Path.Combine(_dir, "radio.db"), Path.Combine(_dir, "covers"), Path.Combine(_dir, "backups"))
-            .AddSingleton(_engine)
-            .AddRadioAutomationReporting()
-            .BuildServiceProvider();
-    }
+    public void Dispose() => _host.Dispose();
 
-    public void Dispose()
-    {
-        _services.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, recursive: true);
-    }
-
-    private T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+    private T Get<T>() where T : notnull => _host.Get<T>();
 
     private async Task<(int ClientId, int CampaignId)> AddCampaignAsync(string client, string campaign)
     {
@@ -47,8 +33,8 @@ public sealed class ReportingTests : IDisposable
         return (clientId, campaignId);
     }
 
-    private Task<int> AddTrackAsync(string title)
-        => Get<ITrackRepository>().AddAsync(new Track { Title = title, FilePath = Path.Combine(_dir, title + ".wav"), DurationMs = 30_000 });
+    private Task<int> AddTrackAsync(string title, int ms)
+        => Get<ITrackRepository>().AddAsync(new Track { Title = title, FilePath = _host.Wav(title + ".wav", ms), DurationMs = ms });
 
     private static async Task<IReadOnlyList<PlayLogEntry>> WaitForLogAsync(PlayLogQueryService query, int count)
     {
@@ -66,24 +52,28 @@ public sealed class ReportingTests : IDisposable
     public async Task Items_that_play_and_end_are_logged_and_an_ad_counts_toward_its_campaign_forecast()
     {
         var (clientId, campaignId) = await AddCampaignAsync("Padaria Central", "Pão Quente");
-        var adTrack = await AddTrackAsync("Spot Pão Quente");
-        var song = await AddTrackAsync("Canção");
+        var adTrack = await AddTrackAsync("Spot Pão Quente", 500);
+        var song = await AddTrackAsync("Canção", 10_000);
         await Get<ICampaignRepository>().AddSpotAsync(new CommercialSpot { CampaignId = campaignId, TrackId = adTrack, InsertionsPerDay = 3 });
         var playlists = Get<IPlaylistRepository>();
         var onAir = await playlists.GetOrCreateOnAirPlaylistAsync();
-        var adItem = await playlists.AddItemAsync(new PlaylistItem
+        var songItem = await playlists.AddItemAsync(new PlaylistItem { PlaylistId = onAir.Id, ItemType = PlaylistItemType.Audio, TrackId = song });
+        await playlists.AddItemAsync(new PlaylistItem
         {
             PlaylistId = onAir.Id, ItemType = PlaylistItemType.Audio, TrackId = adTrack, CampaignId = campaignId, ClientId = clientId
         });
-        var songItem = await playlists.AddItemAsync(new PlaylistItem { PlaylistId = onAir.Id, ItemType = PlaylistItemType.Audio, TrackId = song });
         Get<PlaybackLoggingService>();
+        var engine = Get<IAudioEngine>();
 
-        EngineEvents.Play(_engine, adItem, "Spot Pão Quente", TimeSpan.FromSeconds(30), completedNormally: true);
-        EngineEvents.Play(_engine, songItem, "Canção", TimeSpan.FromMinutes(3), completedNormally: false);
+        // The song is skipped into the ad, which plays to its end.
+        engine.SetQueue(await playlists.GetItemsAsync(onAir.Id));
+        await engine.PlayAsync();
+        await AudioRig.WaitForAsync(() => engine.OnAir?.PlaylistItemId == songItem);
+        await engine.NextAsync();
         var log = await WaitForLogAsync(Get<PlayLogQueryService>(), 2);
 
         var ad = Assert.Single(log, e => e.TrackId == adTrack);
-        Assert.Equal(("comercial", "tocado", campaignId, 30_000), (ad.ItemType, ad.Status, ad.CampaignId, ad.DurationMs));
+        Assert.Equal(("comercial", "tocado", campaignId, 500), (ad.ItemType, ad.Status, ad.CampaignId, ad.DurationMs));
         var played = Assert.Single(log, e => e.TrackId == song);
         Assert.Equal(("track", "pulado", "Canção"), (played.ItemType, played.Status, played.TitleSnapshot));
 
@@ -135,7 +125,7 @@ public sealed class ReportingTests : IDisposable
         await repository.AddAsync(new PlayLogEntry { PlayedAt = DateTime.Today.AddHours(3), TitleSnapshot = "Rock; \"ao vivo\"" });
         var entries = await Get<PlayLogQueryService>().QueryAsync(from: DateTime.Today, to: DateTime.Today.AddDays(1));
         Assert.Equal(121, entries.Count);
-        string pdf = Path.Combine(_dir, "comprovante.pdf"), csv = Path.Combine(_dir, "comprovante.csv"), xlsx = Path.Combine(_dir, "comprovante.xlsx");
+        string pdf = Path.Combine(_host.Dir, "comprovante.pdf"), csv = Path.Combine(_host.Dir, "comprovante.csv"), xlsx = Path.Combine(_host.Dir, "comprovante.xlsx");
 
         AffidavitPdfGenerator.Generate(pdf, entries, "Cliente: Loja Azul");
         CsvExporter.Export(csv, entries);
