@@ -58,7 +58,7 @@ public static class ApiEndpoints
             }).ToList();
 
             await repo.ReplacePlaylistAsync(1, playlistItems);
-            engine.SetQueue(playlistItems);
+            engine.SetQueue(await repo.GetItemsAsync(1));
 
             return Results.Ok(new { count = playlistItems.Count, message = "Playlist atualizada." });
         });

@@ -177,7 +177,7 @@ async function loadLists() {
 
 async function openList(path) {
   const r = await api('POST', '/lists/open', { path });
-  say('Aberta na lista do ar' + (r && r.added != null ? ': ' + r.added + ' item(ns)' : '.'));
+  say('Aberta na lista do ar: ' + r.count + ' item(ns)');
 }
 
 onTable('listTable', {

@@ -168,6 +168,22 @@ public sealed class ApiHostTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task Remote_playlist_replaces_the_on_air_list_and_plays()
+    {
+        var wav = Path.Combine(_dir, "remota.wav");
+        await File.WriteAllBytesAsync(wav, Wav(5));
+        var track = await _provider.GetRequiredService<ITrackImportService>().ImportFileAsync(wav);
+
+        var body = new StringContent($"[{{\"ItemType\":{(int)PlaylistItemType.Track},\"TrackId\":{track!.Id}}}]", Encoding.UTF8, "application/json");
+        Assert.Equal(HttpStatusCode.OK, (await _http.PostAsync("/api/playlist", body)).StatusCode);
+
+        var engine = _provider.GetRequiredService<IAudioEngine>();
+        await engine.PlayAsync();
+        Assert.Equal("remota", engine.OnAir?.Title);
+        await engine.StopAsync();
+    }
+
+    [Fact]
     public async Task Report_keeps_ads_apart_from_music()
     {
         var logs = _provider.GetRequiredService<IPlayLogRepository>();
