@@ -47,17 +47,7 @@ public static class KeyCaptureDialog
             Margin = new Thickness(18),
             MinWidth = 300,
         };
-        var window = new Window
-        {
-            Title = title,
-            Content = text,
-            Owner = owner,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
-            ShowInTaskbar = false,
-        };
-        window.SourceInitialized += (_, _) => DarkTitleBarHelper.Apply(window);
+        var window = InputDialog.Shell(owner, title, text);
         window.PreviewKeyDown += (_, e) =>
         {
             var key = e.Key == Key.System ? e.SystemKey : e.Key;

@@ -24,29 +24,14 @@ public static class ListDialogs
     {
         var list = new ListBox { ItemsSource = items, Height = 260, MinWidth = 380, Margin = new Thickness(0, 6, 0, 14) };
         if (items.Count > 0) list.SelectedIndex = 0;
-        var ok = new Button { Content = okText, IsDefault = true, MinWidth = 90, Margin = new Thickness(0, 0, 8, 0) };
-        var cancel = new Button { Content = "Cancelar", IsCancel = true, MinWidth = 90 };
-
-        var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        row.Children.Add(ok);
-        row.Children.Add(cancel);
+        var row = InputDialog.Buttons(out var ok, okText);
 
         var panel = new StackPanel { Margin = new Thickness(18) };
         panel.Children.Add(new TextBlock { Text = label, TextWrapping = TextWrapping.Wrap });
         panel.Children.Add(list);
         panel.Children.Add(row);
 
-        var window = new Window
-        {
-            Title = title,
-            Content = panel,
-            Owner = owner,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
-            ShowInTaskbar = false,
-        };
-        window.SourceInitialized += (_, _) => DarkTitleBarHelper.Apply(window);
+        var window = InputDialog.Shell(owner, title, panel);
         ok.Click += (_, _) => { if (list.SelectedIndex >= 0) window.DialogResult = true; };
         list.MouseDoubleClick += (_, _) => { if (list.SelectedIndex >= 0) window.DialogResult = true; };
 

@@ -25,11 +25,7 @@ public static class WebRadioDialog
             }
         };
 
-        var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 90, Margin = new Thickness(0, 0, 8, 0) };
-        var cancel = new Button { Content = "Cancelar", IsCancel = true, MinWidth = 90 };
-        var row = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
-        row.Children.Add(ok);
-        row.Children.Add(cancel);
+        var row = InputDialog.Buttons(out var ok);
 
         var panel = new StackPanel { Margin = new Thickness(18) };
         if (stations.Count > 0)
@@ -46,17 +42,7 @@ public static class WebRadioDialog
         panel.Children.Add(save);
         panel.Children.Add(row);
 
-        var window = new Window
-        {
-            Title = "Rádio da internet",
-            Content = panel,
-            Owner = owner,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
-            ShowInTaskbar = false,
-        };
-        window.SourceInitialized += (_, _) => DarkTitleBarHelper.Apply(window);
+        var window = InputDialog.Shell(owner, "Rádio da internet", panel);
         ok.Click += (_, _) =>
         {
             var url = urlBox.Text.Trim();
