@@ -21,9 +21,10 @@ internal sealed class DataHost : IDisposable
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
     /// <summary>Writes a 16-bit mono 8 kHz PCM WAV of silence.</summary>
-    public string Wav(string name, int ms = 500)
+    public string Wav(string name, int ms = 500) => WriteWav(Path.Combine(Dir, name), ms);
+
+    public static string WriteWav(string path, int ms)
     {
-        var path = Path.Combine(Dir, name);
         const int rate = 8000;
         var dataBytes = rate * ms / 1000 * 2;
         using var w = new BinaryWriter(File.Create(path));

@@ -21,18 +21,7 @@ internal sealed class MsHost : IDisposable
     public string Folder(string name) => Directory.CreateDirectory(Path.Combine(Dir, name)).FullName;
 
     /// <summary>Writes a 16-bit mono 8 kHz PCM WAV of silence.</summary>
-    public string Wav(string folder, string name, int ms)
-    {
-        var path = Path.Combine(Folder(folder), name);
-        const int rate = 8000;
-        var dataBytes = rate * ms / 1000 * 2;
-        using var w = new BinaryWriter(File.Create(path));
-        w.Write("RIFF"u8); w.Write(36 + dataBytes); w.Write("WAVE"u8);
-        w.Write("fmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
-        w.Write(rate); w.Write(rate * 2); w.Write((short)2); w.Write((short)16);
-        w.Write("data"u8); w.Write(dataBytes); w.Write(new byte[dataBytes]);
-        return path;
-    }
+    public string Wav(string folder, string name, int ms) => Data.DataHost.WriteWav(Path.Combine(Folder(folder), name), ms);
 
     public void Dispose()
     {
