@@ -751,37 +751,31 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
         }
     }
 
-    private static NowPlayingInfo Info(Deck deck)
-    {
-        var track = deck.Item.Track!;
-        var source = deck.Source;
-        return new NowPlayingInfo
-        {
-            PlaylistItemId = deck.Item.Id,
-            TrackId = deck.Item.TrackId ?? track.Id,
-            Title = Title(track),
-            Artist = track.Artist,
-            CategoryName = track.CategoryName,
-            CoverArtPath = track.CoverArtPath,
-            Position = source.Position,
-            Duration = track.CueOutMs is int cueOut ? TimeSpan.FromMilliseconds(cueOut) : source.Duration,
-        };
-    }
+    private static NowPlayingInfo Info(Deck deck) =>
+        Info(deck.Item, deck.Source.Position,
+            deck.Item.Track!.CueOutMs is int cueOut ? TimeSpan.FromMilliseconds(cueOut) : deck.Source.Duration);
 
     private NowPlayingInfo? NextInfo()
     {
         if (_noNext || ResolveNext(commit: false, out _) is not { } next)
             return null;
         var track = next.Item.Track!;
+        return Info(next.Item, TimeSpan.Zero, TimeSpan.FromMilliseconds(track.CueOutMs ?? track.DurationMs));
+    }
+
+    private static NowPlayingInfo Info(PlaylistItem item, TimeSpan position, TimeSpan duration)
+    {
+        var track = item.Track!;
         return new NowPlayingInfo
         {
-            PlaylistItemId = next.Item.Id,
-            TrackId = next.Item.TrackId ?? track.Id,
+            PlaylistItemId = item.Id,
+            TrackId = item.TrackId ?? track.Id,
             Title = Title(track),
             Artist = track.Artist,
             CategoryName = track.CategoryName,
             CoverArtPath = track.CoverArtPath,
-            Duration = TimeSpan.FromMilliseconds(track.CueOutMs ?? track.DurationMs),
+            Position = position,
+            Duration = duration,
         };
     }
 
