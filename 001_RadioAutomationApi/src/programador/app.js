@@ -9,6 +9,7 @@ let categories = [];
 let clocks = [];
 let fsPath = '';
 let fsParent = '';
+let shownError = null;
 
 function say(text) { $('msg').textContent = text || ''; }
 
@@ -25,8 +26,11 @@ async function api(method, path, body) {
     const error = (data && data.error) || text || res.status + ' ' + res.statusText;
     if (res.status === 401 && path !== '/login') showLogin();
     say(error);
+    shownError = error;
     throw new Error(error);
   }
+  // A call that succeeds takes away an earlier call's error, not a message said since.
+  if ($('msg').textContent === shownError) say('');
   return data;
 }
 
@@ -105,7 +109,7 @@ $('logout').onclick = async () => { await api('POST', '/logout'); showLogin(); }
 // ---- sections ----
 const loaders = {
   status: loadStatus, library: loadLibrary, lists: loadLists, events: loadEvents,
-  routines: loadRoutines, clocks: loadClocks, autofill: loadAutofill, report: loadReportLookups,
+  routines: loadRoutines, clocks: loadClocks, autofill: loadAutofill, report: loadReportLookups, tablets: loadTablets,
 };
 
 function show(name) {
@@ -523,5 +527,29 @@ $('reportForm').onsubmit = async e => {
   ]);
 };
 $('rpCsv').onclick = e => { e.preventDefault(); window.location = '/api/v1/reports/plays.csv?' + reportQuery(); };
+
+// ---- tablets (Pad Pro) ----
+let devices = [];
+async function loadTablets() {
+  devices = (await api('GET', '/pad/devices')).filter(d => d.isActive);
+  table('padDevices', devices, [
+    ['Nome', d => esc(d.deviceName)], ['Modelo', d => esc(d.deviceModel)], ['Perfil', d => esc(d.profileId)],
+    ['Pareado em', d => esc(new Date(d.pairedAt).toLocaleString())], ['Visto em', d => esc(new Date(d.lastSeenAt).toLocaleString())],
+    ['', (d, i) => btn('revoke', i, 'Revogar')],
+  ]);
+}
+
+// The tablet reaches the program at the address this page came from.
+$('padGenerate').onclick = async () => {
+  const r = await api('POST', '/pad/pairing/generate', { profileId: 'default', permissions: { canTrigger: true, canMix: true } });
+  $('padCode').textContent = r.pairingCode.code;
+  $('padExpiry').textContent = new Date(r.pairingCode.expiry).toLocaleTimeString();
+  $('padHost').textContent = location.host;
+  $('padQr').src = '/api/v1/pad/pairing/qr/' + encodeURIComponent(r.pairingCode.code);
+  $('padPairing').classList.remove('hidden');
+};
+onTable('padDevices', {
+  revoke: async i => { if (confirm('Revogar o tablet "' + devices[i].deviceName + '"?')) { await api('DELETE', '/pad/devices/' + encodeURIComponent(devices[i].deviceId)); loadTablets(); } },
+});
 
 start().catch(() => showLogin());
