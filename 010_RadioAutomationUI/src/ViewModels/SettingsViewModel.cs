@@ -114,6 +114,7 @@ public partial class SettingsViewModel : ObservableObject
     [ObservableProperty] private int processorGain;
     [ObservableProperty] private string mixerPath = string.Empty;
     [ObservableProperty] private bool allowMultipleInstances;
+    [ObservableProperty] private bool allowListPrograms;
     [ObservableProperty] private bool hasPassword;
     [ObservableProperty] private ObservableCollection<AudioOutputDeviceInfo> previewDevices = new();
     [ObservableProperty] private AudioOutputDeviceInfo? selectedPreviewDevice;
@@ -327,6 +328,7 @@ public partial class SettingsViewModel : ObservableObject
         AutoPlayOnStart = await _settingsStore.GetAsync(AutoPlayKey) == "1";
         ConfirmExit = await _settingsStore.GetAsync(ConfirmExitKey) == "1";
         RestoreGrid = await _settingsStore.GetAsync(RestoreGridKey) != "0";
+        AllowListPrograms = await _settingsStore.GetAsync(AllowListProgramsKey) == "1";
         NoMixFolders = await _settingsStore.GetAsync(NoMixFoldersKey) ?? string.Empty;
         NoMixWords = await _settingsStore.GetAsync(NoMixWordsKey) ?? string.Empty;
         var rules = await SeparationRules.LoadAsync(_settingsStore);
@@ -664,6 +666,7 @@ public partial class SettingsViewModel : ObservableObject
         await _settingsStore.SetAsync(AutoPlayKey, AutoPlayOnStart ? "1" : "0");
         await _settingsStore.SetAsync(ConfirmExitKey, ConfirmExit ? "1" : "0");
         await _settingsStore.SetAsync(RestoreGridKey, RestoreGrid ? "1" : "0");
+        await _settingsStore.SetAsync(AllowListProgramsKey, AllowListPrograms ? "1" : "0");
         // These values must be written before the ApplyMixing call below, because it reads the
         // mixing and no-mix values back from the store.
         await _settingsStore.SetAsync(NoMixFoldersKey, NoMixFolders.Trim());
@@ -702,6 +705,8 @@ public partial class SettingsViewModel : ObservableObject
     public const string AutoPlayKey = "startup.autoplay";
     public const string ConfirmExitKey = "startup.confirm_exit";
     public const string RestoreGridKey = "startup.restore_grid";
+    /// <summary>Lida por ListCommandService antes de "Executar programa" da lista.</summary>
+    public const string AllowListProgramsKey = "lista.permitir_executar";
 
     [RelayCommand]
     private void BrowseNowPlayingFile()
