@@ -145,6 +145,7 @@ public partial class App : Application
             mic.SetDevice(micDevice);
         if (int.TryParse(await store.GetAsync(SettingsViewModel.MicVolumeSettingKey), out var micVolume))
             mic.Volume = micVolume / 100f;
+        sp.GetRequiredService<AuxiliaryPlayers>().Configure(AuxPlayerSlots.Parse(await store.GetAsync(AuxPlayerSlots.SettingKey)));
         SettingsViewModel.ApplyMixing(store, engine);
 
         // Servidor da rede local (ApiHostService é um serviço hospedado).

@@ -159,6 +159,10 @@ public partial class MainWindow : Window
         window.ShowDialog();
     }
 
+    private async void OpenAuxPlayers_Click(object sender, RoutedEventArgs e) =>
+        await AuxPlayersDialog.EditAsync(this, _services.GetRequiredService<RadioAutomation.Audio.AuxiliaryPlayers>(),
+            _services.GetRequiredService<IAudioEngine>(), _services.GetRequiredService<ISettingsStore>());
+
     private async void ProgramsMenu_SubmenuOpened(object sender, RoutedEventArgs e)
     {
         if (!ReferenceEquals(e.OriginalSource, ProgramsMenu)) return;
