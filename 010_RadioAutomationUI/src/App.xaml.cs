@@ -156,6 +156,8 @@ public partial class App : Application
         var listCommands = (ListCommandService)sp.GetRequiredService<IListCommandService>();
         listCommands.DtmfChanged += async (_, _) =>
         {
+            // Turning it on needs the licence's "scheduler" feature, as OpenDtmf does; turning it off does not.
+            if (listCommands.DtmfEnabled && !sp.GetRequiredService<ILicenseService>().HasFeature("scheduler")) return;
             dtmf.Config.Enabled = listCommands.DtmfEnabled;
             await dtmf.SaveAsync(dtmf.Config);
         };

@@ -492,7 +492,7 @@ public static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".m4
     }
 
     /// <summary>A função faz parte do plano da licença ativa? Se não, avisa e devolve false.</summary>
-    private bool Allowed(string feature, string what)
+    internal bool Allowed(string feature, string what)
     {
         if (_license?.HasFeature(feature) == true) return true;
         AskToUnlock($"{what} faz parte da versão completa do programa.");

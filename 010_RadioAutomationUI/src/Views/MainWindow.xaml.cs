@@ -146,6 +146,10 @@ public partial class MainWindow : Window
 
     private async void OpenScheduler_Click(object sender, RoutedEventArgs e)
     {
+        if (!Vm.Allowed("scheduler", "O Agendador de eventos")) return;
+        var store = _services.GetService<ISettingsStore>();
+        var stored = store is null ? null : await store.GetAsync(SettingsViewModel.PasswordKey);
+        if (!PasswordDialogs.Verify(this, stored, "o Agendador de eventos")) return;
         var window = _services.GetRequiredService<SchedulerWindow>();
         window.Owner = this;
         window.ShowDialog();
