@@ -166,8 +166,9 @@ public partial class SchedulerViewModel : ObservableObject
     /// <summary>Tipo não suportado: o evento fica só como registro informativo.</summary>
     public bool ShowUnsupportedTargetNote => FormItemType == SchedulerItemType.Unknown;
 
-    /// <summary>Semanal e quinzenal compartilham a mesma UI de seleção de dias da semana.</summary>
-    public bool ShowWeekdaysPanel => FormRecurrenceType is SchedulerRecurrenceType.Weekly or SchedulerRecurrenceType.Biweekly;
+    /// <summary>Dias da semana, horário comercial, semanal e quinzenal compartilham a mesma UI de seleção de dias da semana.</summary>
+    public bool ShowWeekdaysPanel => FormRecurrenceType is SchedulerRecurrenceType.Weekdays or SchedulerRecurrenceType.BusinessHours
+        or SchedulerRecurrenceType.Weekly or SchedulerRecurrenceType.Biweekly;
     public bool ShowDayOfMonthPanel => FormRecurrenceType == SchedulerRecurrenceType.Monthly;
     public bool ShowSpecificDatePanel => FormRecurrenceType == SchedulerRecurrenceType.SpecificDate;
 
@@ -364,7 +365,8 @@ public partial class SchedulerViewModel : ObservableObject
     {
         var config = FormRecurrenceType switch
         {
-            SchedulerRecurrenceType.Weekly or SchedulerRecurrenceType.Biweekly =>
+            SchedulerRecurrenceType.Weekdays or SchedulerRecurrenceType.BusinessHours
+                or SchedulerRecurrenceType.Weekly or SchedulerRecurrenceType.Biweekly =>
                 JsonSerializer.Serialize(new { days = FormWeekdays.Where(w => w.IsSelected).Select(w => w.Value).ToArray() }),
             SchedulerRecurrenceType.Monthly =>
                 JsonSerializer.Serialize(new { day = FormDayOfMonth }),
