@@ -145,6 +145,7 @@ public partial class App : Application
             mic.SetDevice(micDevice);
         if (int.TryParse(await store.GetAsync(SettingsViewModel.MicVolumeSettingKey), out var micVolume))
             mic.Volume = micVolume / 100f;
+        sp.GetRequiredService<AuxiliaryPlayers>().Configure(AuxPlayerSlots.Parse(await store.GetAsync(AuxPlayerSlots.SettingKey)));
         SettingsViewModel.ApplyMixing(store, engine);
 
         // Servidor da rede local (ApiHostService é um serviço hospedado).
@@ -155,6 +156,8 @@ public partial class App : Application
         var listCommands = (ListCommandService)sp.GetRequiredService<IListCommandService>();
         listCommands.DtmfChanged += async (_, _) =>
         {
+            // Turning it on needs the licence's "scheduler" feature, as OpenDtmf does; turning it off does not.
+            if (listCommands.DtmfEnabled && !sp.GetRequiredService<ILicenseService>().HasFeature("scheduler")) return;
             dtmf.Config.Enabled = listCommands.DtmfEnabled;
             await dtmf.SaveAsync(dtmf.Config);
         };
