@@ -1106,9 +1106,9 @@ public sealed class SchedulerEngine : IScheduler, IDisposable
     {
         _satelliteTimer?.Dispose();
         _satelliteTimer = null;
-        if (!_lineInput.IsActive) return;
-        _lineInput.Stop();
-        // modo auto: a programação volta sozinha, sem esperar ninguém apertar Play.
+        if (_lineInput.IsActive) _lineInput.Stop();
+        // modo auto: a programação volta sozinha, sem esperar ninguém apertar Play —
+        // mesmo que a linha não tenha entrado (stream que não conectou, sinal do agendador).
         if (resume && Mode == OperationMode.Auto)
             _ = _audioEngine.PlayAsync();
     }

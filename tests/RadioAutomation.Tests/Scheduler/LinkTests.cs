@@ -92,6 +92,31 @@ public class LinkTests
     }
 
     [Fact]
+    public async Task A_satellite_window_whose_line_never_comes_on_still_gives_the_list_back()
+    {
+        using var host = new SchedulerHost();
+        var audio = host.Get<IAudioEngine>();
+        var engine = host.Get<SchedulerEngine>();
+        var song = await host.TrackAsync("musica.wav", 20000);
+        var playlists = host.Get<IPlaylistRepository>();
+        await playlists.AddItemAsync(new PlaylistItem
+        {
+            PlaylistId = (await playlists.GetOrCreateOnAirPlaylistAsync()).Id, ItemType = RadioAutomation.Core.Enums.PlaylistItemType.Track, TrackId = song.Id
+        });
+        audio.SetQueue(await host.OnAirItemsAsync());
+        await audio.PlayAsync();
+        await Until(() => Task.FromResult(audio.IsPlaying));
+        // The scheduler-signal source has no capture: the line never becomes active.
+        host.Get<ILineInputService>().SetDevice("scheduler-relay");
+
+        Assert.True(await engine.StartSatelliteNowAsync(TimeSpan.FromSeconds(1)));
+        Assert.False(audio.IsPlaying);
+
+        await Until(() => Task.FromResult(audio.IsPlaying));
+        Assert.Equal(song.Id, audio.OnAir?.TrackId);
+    }
+
+    [Fact]
     public async Task Bridge_loads_the_grade_from_the_exchange_folder_and_writes_status_and_played_log()
     {
         using var host = new SchedulerHost();
