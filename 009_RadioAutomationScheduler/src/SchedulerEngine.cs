@@ -332,7 +332,7 @@ public sealed class SchedulerEngine : IScheduler, IDisposable
         // tick always regenerates.
         if (now - _lastRegeneration > RegenerationInterval)
         {
-            await _generator.RegenerateAsync();
+            await RegenerateOccurrencesAsync();
             _lastRegeneration = now;
         }
     }

@@ -45,6 +45,29 @@ public class CommercialTests
         Assert.Equal([expected[0], expected[2], expected[1]], items.Select(i => (i.TrackId!.Value, i.ClientId!.Value)));
     }
 
+    [Fact]
+    public async Task A_saved_campaign_reaches_the_scheduler_on_its_first_tick()
+    {
+        using var host = new SchedulerHost();
+        var engine = host.Get<SchedulerEngine>();
+        var campaigns = host.Get<ICampaignRepository>();
+        var campaign = await campaigns.AddAsync(new Campaign
+        {
+            ClientId = await host.Get<IClientRepository>().AddAsync(new Client { Name = "Loja" }), Name = "a",
+            StartDate = DateTime.Today, EndDate = DateTime.Today.AddDays(10), DistributionMode = CommercialDistributionMode.FixedHour,
+            TimeWindows = [new TimeWindow { From = TimeSpan.FromHours(10), To = TimeSpan.FromHours(11) }]
+        });
+        var spot = await host.TrackAsync("spot.wav");
+        await campaigns.AddSpotAsync(new CommercialSpot { CampaignId = campaign, TrackId = spot.Id });
+
+        engine.Clock = () => DateTime.Today.AddHours(8);
+        await engine.RunTickAsync();
+        engine.Clock = () => DateTime.Today.AddHours(10).AddSeconds(5);
+        await engine.RunTickAsync();
+
+        Assert.Equal([spot.Id], (await host.OnAirItemsAsync()).Select(i => i.TrackId!.Value));
+    }
+
     [Theory]
     // ramo, client per item (ids 1..n in that order) → expected id order
     [InlineData("A:1,A:2,B:3", "1,3,2")]          // same sector apart
