@@ -97,7 +97,8 @@ internal class CommercialSyncService
                             ValidFrom = (spot.ValidFrom ?? campaign.StartDate) > (effectiveSpot.ValidFrom ?? campaign.StartDate)
                                 ? (spot.ValidFrom ?? campaign.StartDate)
                                 : (effectiveSpot.ValidFrom ?? campaign.StartDate),
-                            ValidUntil = MinDate(spot.ValidUntil ?? campaign.EndDate, effectiveSpot.ValidUntil ?? campaign.EndDate),
+                            // The end day counts whole: its midnight plus one day minus one tick.
+                            ValidUntil = MinDate(spot.ValidUntil ?? campaign.EndDate, effectiveSpot.ValidUntil ?? campaign.EndDate).Date.AddDays(1).AddTicks(-1),
                             Enabled = true
                         };
 

@@ -46,7 +46,7 @@ public class CommercialTests
     }
 
     [Fact]
-    public async Task A_saved_campaign_reaches_the_scheduler_on_its_first_tick()
+    public async Task A_saved_campaign_reaches_the_scheduler_on_its_first_tick_and_airs_on_its_last_day()
     {
         using var host = new SchedulerHost();
         var engine = host.Get<SchedulerEngine>();
@@ -54,7 +54,7 @@ public class CommercialTests
         var campaign = await campaigns.AddAsync(new Campaign
         {
             ClientId = await host.Get<IClientRepository>().AddAsync(new Client { Name = "Loja" }), Name = "a",
-            StartDate = DateTime.Today, EndDate = DateTime.Today.AddDays(10), DistributionMode = CommercialDistributionMode.FixedHour,
+            StartDate = DateTime.Today, EndDate = DateTime.Today, DistributionMode = CommercialDistributionMode.FixedHour,
             TimeWindows = [new TimeWindow { From = TimeSpan.FromHours(10), To = TimeSpan.FromHours(11) }]
         });
         var spot = await host.TrackAsync("spot.wav");
