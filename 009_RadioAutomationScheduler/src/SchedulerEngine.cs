@@ -79,17 +79,14 @@ public sealed class SchedulerEngine : IScheduler, IDisposable
         () => Path.Combine(Path.GetTempPath(), "RadioAutomation-comandos");
 
     /// <summary>
-    /// <c>_lastHoraCertaHour</c>: trava em memória pra a mesma hora-inteira da hora certa
+    /// <c>_lastHoraCertaHour</c>: trava em memória pra o mesmo horário da hora certa
     /// não disparar mais de uma vez no mesmo ciclo.
     /// </summary>
     private DateTime? _lastHoraCertaHour;
 
-    private static DateTime FloorToHour(DateTime at) =>
-        new(at.Year, at.Month, at.Day, at.Hour, 0, 0, at.Kind);
-
     /// <summary>
-    /// The claim is held by a single value, not a set. Claiming a different hour releases the
-    /// earlier one, so an hour can fire again after another hour has been claimed in between.
+    /// The claim is held by a single value, not a set. Claiming a different moment releases the
+    /// earlier one, so a moment can fire again after another moment has been claimed in between.
     /// </summary>
     private bool TryClaimHoraCertaHour(DateTime hour)
     {
@@ -846,9 +843,9 @@ public sealed class SchedulerEngine : IScheduler, IDisposable
         // An unknown command ends up Played with no audio.
         var tracks = new List<Track>();
 
-        // Hora certa: uma vez por hora-inteira; hora + minutos juntos num arquivo só.
+        // Hora certa: uma vez por horário agendado; hora + minutos juntos num arquivo só.
         if ((command == SchedulerCommand.HoraCertaInsert || command == SchedulerCommand.HoraCertaTemperatureInsert)
-            && TryClaimHoraCertaHour(FloorToHour(occurrence.OccurrenceAt)))
+            && TryClaimHoraCertaHour(occurrence.OccurrenceAt))
         {
             tracks.AddRange(await JoinHoraCertaForPlaylistAsync(
                 await ResolveHoraCertaTracksAsync(occurrence.OccurrenceAt)));
@@ -909,7 +906,7 @@ public sealed class SchedulerEngine : IScheduler, IDisposable
         nextHour = new DateTime(nextHour.Year, nextHour.Month, nextHour.Day,
                                 nextHour.Hour, 0, 0, nextHour.Kind);
 
-        // This shares the per-hour claim with the normal time announcement. Whichever fires first
+        // This shares the claim with the normal time announcement. Whichever fires first
         // for a given hour wins, and the other is marked Played without audio.
         if (!TryClaimHoraCertaHour(nextHour))
         {

@@ -65,6 +65,32 @@ public class AnnouncementTests
         Assert.Contains("latitude=-23.5505", Assert.Single(weather.Requests).Query);
     }
 
+    [Fact]
+    public async Task Each_quarter_hour_announcement_speaks_and_two_for_the_same_moment_speak_once()
+    {
+        using var host = new SchedulerHost();
+        host.Wav("hora/HRS10.wav", 800);
+        var engine = host.Get<SchedulerEngine>();
+        var day = DateTime.Today.AddDays(1);
+        engine.Clock = () => day.AddHours(9);
+        engine.HoraCertaDefaultFolder = () => Path.Combine(host.Dir, "hora");
+        foreach (var minute in new[] { 15, 30, 30 })
+            await engine.CreateDefinitionAsync(new SchedulerDefinition
+            {
+                Name = $"hora certa {minute}", ItemType = SchedulerItemType.Command, RecurrenceType = SchedulerRecurrenceType.Daily,
+                TargetPayload = SchedulerCommandPayload.Build(SchedulerCommand.HoraCertaInsert),
+                StartTime = new TimeSpan(10, minute, 0), Priority = 50, Enabled = true
+            });
+
+        foreach (var minute in new[] { 15, 30 })
+        {
+            engine.Clock = () => day.AddHours(10).AddMinutes(minute).AddSeconds(5);
+            await engine.RunTickAsync();
+        }
+
+        Assert.Equal(2, (await host.OnAirItemsAsync()).Count);
+    }
+
     [Theory]
     [InlineData("HRS10_O,HRS10,MIN15,TIME_JINGLE", 10, 0, "TIME_JINGLE,HRS10_O")]
     [InlineData("HRS10_O,HRS10,MIN15,TIME_JINGLE", 10, 15, "TIME_JINGLE,HRS10,MIN15")]
