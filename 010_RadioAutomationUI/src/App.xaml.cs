@@ -149,7 +149,6 @@ public partial class App : Application
 
         // Servidor da rede local (ApiHostService é um serviço hospedado).
         await host.StartAsync();
-        scheduler.Start();
         await dtmf.LoadAsync();
         // The list's DTMF on/off commands switch the listening as the DTMF window does.
         var listCommands = (ListCommandService)sp.GetRequiredService<IListCommandService>();
@@ -162,6 +161,10 @@ public partial class App : Application
         var license = sp.GetRequiredService<LicenseService>();
         await license.InitializeAsync();
         license.Start();
+        // The main window (its DashboardViewModel) hears the scheduler and the update check from its
+        // constructor and reads the licence loaded above: it is made before those two start.
+        sp.GetRequiredService<MainWindow>();
+        scheduler.Start();
         sp.GetRequiredService<UpdateCheckService>().Start();
         await sp.GetRequiredService<WeatherHtmlWriter>().StartAsync();
         sp.GetRequiredService<DailyBackupScheduler>();
