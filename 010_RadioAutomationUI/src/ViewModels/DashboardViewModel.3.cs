@@ -188,6 +188,11 @@ public partial class DashboardViewModel : ObservableObject
                     : e.CompletedNormally ? PlaylistItemStatus.Played : PlaylistItemStatus.Skipped;
                 vm.IsOnAir = false;
             }
+            // Stop, Fade, the end of the list or "Parar depois" end the item here: the engine's state
+            // is read back, so the decks and the stop-after toggle follow it.
+            IsPlaying = _audioEngine.IsPlaying;
+            IsStopAfterCurrentEnabled = _audioEngine.IsStopAfterCurrentEnabled;
+            SyncDecks();
             _ = PersistTrackEndedAsync(vm);
 
             // Itens da grade saem depois de tocados; os demais só com a exclusão automática ligada.
