@@ -433,6 +433,8 @@ public static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".m4
         _scheduler.UpcomingHardTimeAlert += OnUpcomingHardTimeAlert;
         _scheduler.EventWindowStarted += OnEventWindowStarted;
         _updateCheckService.UpdateAvailable += OnUpdateAvailable;
+        _lineInput.StateChanged += (_, _) => Application.Current.Dispatcher.BeginInvoke(ReadLineInputState);
+        ReadLineInputState();
         if (_license != null)
             _license.LicenseChanged += (_, _) => Application.Current.Dispatcher.BeginInvoke(UpdateLicenseState);
         UpdateLicenseState();
@@ -489,6 +491,13 @@ public static readonly string[] AudioExtensions = { ".mp3", ".wav", ".aac", ".m4
         LicenseWarningMessage = IsDemo
             ? $"Versão de demonstração: até {DemoMaxPlaylistTracks} itens na lista e {DemoMaxCarts} vinhetas. Ative a licença em Configurações."
             : null;
+    }
+
+    /// <summary>Satélite e escuta de DTMF como a entrada de linha está, quem quer que os tenha ligado.</summary>
+    private void ReadLineInputState()
+    {
+        IsSatelliteOn = _lineInput.IsActive;
+        IsDtmfListening = _lineInput.Monitoring;
     }
 
     /// <summary>A função faz parte do plano da licença ativa? Se não, avisa e devolve false.</summary>
