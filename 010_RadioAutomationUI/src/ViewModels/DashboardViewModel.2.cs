@@ -113,7 +113,7 @@ public partial class DashboardViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void Fade() { if (!IsTransportLocked) _audioEngine.RequestFadeOut(); }
+    private void Fade() { if (!IsTransportLocked) _audioEngine.RequestFadeOut(_generalFadeMs); }
 
     public string DuckHotkeyLabel => string.IsNullOrEmpty(DuckHotkey) ? string.Empty : "[" + UI.Views.KeyCaptureDialog.DisplayName(DuckHotkey) + "]";
     public string DuckToolTip => "Baixa o volume da música para falar ao vivo (clique novamente para restaurar)" +
