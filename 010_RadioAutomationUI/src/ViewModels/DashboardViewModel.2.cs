@@ -80,6 +80,14 @@ public partial class DashboardViewModel : ObservableObject
             : "Automação: AO VIVO (operador no controle)";
     }
 
+    /// <summary>Troca o modo de operação do agendador e mostra o novo modo.</summary>
+    [RelayCommand]
+    private async Task SetOperationMode(OperationMode mode)
+    {
+        await _scheduler.SetModeAsync(mode);
+        UpdateModeDisplay();
+    }
+
     private void OnSchedulerPlaylistChanged(object? sender, EventArgs e)
     {
         // Scheduler events may be raised off the UI thread, so the reload is sent to the
