@@ -25,6 +25,9 @@ public sealed class LiveMicService : ILiveMicService, IDisposable
         _masterBus = masterBus;
     }
 
+    /// <summary>O microfone está aberto e no barramento (Start não conseguiu abrir: false).</summary>
+    public bool IsActive => _capture is not null;
+
     /// <summary>Device do microfone. null = o padrão atual do Windows.</summary>
     public string? DeviceId { get; private set; }
 

@@ -4,6 +4,7 @@ namespace RadioAutomation.Core.Interfaces;
 
 public interface ILiveMicService
 {
+    bool IsActive { get; }
     string? DeviceId { get; }
     float Volume { get; set; }
     IReadOnlyList<AudioOutputDeviceInfo> GetInputDevices();

@@ -41,7 +41,7 @@ public partial class DashboardViewModel : ObservableObject
 
     /// <summary>Ligar/desligar o microfone.
     /// ETAPA 4 — abaixa a música pelo volume configurado (nunca silêncio total).
-    /// Só desce quando há música tocando e ela ainda não está atenuada.</summary>
+    /// Só desce quando o microfone abriu, há música tocando e ela ainda não está atenuada.</summary>
     [RelayCommand]
     private void ToggleMic()
     {
@@ -60,9 +60,9 @@ public partial class DashboardViewModel : ObservableObject
         else
         {
             _liveMic.Start();
-            IsMicOn = true;
+            IsMicOn = _liveMic.IsActive;
             // Abaixa o som agora e devolve o nível quando o locutor desligar o microfone.
-            if (_micDuckPercent > 0 && _audioEngine.IsPlaying && !_audioEngine.IsDucked)
+            if (IsMicOn && _micDuckPercent > 0 && _audioEngine.IsPlaying && !_audioEngine.IsDucked)
             {
                 // Abaixa para o volume definido nas configurações.
                 _audioEngine.RequestDuck((float)(_micDuckPercent / 100), _micDuckFadeDownMs, _micDuckFadeUpMs);
