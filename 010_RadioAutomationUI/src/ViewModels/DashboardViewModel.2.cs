@@ -545,6 +545,18 @@ public partial class DashboardViewModel : ObservableObject
         await ReloadCurrentBankAsync();
     }
 
+    /// <summary>Define o loop, os fades e o volume com que o cartucho toca, e persiste.</summary>
+    public async Task SetCartPlaybackAsync(CartViewModel cart, bool loop, int fadeInMs, int fadeOutMs, double volumeDb)
+    {
+        if (cart.IsEmpty) return;
+        cart.Model.LoopEnabled = loop;
+        cart.Model.FadeInMs = fadeInMs;
+        cart.Model.FadeOutMs = fadeOutMs;
+        cart.Model.VolumeDb = volumeDb;
+        await _cartRepository.UpsertCartAsync(cart.Model);
+        await ReloadCurrentBankAsync();
+    }
+
     /// <summary>Para o cartucho e o apaga do banco.</summary>
     public async Task ClearCartAsync(CartViewModel cart)
     {

@@ -336,6 +336,37 @@ public partial class MainWindow : Window
         if (index is { } i) await Vm.SetCartColorAsync(cart, colors[i]);
     }
 
+    private async void CartLoop_Click(object sender, RoutedEventArgs e)
+    {
+        if (CartOf(sender) is not { IsEmpty: false } cart) return;
+        var m = cart.Model;
+        await Vm.SetCartPlaybackAsync(cart, !m.LoopEnabled, m.FadeInMs, m.FadeOutMs, m.VolumeDb);
+    }
+
+    private async void CartFadeIn_Click(object sender, RoutedEventArgs e)
+    {
+        if (CartOf(sender) is not { IsEmpty: false } cart) return;
+        var m = cart.Model;
+        var text = InputDialog.Ask(this, "Fade de entrada", "Fade de entrada do cartucho (ms):", m.FadeInMs.ToString());
+        if (int.TryParse(text, out var ms)) await Vm.SetCartPlaybackAsync(cart, m.LoopEnabled, ms, m.FadeOutMs, m.VolumeDb);
+    }
+
+    private async void CartFadeOut_Click(object sender, RoutedEventArgs e)
+    {
+        if (CartOf(sender) is not { IsEmpty: false } cart) return;
+        var m = cart.Model;
+        var text = InputDialog.Ask(this, "Fade de saída", "Fade de saída do cartucho (ms):", m.FadeOutMs.ToString());
+        if (int.TryParse(text, out var ms)) await Vm.SetCartPlaybackAsync(cart, m.LoopEnabled, m.FadeInMs, ms, m.VolumeDb);
+    }
+
+    private async void CartVolume_Click(object sender, RoutedEventArgs e)
+    {
+        if (CartOf(sender) is not { IsEmpty: false } cart) return;
+        var m = cart.Model;
+        var text = InputDialog.Ask(this, "Volume do cartucho", "Volume do cartucho (dB, 0 = original):", m.VolumeDb.ToString());
+        if (double.TryParse(text, out var db)) await Vm.SetCartPlaybackAsync(cart, m.LoopEnabled, m.FadeInMs, m.FadeOutMs, db);
+    }
+
     private async void CartHotkey_Click(object sender, RoutedEventArgs e)
     {
         if (CartOf(sender) is not { IsEmpty: false } cart) return;
