@@ -80,6 +80,14 @@ public partial class DashboardViewModel : ObservableObject
             : "Automação: AO VIVO (operador no controle)";
     }
 
+    /// <summary>Troca o modo de operação do agendador e mostra o novo modo.</summary>
+    [RelayCommand]
+    private async Task SetOperationMode(OperationMode mode)
+    {
+        await _scheduler.SetModeAsync(mode);
+        UpdateModeDisplay();
+    }
+
     private void OnSchedulerPlaylistChanged(object? sender, EventArgs e)
     {
         // Scheduler events may be raised off the UI thread, so the reload is sent to the
@@ -113,7 +121,7 @@ public partial class DashboardViewModel : ObservableObject
     }
 
     [RelayCommand]
-    private void Fade() { if (!IsTransportLocked) _audioEngine.RequestFadeOut(); }
+    private void Fade() { if (!IsTransportLocked) _audioEngine.RequestFadeOut(_generalFadeMs); }
 
     public string DuckHotkeyLabel => string.IsNullOrEmpty(DuckHotkey) ? string.Empty : "[" + UI.Views.KeyCaptureDialog.DisplayName(DuckHotkey) + "]";
     public string DuckToolTip => "Baixa o volume da música para falar ao vivo (clique novamente para restaurar)" +
@@ -533,6 +541,18 @@ public partial class DashboardViewModel : ObservableObject
     {
         if (cart.IsEmpty || string.IsNullOrWhiteSpace(name)) return;
         cart.Model.Name = name.Trim();
+        await _cartRepository.UpsertCartAsync(cart.Model);
+        await ReloadCurrentBankAsync();
+    }
+
+    /// <summary>Define o loop, os fades e o volume com que o cartucho toca, e persiste.</summary>
+    public async Task SetCartPlaybackAsync(CartViewModel cart, bool loop, int fadeInMs, int fadeOutMs, double volumeDb)
+    {
+        if (cart.IsEmpty) return;
+        cart.Model.LoopEnabled = loop;
+        cart.Model.FadeInMs = fadeInMs;
+        cart.Model.FadeOutMs = fadeOutMs;
+        cart.Model.VolumeDb = volumeDb;
         await _cartRepository.UpsertCartAsync(cart.Model);
         await ReloadCurrentBankAsync();
     }
