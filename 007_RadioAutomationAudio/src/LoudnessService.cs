@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Threading.Channels;
 using NAudio.Dsp;
 using NAudio.Wave;
+using RadioAutomation.Core.Interfaces;
 using RadioAutomation.Core.Models;
 using Serilog;
 
@@ -16,8 +17,11 @@ public sealed class LoudnessService
     private readonly Channel<Track> _pending = Channel.CreateUnbounded<Track>(new UnboundedChannelOptions { SingleReader = true });
     private readonly ConcurrentDictionary<string, (double Lufs, double PeakDb)> _measured = new(StringComparer.OrdinalIgnoreCase);
 
-    public LoudnessService()
+    private readonly ITrackRepository? _tracks;
+
+    public LoudnessService(ITrackRepository? tracks = null)
     {
+        _tracks = tracks;
         _ = Task.Run(AnalyzeLoopAsync);
     }
 
@@ -31,7 +35,7 @@ public sealed class LoudnessService
         Enabled = enabled;
     }
 
-    /// <summary>Enfileira a medição; o resultado fica na própria faixa (IntegratedLufs, PeakDb).</summary>
+    /// <summary>Enfileira a medição; o resultado fica na própria faixa (IntegratedLufs, PeakDb) e na biblioteca.</summary>
     public void QueueAnalysis(IEnumerable<Track> tracks)
     {
         foreach (var track in tracks)
@@ -71,6 +75,8 @@ public sealed class LoudnessService
                 _measured[track.FilePath] = (lufs, peakDb);
                 track.IntegratedLufs = lufs;
                 track.PeakDb = peakDb;
+                if (_tracks is not null)
+                    await _tracks.UpdateLoudnessAsync(track.Id, lufs, peakDb);
             }
             catch (Exception ex)
             {

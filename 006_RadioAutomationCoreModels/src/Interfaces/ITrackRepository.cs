@@ -14,4 +14,5 @@ public interface ITrackRepository
     Task SoftDeleteAsync(int id);
     Task UpdateDurationAsync(int trackId, int durationMs);
     Task UpdateFilePathAsync(int trackId, string filePath);
+    Task UpdateLoudnessAsync(int trackId, double integratedLufs, double peakDb);
 }

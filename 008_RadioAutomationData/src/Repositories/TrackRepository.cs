@@ -119,4 +119,12 @@ public class TrackRepository : ITrackRepository
             "UPDATE tracks SET file_path = @filePath, updated_at = datetime('now', 'localtime') WHERE id = @trackId;",
             new { trackId, filePath });
     }
+
+    public async Task UpdateLoudnessAsync(int trackId, double integratedLufs, double peakDb)
+    {
+        using var connection = _connectionFactory.CreateOpenConnection();
+        await connection.ExecuteAsync(
+            "UPDATE tracks SET integrated_lufs = @integratedLufs, peak_db = @peakDb, updated_at = datetime('now', 'localtime') WHERE id = @trackId;",
+            new { trackId, integratedLufs, peakDb });
+    }
 }

@@ -2,6 +2,8 @@ using NAudio.Wave;
 using RadioAutomation.Core.Events;
 using RadioAutomation.Core.Interfaces;
 using RadioAutomation.Core.Models;
+using RadioAutomation.Audio;
+using RadioAutomation.Tests.Scheduler;
 
 namespace RadioAutomation.Tests.Audio;
 
@@ -41,5 +43,21 @@ public class MixTests
 
         Assert.Equal(WaveFormat.CreateIeeeFloatWaveFormat(44100, 2), rig.Bus.EncoderFormat);
         Assert.True(frames.Count(f => f.L == 0.5f && f.R == 0.25f) > 44100 / 10);
+    }
+
+    [Fact]
+    public async Task A_loudness_measurement_is_stored_with_the_track_in_the_library()
+    {
+        using var host = new SchedulerHost();
+        var track = await host.TrackAsync("tom.wav", 2000);
+        var tracks = host.Get<ITrackRepository>();
+
+        host.Get<LoudnessService>().QueueAnalysis([track]);
+
+        var stored = track;
+        for (var i = 0; i < 100 && (stored = await tracks.GetByIdAsync(track.Id))!.IntegratedLufs is null; i++)
+            await Task.Delay(50);
+        Assert.InRange(stored!.IntegratedLufs!.Value, -25, -22);
+        Assert.Equal(-20, stored.PeakDb!.Value, 0.1);
     }
 }
