@@ -121,6 +121,10 @@ public sealed class MasterBus : IDisposable
                 CurrentOutputDeviceId = device.ID;
                 Log.Information("Saída de áudio: {Device}", device.FriendlyName);
             }
+            catch (Exception) when (!string.IsNullOrEmpty(deviceId))
+            {
+                OpenDevice(null);
+            }
             catch (Exception ex)
             {
                 Log.Warning("Nenhuma saída de áudio pôde ser aberta ({Reason}); o barramento segue sem placa de som", ex.Message);
