@@ -128,6 +128,7 @@ public sealed class ApiHostService : IHostedService, IDisposable
                     services.AddSingleton(_rootProvider.GetRequiredService<ICampaignRepository>());
                     services.AddSingleton(_rootProvider.GetRequiredService<ICartPlaybackController>());
                     services.AddSingleton(_rootProvider.GetRequiredService<ICartRepository>());
+                    services.AddSingleton(_rootProvider.GetRequiredService<IListCommandService>());
 
                     // Central de Controle (Pad Pro) no mesmo host e no mesmo banco.
                     var dataDir = Environment.GetEnvironmentVariable("RADIOAUTOMATION_DATA_DIR");

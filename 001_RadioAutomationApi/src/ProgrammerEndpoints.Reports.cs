@@ -88,10 +88,11 @@ public static partial class ProgrammerEndpoints
             ? day
             : null;
 
-    /// Replaces the on-air list with the songs of a list file (.seq, .m3u/.m3u8, .lst, .pls) and
-    /// hands it to the engine.
+    /// Replaces the on-air list with the songs and commands of a list file (.seq, .m3u/.m3u8, .lst,
+    /// .pls; UTF-8 or ANSI) and hands it to the engine.
     private static async Task<IResult> OpenListAsync(
-        OpenListDto dto, IPlaylistRepository playlists, ITrackImportService import, IAudioEngine engine)
+        OpenListDto dto, IPlaylistRepository playlists, ITrackImportService import, IAudioEngine engine,
+        IListCommandService commands)
     {
         var path = dto.Path?.Trim().Trim('"');
         if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
@@ -102,9 +103,21 @@ public static partial class ProgrammerEndpoints
         var baseDir = Path.GetDirectoryName(path)!;
         var onAir = await playlists.GetOrCreateOnAirPlaylistAsync();
         var items = new List<PlaylistItem>();
-        foreach (var raw in await File.ReadAllLinesAsync(path))
+        foreach (var raw in ListFileText.ReadAllLines(path))
         {
             var line = raw.Trim().Trim('"').Trim();
+            // #MRS-CMD:{...}, in .pls MrsCmd1={...}: a list command, as the main window reads it.
+            var payload = line.StartsWith("#MRS-CMD:", StringComparison.Ordinal) ? line["#MRS-CMD:".Length..]
+                : line.StartsWith("MrsCmd", StringComparison.OrdinalIgnoreCase) && line.IndexOf('=') is > 6 and var at ? line[(at + 1)..]
+                : null;
+            if (payload is not null)
+            {
+                if (ListCommandPayload.Parse(payload) is { } command)
+                {
+                    items.Add(await commands.BuildItemAsync(command, onAir.Id));
+                }
+                continue;
+            }
             if (line.Length == 0 || line.StartsWith('#') || line.StartsWith(';'))
             {
                 continue;

@@ -44,6 +44,11 @@ public sealed class ApiHostTests : IAsyncLifetime
         services.AddRadioAutomationAudio();
         services.AddRadioAutomationScheduler();
         services.AddRadioAutomationApi(_port, Path.Combine(_dir, "media"));
+        // As App.xaml.cs registers it: no part does.
+        services.AddSingleton<IListCommandService>(sp => new ListCommandService(sp.GetRequiredService<IAudioEngine>(),
+            sp.GetRequiredService<IPlaylistRepository>(), sp.GetRequiredService<ITrackRepository>(), sp.GetRequiredService<ITrackImportService>(),
+            sp.GetRequiredService<ISettingsStore>(), sp.GetRequiredService<ISeqListService>(), sp.GetRequiredService<ILineInputService>(),
+            sp.GetRequiredService<SchedulerEngine>(), Path.Combine(_dir, "comandos")) { PlayLogs = sp.GetRequiredService<IPlayLogRepository>() });
         _provider = services.BuildServiceProvider();
 
         _api = _provider.GetRequiredService<ApiHostService>();
@@ -203,20 +208,24 @@ public sealed class ApiHostTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task List_file_opens_into_the_on_air_list()
+    public async Task An_ansi_list_file_opens_into_the_on_air_list_with_its_accented_names_and_commands()
     {
-        var song = Path.Combine(_dir, "lista", "musica.wav");
+        var song = Path.Combine(_dir, "lista", "canção.wav");
         Directory.CreateDirectory(Path.GetDirectoryName(song)!);
         await File.WriteAllBytesAsync(song, Wav(1));
-        var m3u = Path.Combine(_dir, "lista", "manha.m3u");
-        await File.WriteAllLinesAsync(m3u, new[] { "#EXTM3U", "#EXTINF:1,Musica", "musica.wav", "faltando.txt" });
+        var m3u = Path.Combine(_dir, "lista", "manhã.m3u");
+        // As the main window saves a list whose names fit in ANSI (1252).
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        var command = "#MRS-CMD:" + ListCommandPayload.Build(new ListCommand(ListCommandKind.HoraCerta));
+        await File.WriteAllLinesAsync(m3u, ["#EXTM3U", command, "#EXTINF:1,Canção", "canção.wav", "faltando.txt"], Encoding.GetEncoding(1252));
 
         var open = await _http.PostAsJsonAsync("/api/v1/lists/open", new { path = m3u });
-        Assert.Equal(1, (await open.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("count").GetInt32());
+        Assert.Equal(2, (await open.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("count").GetInt32());
 
         var playlists = _provider.GetRequiredService<IPlaylistRepository>();
         var items = await playlists.GetItemsAsync((await playlists.GetOrCreateOnAirPlaylistAsync()).Id);
-        Assert.Equal("musica", Assert.Single(items).Track?.Title);
+        Assert.Equal(ListCommandKind.HoraCerta, ListCommandPayload.Parse(items[0].CommandPayload)?.Kind);
+        Assert.Equal([null, "canção"], items.Select(i => i.Track?.Title));
     }
 
     [Fact]
