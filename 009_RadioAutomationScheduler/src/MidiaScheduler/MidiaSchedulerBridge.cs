@@ -156,6 +156,19 @@ public sealed class MidiaSchedulerBridge : IDisposable
     /// <summary>Põe na lista do ar os itens da grade que começam até <see cref="FillAhead"/> à frente.</summary>
     private async Task<int> FillFromGradeAsync(string folder, MsGradeFile grade, DateTime now)
     {
+        var playlist = await _playlists.GetOrCreateOnAirPlaylistAsync();
+        // Primeira passada (o programa acabou de abrir): as linhas da grade que já estão na lista do ar
+        // contam como postas e, quando tocarem, vão para a execução do dia.
+        if (_queuedThrough is null)
+            foreach (var item in await _playlists.GetItemsAsync(playlist.Id))
+                if (grade.Items.FirstOrDefault(i => i.Start == item.PlannedStart
+                        && (i.Kind == MsGradeEntryKind.HoraCerta || i.FilePath == item.Track?.FilePath)) is { } row)
+                {
+                    _queuedThrough = _queuedThrough > row.Start ? _queuedThrough : row.Start;
+                    if (item.Status == PlaylistItemStatus.Pending)
+                        lock (_lock) _gradeItems[item.Id] = (folder, grade.Date, row.Seq, row.FilePath);
+                }
+
         // Primeira passada: o que já terminou fica de fora; depois, segue de onde parou.
         var due = grade.Items
             .Where(i => _queuedThrough is { } through
@@ -165,7 +178,6 @@ public sealed class MidiaSchedulerBridge : IDisposable
             .ToList();
         if (due.Count == 0) return 0;
 
-        var playlist = await _playlists.GetOrCreateOnAirPlaylistAsync();
         int added = 0;
         foreach (var entry in due)
         {

@@ -130,6 +130,37 @@ public class LinkTests
     }
 
     [Fact]
+    public async Task After_a_restart_the_bridge_keeps_the_grid_rows_already_on_air_and_logs_them_when_they_play()
+    {
+        using var host = new SchedulerHost();
+        var exchange = host.Get<MsExchangeStore>();
+        var folder = Path.Combine(host.Dir, "troca");
+        var noon = DateTime.Today.AddHours(12);
+        string a = host.Wav("grade/a.wav", 2000), b = host.Wav("grade/b.wav", 2000);
+        MsGradeEntry Entry(int seq, int minute, string path) => new()
+            { Seq = seq, Start = noon.AddMinutes(minute), FilePath = path, Title = Path.GetFileName(path), DurationMs = 600000 };
+        var grade = new MsGradeFile { Date = DateOnly.FromDateTime(noon), Items = [Entry(1, 1, a), Entry(2, 2, b), Entry(3, 20, a)] };
+        await exchange.WriteGradeAsync(folder, grade);
+        var before = host.Get<MidiaSchedulerBridge>();
+        before.Clock = () => noon;
+        await before.SetExchangeFolderAsync(folder);
+        await before.SetEnabledAsync(true);
+        Assert.Equal(2, (await before.TickAsync(true, true)).Added);
+        before.Dispose();
+
+        // The program starts again the same day: a new bridge over the same database.
+        var after = ActivatorUtilities.CreateInstance<MidiaSchedulerBridge>(host.Services);
+        after.Clock = () => noon.AddMinutes(6);
+        Assert.Equal(1, (await after.TickAsync(true, true)).Added);
+
+        var items = await host.OnAirItemsAsync();
+        Assert.Equal([a, b, a], items.Select(i => i.Track?.FilePath));
+        await host.Get<IAudioEngine>().PlayItemNowAsync(items[1].Id);
+        await Until(async () => (await exchange.ReadPlayedAsync(folder, grade.Date)).Count == 1);
+        Assert.Equal(2, (await exchange.ReadPlayedAsync(folder, grade.Date))[0].Seq);
+    }
+
+    [Fact]
     public async Task Without_a_grade_the_autopilot_folder_feeds_the_list_and_without_either_own_programming_stays()
     {
         using var host = new SchedulerHost();
