@@ -21,8 +21,9 @@ public class CommercialForecastService
     public async Task<IReadOnlyList<CommercialForecastRow>> GetAsync(DateTime from, DateTime to)
     {
         var allCampaigns = await _campaignRepository.GetAllAsync();
-        // Only "comercial" entries (items that played for a campaign) count as realized.
-        var allLogs = await _playLogRepository.QueryAsync(from: from, to: to, itemType: "comercial");
+        // Only "comercial" entries (items that played for a campaign) count as realized, through
+        // the whole end day.
+        var allLogs = await _playLogRepository.QueryAsync(from: from, to: to.Date.AddDays(1).AddTicks(-1), itemType: "comercial");
 
         var logsByCampaign = allLogs
             .Where(l => l.CampaignId != null)

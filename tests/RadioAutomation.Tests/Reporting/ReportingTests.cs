@@ -112,6 +112,19 @@ public sealed class ReportingTests : IDisposable
     }
 
     [Fact]
+    public async Task The_forecast_counts_the_airings_of_its_whole_end_day()
+    {
+        var (clientId, campaignId) = await AddCampaignAsync("Padaria Central", "Pão Quente");
+        foreach (var at in new[] { DateTime.Today.AddHours(10), DateTime.Today.AddDays(1).AddHours(1) })
+            await Get<IPlayLogRepository>().AddAsync(new PlayLogEntry
+                { PlayedAt = at, TitleSnapshot = "Spot", ClientId = clientId, CampaignId = campaignId, ItemType = "comercial" });
+
+        // The Reports window's default period: the last 30 days up to today.
+        var row = Assert.Single(await Get<CommercialForecastService>().GetAsync(DateTime.Today.AddDays(-30), DateTime.Today));
+        Assert.Equal(1, row.Realized);
+    }
+
+    [Fact]
     public async Task Pdf_csv_and_xlsx_exports_carry_the_queried_rows()
     {
         var (clientId, campaignId) = await AddCampaignAsync("Loja Azul", "Liquidação");
