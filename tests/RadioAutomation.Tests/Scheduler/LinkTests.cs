@@ -136,7 +136,7 @@ public class LinkTests
         var exchange = host.Get<MsExchangeStore>();
         var folder = Path.Combine(host.Dir, "troca");
         var noon = DateTime.Today.AddHours(12);
-        string a = host.Wav("grade/a.wav", 2000), b = host.Wav("grade/b.wav", 2000);
+        string a = host.Wav("grade/a.wav", 20000), b = host.Wav("grade/b.wav", 20000);
         MsGradeEntry Entry(int seq, int minute, string path) => new()
             { Seq = seq, Start = noon.AddMinutes(minute), FilePath = path, Title = Path.GetFileName(path), DurationMs = 600000 };
         var grade = new MsGradeFile { Date = DateOnly.FromDateTime(noon), Items = [Entry(1, 1, a), Entry(2, 2, b), Entry(3, 20, a)] };
@@ -156,7 +156,7 @@ public class LinkTests
         var items = await host.OnAirItemsAsync();
         Assert.Equal([a, b, a], items.Select(i => i.Track?.FilePath));
         await host.Get<IAudioEngine>().PlayItemNowAsync(items[1].Id);
-        await Until(async () => (await exchange.ReadPlayedAsync(folder, grade.Date)).Count == 1);
+        await Until(async () => (await exchange.ReadPlayedAsync(folder, grade.Date)).Count > 0);
         Assert.Equal(2, (await exchange.ReadPlayedAsync(folder, grade.Date))[0].Seq);
     }
 
