@@ -440,7 +440,8 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
             return;
 
         var next = ResolveNext(commit: false, out _);
-        var mixMs = MixMsFor(current.Item.Track!, next?.Item.Track);
+        // Um item curto dá a cada mixagem no máximo um terço do que tem: o meio dele toca inteiro.
+        var mixMs = Math.Min(MixMsFor(current.Item.Track!, next?.Item.Track), Math.Min(current.LengthMs, LengthMs(next?.Item.Track)) / 3);
         if (next is not null && mixMs > 0 && source.RemainingMs <= mixMs)
         {
             // A faixa mais curta que o crossfade mixa só no tempo que lhe resta.
@@ -470,6 +471,10 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
             return 0;
         return TrackNaming.OverlapMs(current.FilePath) ?? (current.FadeOutMs > 0 ? current.FadeOutMs : _crossfadeMs);
     }
+
+    /// <summary>Duração tocável de uma faixa ainda não aberta; sem duração conhecida, não limita.</summary>
+    private static int LengthMs(Track? track) =>
+        track is { DurationMs: > 0 } ? (track.CueOutMs ?? track.DurationMs) - track.CueInMs : int.MaxValue;
 
     private bool IsNoMix(Track track)
     {
@@ -571,6 +576,7 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
             return false;
         }
 
+        crossfadeMs = Math.Min(crossfadeMs, deck.LengthMs / 3);
         var old = _current;
         if (old is not null)
         {
@@ -812,6 +818,8 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
         public DeckSampleSource Source { get; } = source;
         public PlaylistItem Item { get; } = item;
         public bool Injected { get; set; } = injected;
+        /// <summary>Duração tocável (do cue-in ao fim), medida ao abrir.</summary>
+        public int LengthMs { get; } = (int)source.RemainingMs;
         /// <summary>Ganho de fade do deck, sem o duck.</summary>
         public float Gain { get; set; }
         public Ramp? Ramp { get; set; }

@@ -25,6 +25,25 @@ public class PlaybackEngineTests
     }
 
     [Fact]
+    public async Task Item_shorter_than_the_crossfade_is_heard_whole()
+    {
+        using var rig = new AudioRig();
+        rig.Engine.ConfigureMixing(crossfadeMs: 1000, fadeOutMs: 200, nextFadeMs: 1000);
+        var stopTap = rig.RecordTap();
+        await rig.PlayAsync(rig.Tone(1, 3, 0.5f, 0f), rig.Tone(2, 1.5, 0.5f, 0f));
+        await rig.WaitForLogAsync("start 1");
+
+        // A 0.9 s jingle played at once, alone on the right channel, between two longer items.
+        rig.Engine.InjectAfterCurrent([rig.Tone(10, 0.9, 0f, 0.5f)], playNow: true);
+        await rig.WaitForLogAsync("start 2");
+        var frames = await stopTap();
+
+        Assert.Equal(["start 1", "end 1 cut", "start 10", "end 10 ok", "injection done", "start 2"], rig.Log);
+        var full = frames.Count(f => f.R > 0.45f);
+        Assert.True(full > 44100 / 5, $"jingle near full level for {full} frames");
+    }
+
+    [Fact]
     public async Task Next_pause_and_stop_act_on_the_item_on_air()
     {
         using var rig = new AudioRig();
