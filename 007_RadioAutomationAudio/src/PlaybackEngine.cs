@@ -31,6 +31,7 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
     private Deck? _current;
     private readonly List<Deck> _outgoing = [];
     private readonly List<Deck> _retired = [];
+    private readonly List<Deck> _added = [];
     private int? _lastMainItemId;
     private int? _cuedNextId;
     private bool _noNext;
@@ -596,7 +597,7 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
         if (deck.Gain < 1f)
             deck.Ramp = new Ramp(true, FadeCurve.EqualPower, now, crossfadeMs, 0f);
         deck.Source.VolumeProvider.Volume = deck.Gain * _duckGain;
-        _bus.AddInput(deck.Source.MixerInput);
+        _added.Add(deck);
         deck.Source.Output.IsPaused = false;
 
         _current = deck;
@@ -716,20 +717,22 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
 
     /// <summary>
     /// Muda o estado sob o lock; depois aplica os ganhos dos decks de uma vez (sob o lock do
-    /// barramento, para o mesmo buffer ver o par do crossfade), tira do barramento os decks que
-    /// saíram e dispara os eventos.
+    /// barramento, para o mesmo buffer ver o par do crossfade), põe no barramento os decks que
+    /// entraram, tira os que saíram e dispara os eventos.
     /// </summary>
     private void Run(Action<DateTime, List<Action>> change)
     {
         var events = new List<Action>();
         List<(Deck Deck, float Volume)> gains;
-        List<Deck> retired;
+        List<Deck> retired, added;
         lock (_lock)
         {
             change(DateTime.UtcNow, events);
             gains = _outgoing.Append(_current).OfType<Deck>().Select(d => (d, d.Gain * _duckGain)).ToList();
             retired = [.. _retired];
             _retired.Clear();
+            added = [.. _added];
+            _added.Clear();
         }
 
         lock (_bus.SyncRoot)
@@ -738,6 +741,8 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
                 deck.Source.VolumeProvider.Volume = volume;
         }
 
+        foreach (var deck in added)
+            _bus.AddInput(deck.Source.MixerInput);
         foreach (var deck in retired)
         {
             _bus.RemoveInput(deck.Source.MixerInput);

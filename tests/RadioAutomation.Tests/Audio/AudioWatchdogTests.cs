@@ -34,12 +34,42 @@ public class AudioWatchdogTests
         Assert.Equal(["player_travado", "silencio_excessivo"], rig.WatchdogEvents.Select(e => e.Kind));
     }
 
+    [Fact]
+    public async Task Skip_behind_a_hung_input_leaves_the_engine_readable()
+    {
+        using var rig = new AudioRig();
+        await rig.PlayAsync(rig.Tone(1, 3, 0f, 0f), rig.Tone(2, 3, 0f, 0f));
+        await rig.WaitForLogAsync("start 1");
+
+        using var release = new ManualResetEventSlim();
+        var hung = new HungInput(release);
+        rig.Bus.AddInput(hung);
+        try
+        {
+            // The watchdog's recovery, while the audio thread is held inside the mixer.
+            Assert.True(hung.Entered.Wait(1000));
+            var skip = Task.Factory.StartNew(() => rig.Engine.NextAsync(), TaskCreationOptions.LongRunning);
+            Assert.False(skip.Wait(300));
+            var read = Task.Factory.StartNew(() => (rig.Engine.OnAir, rig.Engine.Next), TaskCreationOptions.LongRunning);
+            Assert.True(read.Wait(1000), "on-air and next not readable within 1 s");
+            Assert.Equal(2, read.Result.OnAir!.PlaylistItemId);
+        }
+        finally
+        {
+            release.Set();
+            rig.Bus.RemoveInput(hung);
+        }
+    }
+
     private sealed class HungInput(ManualResetEventSlim release) : ISampleProvider
     {
         public WaveFormat WaveFormat { get; } = WaveFormat.CreateIeeeFloatWaveFormat(44100, 2);
 
+        public ManualResetEventSlim Entered { get; } = new();
+
         public int Read(float[] buffer, int offset, int count)
         {
+            Entered.Set();
             release.Wait();
             Array.Clear(buffer, offset, count);
             return count;
