@@ -142,7 +142,7 @@ public sealed class NowPlayingPublisher
         => type switch
         {
             "shoutcast2" => $"{baseUrl}/admin.cgi?sid={(string.IsNullOrEmpty(mount) ? "1" : Uri.EscapeDataString(mount))}&pass={Uri.EscapeDataString(password)}&mode=updinfo&song={escapedSong}",
-            "icecast" => $"{baseUrl}/admin/metadata?mount={Uri.EscapeDataString(string.IsNullOrEmpty(mount) ? "/live" : (mount.StartsWith('/') ? mount : "/" + mount))}&mode=updinfo&song={escapedSong}",
+            "icecast" => $"{baseUrl}/admin/metadata?mount={Uri.EscapeDataString(string.IsNullOrEmpty(mount) ? "/live" : (mount.StartsWith('/') ? mount : "/" + mount))}&mode=updinfo&song={escapedSong}&charset=UTF-8",
             _ => $"{baseUrl}/admin.cgi?pass={Uri.EscapeDataString(password)}&mode=updinfo&song={escapedSong}"
         };
 }
