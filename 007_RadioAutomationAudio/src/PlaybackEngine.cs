@@ -195,7 +195,9 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
 
             var fadeMs = _current is null || _paused ? 0 : _nextFadeMs;
             CancelFade();
-            Switch(item, injected is not null, fadeMs, completedNormally: false, now, events);
+            // Um arquivo que não abre é pulado, como em StartNext: segue o que vem depois dele.
+            if (!Switch(item, injected is not null, fadeMs, completedNormally: false, now, events))
+                StartNext(fadeMs, completedNormally: false, now, events);
         });
         return Task.CompletedTask;
     }
