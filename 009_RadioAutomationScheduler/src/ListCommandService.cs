@@ -253,6 +253,8 @@ public sealed class ListCommandService : IListCommandService, IDisposable
                 // This stays true only when the scan reaches the end of the list without meeting a
                 // real track. The television-mode search below depends on it.
                 var nothingAhead = true;                 // só deixa passar para o que está no ar se o resto voltar vazio
+                // Tempo até a linha examinada: o que resta do item no ar mais as faixas à frente dela.
+                var ahead = _engine.OnAir?.Remaining ?? TimeSpan.Zero;
 
                 for (int i = start; i < items.Count; i++)
                 {
@@ -262,7 +264,7 @@ public sealed class ListCommandService : IListCommandService, IDisposable
 
                     // Only commands that expand into tracks and still have no track are targets. A
                     // persistent command that already holds its track is passed over, because its
-                    // Track is set and it ends the scan as a real track would.
+                    // Track is set and it counts as a real track would.
                     if (c != null && ListCommandPayload.ExpandsToTracks(c.Kind) && item.TrackId == null)
                     {
                         target = item;
@@ -270,8 +272,14 @@ public sealed class ListCommandService : IListCommandService, IDisposable
                         break;
                     }
 
-                    // Uma faixa real na frente encerra a busca.
-                    if (item.Track != null) { nothingAhead = false; break; }
+                    // Uma faixa real na frente encerra a busca quando vai além da antecedência; uma curta
+                    // deixa resolver já o comando que vem logo depois dela.
+                    if (item.Track != null)
+                    {
+                        nothingAhead = false;
+                        ahead += TimeSpan.FromMilliseconds(item.Track.DurationMs);
+                        if (ahead.TotalSeconds > LookAheadSeconds) break;
+                    }
                 }
 
                 // Nos modos de televisão, sem nada à frente, procura um comando pendente antes do item no ar.

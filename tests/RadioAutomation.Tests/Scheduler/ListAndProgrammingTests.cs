@@ -39,6 +39,34 @@ public class ListAndProgrammingTests
     }
 
     [Fact]
+    public async Task Command_behind_a_short_item_is_resolved_ahead_and_plays()
+    {
+        using var host = new SchedulerHost();
+        var audio = host.Get<IAudioEngine>();
+        var started = new System.Collections.Concurrent.ConcurrentQueue<string>();
+        audio.TrackStarted += (_, e) => started.Enqueue(e.Item.Title);
+        var first = await host.TrackAsync("primeira.wav", 3000);
+        var jingle = await host.TrackAsync("vinheta.wav", 600);
+        var last = await host.TrackAsync("ultima.wav", 500);
+        host.Wav("pasta/da pasta.wav", 500);
+        using var lists = host.ListCommands();
+        var playlists = host.Get<IPlaylistRepository>();
+        var onAirId = (await playlists.GetOrCreateOnAirPlaylistAsync()).Id;
+        foreach (var track in new[] { first, jingle })
+            await playlists.AddItemAsync(new PlaylistItem { PlaylistId = onAirId, ItemType = PlaylistItemType.Track, TrackId = track.Id });
+        var folder = await lists.AddToListAsync(new ListCommand(ListCommandKind.PlayFolder, Path: Path.Combine(host.Dir, "pasta")));
+        await playlists.AddItemAsync(new PlaylistItem { PlaylistId = onAirId, ItemType = PlaylistItemType.Track, TrackId = last.Id });
+        audio.SetQueue(await host.OnAirItemsAsync());
+        await audio.PlayAsync();
+
+        // The folder line lies within the look-ahead time while the first item is still on air.
+        for (int i = 0; i < 40 && (await playlists.GetItemAsync(folder.Id))!.TrackId is null; i++) await Task.Delay(50);
+        Assert.Equal(("primeira", true), (audio.OnAir?.Title, (await playlists.GetItemAsync(folder.Id))!.TrackId is not null));
+        for (int i = 0; i < 100 && !started.Contains("ultima"); i++) await Task.Delay(50);
+        Assert.Equal(["primeira", "vinheta", "da pasta", "ultima"], started);
+    }
+
+    [Fact]
     public async Task Programming_engine_fills_the_on_air_list_from_the_default_clock()
     {
         using var host = new SchedulerHost();
