@@ -31,6 +31,7 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
     private Deck? _current;
     private readonly List<Deck> _outgoing = [];
     private readonly List<Deck> _retired = [];
+    private readonly List<Deck> _added = [];
     private int? _lastMainItemId;
     private int? _cuedNextId;
     private bool _noNext;
@@ -194,7 +195,9 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
 
             var fadeMs = _current is null || _paused ? 0 : _nextFadeMs;
             CancelFade();
-            Switch(item, injected is not null, fadeMs, completedNormally: false, now, events);
+            // Um arquivo que não abre é pulado, como em StartNext: segue o que vem depois dele.
+            if (!Switch(item, injected is not null, fadeMs, completedNormally: false, now, events))
+                StartNext(fadeMs, completedNormally: false, now, events);
         });
         return Task.CompletedTask;
     }
@@ -440,7 +443,8 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
             return;
 
         var next = ResolveNext(commit: false, out _);
-        var mixMs = MixMsFor(current.Item.Track!, next?.Item.Track);
+        // Um item curto dá a cada mixagem no máximo um terço do que tem: o meio dele toca inteiro.
+        var mixMs = Math.Min(MixMsFor(current.Item.Track!, next?.Item.Track), Math.Min(current.LengthMs, LengthMs(next?.Item.Track)) / 3);
         if (next is not null && mixMs > 0 && source.RemainingMs <= mixMs)
         {
             // A faixa mais curta que o crossfade mixa só no tempo que lhe resta.
@@ -470,6 +474,10 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
             return 0;
         return TrackNaming.OverlapMs(current.FilePath) ?? (current.FadeOutMs > 0 ? current.FadeOutMs : _crossfadeMs);
     }
+
+    /// <summary>Duração tocável de uma faixa ainda não aberta; sem duração conhecida, não limita.</summary>
+    private static int LengthMs(Track? track) =>
+        track is { DurationMs: > 0 } ? (track.CueOutMs ?? track.DurationMs) - track.CueInMs : int.MaxValue;
 
     private bool IsNoMix(Track track)
     {
@@ -571,6 +579,7 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
             return false;
         }
 
+        crossfadeMs = Math.Min(crossfadeMs, deck.LengthMs / 3);
         var old = _current;
         if (old is not null)
         {
@@ -590,7 +599,7 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
         if (deck.Gain < 1f)
             deck.Ramp = new Ramp(true, FadeCurve.EqualPower, now, crossfadeMs, 0f);
         deck.Source.VolumeProvider.Volume = deck.Gain * _duckGain;
-        _bus.AddInput(deck.Source.MixerInput);
+        _added.Add(deck);
         deck.Source.Output.IsPaused = false;
 
         _current = deck;
@@ -710,20 +719,22 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
 
     /// <summary>
     /// Muda o estado sob o lock; depois aplica os ganhos dos decks de uma vez (sob o lock do
-    /// barramento, para o mesmo buffer ver o par do crossfade), tira do barramento os decks que
-    /// saíram e dispara os eventos.
+    /// barramento, para o mesmo buffer ver o par do crossfade), põe no barramento os decks que
+    /// entraram, tira os que saíram e dispara os eventos.
     /// </summary>
     private void Run(Action<DateTime, List<Action>> change)
     {
         var events = new List<Action>();
         List<(Deck Deck, float Volume)> gains;
-        List<Deck> retired;
+        List<Deck> retired, added;
         lock (_lock)
         {
             change(DateTime.UtcNow, events);
             gains = _outgoing.Append(_current).OfType<Deck>().Select(d => (d, d.Gain * _duckGain)).ToList();
             retired = [.. _retired];
             _retired.Clear();
+            added = [.. _added];
+            _added.Clear();
         }
 
         lock (_bus.SyncRoot)
@@ -732,6 +743,8 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
                 deck.Source.VolumeProvider.Volume = volume;
         }
 
+        foreach (var deck in added)
+            _bus.AddInput(deck.Source.MixerInput);
         foreach (var deck in retired)
         {
             _bus.RemoveInput(deck.Source.MixerInput);
@@ -812,6 +825,8 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
         public DeckSampleSource Source { get; } = source;
         public PlaylistItem Item { get; } = item;
         public bool Injected { get; set; } = injected;
+        /// <summary>Duração tocável (do cue-in ao fim), medida ao abrir.</summary>
+        public int LengthMs { get; } = (int)source.RemainingMs;
         /// <summary>Ganho de fade do deck, sem o duck.</summary>
         public float Gain { get; set; }
         public Ramp? Ramp { get; set; }
