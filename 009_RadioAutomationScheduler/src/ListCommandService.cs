@@ -913,7 +913,7 @@ public sealed class ListCommandService : IListCommandService, IDisposable
         // it.
         if (await _settings.GetAsync("lista.permitir_executar") != "1")
         {
-            Message?.Invoke(this, "Executar programa pela lista está bloqueado. Libere em Configurações › Preferências, se confiar nesta lista.");
+            Message?.Invoke(this, "Executar programa pela lista está bloqueado. Libere em Configurações › Geral, se confiar nesta lista.");
             return;
         }
 
