@@ -47,9 +47,10 @@ public class ScheduledEventsTests
     }
 
     [Theory]
-    [InlineData(false)]
-    [InlineData(true)]
-    public async Task Hard_time_event_fades_the_item_on_air_plays_at_once_and_the_list_resumes(bool ownWindow)
+    [InlineData(false, true)]
+    [InlineData(true, true)]
+    [InlineData(false, false)]
+    public async Task Hard_time_event_fades_the_item_on_air_plays_at_once_and_the_list_resumes(bool ownWindow, bool opens)
     {
         using var host = new SchedulerHost();
         var audio = host.Get<IAudioEngine>();
@@ -59,9 +60,12 @@ public class ScheduledEventsTests
         audio.TrackStarted += (_, e) => log.Enqueue($"start {e.Item.TrackId}");
         audio.TrackEnded += (_, e) => { if (!e.CompletedNormally) log.Enqueue("cut"); };
         audio.InjectionFinished += (_, _) => log.Enqueue("window done");
+        audio.ErrorOccurred += (_, _) => log.Enqueue("error");
         var first = await host.TrackAsync("first.wav", 3000);
         var second = await host.TrackAsync("second.wav", 500);
         var hard = await host.TrackAsync("hard.wav", 500);
+        // A file that won't open is skipped, as the list skips one, and the list goes on.
+        if (!opens) File.WriteAllText(hard.FilePath, "not audio");
         var playlists = host.Get<IPlaylistRepository>();
         var onAirId = (await playlists.GetOrCreateOnAirPlaylistAsync()).Id;
         foreach (var track in new[] { first, second })
@@ -79,43 +83,9 @@ public class ScheduledEventsTests
         await engine.RunTickAsync();
         for (int i = 0; i < 100 && !log.Contains($"start {second.Id}"); i++) await Task.Delay(50);
 
-        Assert.Equal(ownWindow
-            ? [$"start {first.Id}", "cut", $"start {hard.Id}", "window done", $"start {second.Id}"]
+        Assert.Equal(!opens ? [$"start {first.Id}", "cut", "error", $"start {second.Id}"]
+            : ownWindow ? [$"start {first.Id}", "cut", $"start {hard.Id}", "window done", $"start {second.Id}"]
             : [$"start {first.Id}", "cut", $"start {hard.Id}", $"start {second.Id}"], log);
-    }
-
-    [Fact]
-    public async Task Hard_time_event_whose_file_does_not_open_is_skipped_and_the_list_goes_on()
-    {
-        using var host = new SchedulerHost();
-        var audio = host.Get<IAudioEngine>();
-        audio.ConfigureMixing(crossfadeMs: 200, fadeOutMs: 200, nextFadeMs: 200);
-        var engine = host.Get<SchedulerEngine>();
-        var log = new System.Collections.Concurrent.ConcurrentQueue<string>();
-        audio.TrackStarted += (_, e) => log.Enqueue($"start {e.Item.TrackId}");
-        audio.ErrorOccurred += (_, _) => log.Enqueue("error");
-        var first = await host.TrackAsync("first.wav", 3000);
-        var second = await host.TrackAsync("second.wav", 500);
-        var hard = await host.TrackAsync("hard.wav", 500);
-        File.WriteAllText(hard.FilePath, "not audio");
-        var playlists = host.Get<IPlaylistRepository>();
-        var onAirId = (await playlists.GetOrCreateOnAirPlaylistAsync()).Id;
-        foreach (var track in new[] { first, second })
-            await playlists.AddItemAsync(new PlaylistItem { PlaylistId = onAirId, ItemType = PlaylistItemType.Track, TrackId = track.Id });
-        await host.Get<ISettingsStore>().SetAsync(SchedulerEngine.EventFadeKey, "500");
-        var day = DateTime.Today.AddDays(1);
-        engine.Clock = () => day.AddHours(8);
-        var definition = Def("hard", hard.Id, SchedulerRecurrenceType.Daily, TimeSpan.FromHours(9));
-        definition.IsHardTime = true;
-        await engine.CreateDefinitionAsync(definition);
-        audio.SetQueue(await host.OnAirItemsAsync());
-        await audio.PlayAsync();
-
-        engine.Clock = () => day.AddHours(9);
-        await engine.RunTickAsync();
-        for (int i = 0; i < 40 && !log.Contains($"start {second.Id}"); i++) await Task.Delay(50);
-
-        Assert.Equal([$"start {first.Id}", "error", $"start {second.Id}"], log);
     }
 
     [Fact]
