@@ -66,13 +66,9 @@ public class LinkTests
         public event EventHandler<char>? DtmfDigitDetected { add { } remove { } }
     }
 
-    [Fact]
-    public async Task A_relay_ends_after_its_time_and_the_list_resumes()
+    /// <summary>A 20 s song alone on the on-air list, playing.</summary>
+    private static async Task<Track> PlayOneSongAsync(SchedulerHost host, IAudioEngine audio)
     {
-        var relay = new LocalRelay();
-        using var host = new SchedulerHost(s => s.AddSingleton<IWebRadioService>(relay));
-        var audio = host.Get<IAudioEngine>();
-        var engine = host.Get<SchedulerEngine>();
         var song = await host.TrackAsync("musica.wav", 20000);
         var playlists = host.Get<IPlaylistRepository>();
         await playlists.AddItemAsync(new PlaylistItem
@@ -82,6 +78,17 @@ public class LinkTests
         audio.SetQueue(await host.OnAirItemsAsync());
         await audio.PlayAsync();
         await Until(() => Task.FromResult(audio.IsPlaying));
+        return song;
+    }
+
+    [Fact]
+    public async Task A_relay_ends_after_its_time_and_the_list_resumes()
+    {
+        var relay = new LocalRelay();
+        using var host = new SchedulerHost(s => s.AddSingleton<IWebRadioService>(relay));
+        var audio = host.Get<IAudioEngine>();
+        var engine = host.Get<SchedulerEngine>();
+        var song = await PlayOneSongAsync(host, audio);
 
         Assert.True(await engine.StartRelayNowAsync("Rede", "http://127.0.0.1:9/aovivo", TimeSpan.FromSeconds(1)));
         Assert.True(relay.IsActive);
@@ -97,15 +104,7 @@ public class LinkTests
         using var host = new SchedulerHost();
         var audio = host.Get<IAudioEngine>();
         var engine = host.Get<SchedulerEngine>();
-        var song = await host.TrackAsync("musica.wav", 20000);
-        var playlists = host.Get<IPlaylistRepository>();
-        await playlists.AddItemAsync(new PlaylistItem
-        {
-            PlaylistId = (await playlists.GetOrCreateOnAirPlaylistAsync()).Id, ItemType = RadioAutomation.Core.Enums.PlaylistItemType.Track, TrackId = song.Id
-        });
-        audio.SetQueue(await host.OnAirItemsAsync());
-        await audio.PlayAsync();
-        await Until(() => Task.FromResult(audio.IsPlaying));
+        var song = await PlayOneSongAsync(host, audio);
         // The scheduler-signal source has no capture: the line never becomes active.
         host.Get<ILineInputService>().SetDevice("scheduler-relay");
 
