@@ -475,9 +475,10 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
         return TrackNaming.OverlapMs(current.FilePath) ?? (current.FadeOutMs > 0 ? current.FadeOutMs : _crossfadeMs);
     }
 
-    /// <summary>Duração tocável de uma faixa ainda não aberta; sem duração conhecida, não limita.</summary>
+    /// <summary>Duração tocável de uma faixa ainda não aberta; sem duração conhecida ou sem o arquivo
+    /// (será pulada), não limita.</summary>
     private static int LengthMs(Track? track) =>
-        track is { DurationMs: > 0 } ? (track.CueOutMs ?? track.DurationMs) - track.CueInMs : int.MaxValue;
+        track is { DurationMs: > 0 } && File.Exists(track.FilePath) ? (track.CueOutMs ?? track.DurationMs) - track.CueInMs : int.MaxValue;
 
     private bool IsNoMix(Track track)
     {

@@ -44,6 +44,24 @@ public class PlaybackEngineTests
     }
 
     [Fact]
+    public async Task Short_item_whose_file_is_gone_leaves_the_crossfade_around_it_whole()
+    {
+        using var rig = new AudioRig();
+        rig.Engine.ConfigureMixing(crossfadeMs: 1000, fadeOutMs: 200, nextFadeMs: 1000);
+        var missing = rig.Tone(2, 1, 0.5f, 0.5f);
+        File.Delete(missing.Track!.FilePath);
+        var stopTap = rig.RecordTap();
+        await rig.PlayAsync(rig.Tone(1, 3, 0.5f, 0f), missing, rig.Tone(3, 3, 0f, 0.5f));
+        await rig.WaitForLogAsync("start 3");
+        await Task.Delay(1200);
+        var frames = await stopTap();
+
+        Assert.Equal(["start 1", "end 1 ok", "start 3"], rig.Log);
+        var overlap = frames.Count(f => f.L > 0.01f && f.R > 0.01f);
+        Assert.True(overlap > 44100 / 2, $"overlap of {overlap} frames");
+    }
+
+    [Fact]
     public async Task Next_pause_and_stop_act_on_the_item_on_air()
     {
         using var rig = new AudioRig();
