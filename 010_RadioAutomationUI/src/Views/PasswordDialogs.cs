@@ -13,29 +13,14 @@ public static class PasswordDialogs
     public static string? Ask(Window? owner, string title, string label)
     {
         var box = new PasswordBox { Margin = new Thickness(0, 6, 0, 14), MinWidth = 320 };
-        var ok = new Button { Content = "OK", IsDefault = true, MinWidth = 90, Margin = new Thickness(0, 0, 8, 0) };
-        var cancel = new Button { Content = "Cancelar", IsCancel = true, MinWidth = 90 };
-
-        var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Right };
-        row.Children.Add(ok);
-        row.Children.Add(cancel);
+        var row = InputDialog.Buttons(out var ok);
 
         var panel = new StackPanel { Margin = new Thickness(18) };
         panel.Children.Add(new TextBlock { Text = label, TextWrapping = System.Windows.TextWrapping.Wrap, MaxWidth = 360 });
         panel.Children.Add(box);
         panel.Children.Add(row);
 
-        var window = new Window
-        {
-            Title = title,
-            Content = panel,
-            Owner = owner,
-            SizeToContent = SizeToContent.WidthAndHeight,
-            ResizeMode = ResizeMode.NoResize,
-            WindowStartupLocation = owner == null ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner,
-            ShowInTaskbar = false,
-        };
-        window.SourceInitialized += (_, _) => DarkTitleBarHelper.Apply(window);
+        var window = InputDialog.Shell(owner, title, panel);
         window.Loaded += (_, _) => box.Focus();
         // Cancel closes through IsCancel, which leaves DialogResult false, so the method returns
         // null and not an empty password.
