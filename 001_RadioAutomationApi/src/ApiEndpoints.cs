@@ -5,6 +5,7 @@ using RadioAutomation.Core.Interfaces;
 using RadioAutomation.Core.Models;
 using RadioAutomation.PadPro;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace RadioAutomation.Api;
 
@@ -13,6 +14,12 @@ namespace RadioAutomation.Api;
 /// </summary>
 public static class ApiEndpoints
 {
+    private static readonly JsonSerializerOptions RequestJsonOptions = new()
+    {
+        PropertyNameCaseInsensitive = true,
+        Converters = { new JsonStringEnumConverter() }
+    };
+
     public static void MapRadioAutomationApi(this IEndpointRouteBuilder endpoints)
     {
         var group = endpoints.MapGroup("/api")
@@ -40,7 +47,7 @@ public static class ApiEndpoints
             IPlaylistRepository repo,
             IAudioEngine engine) =>
         {
-            var requestBody = await JsonSerializer.DeserializeAsync<List<PlaylistItemDto>>(context.Request.Body);
+            var requestBody = await JsonSerializer.DeserializeAsync<List<PlaylistItemDto>>(context.Request.Body, RequestJsonOptions);
             if (requestBody is null || requestBody.Count == 0)
                 return Results.BadRequest("Lista de itens vazia.");
 
@@ -68,7 +75,7 @@ public static class ApiEndpoints
             HttpContext context,
             IScheduler scheduler) =>
         {
-            var dto = await JsonSerializer.DeserializeAsync<ScheduleItemDto>(context.Request.Body);
+            var dto = await JsonSerializer.DeserializeAsync<ScheduleItemDto>(context.Request.Body, RequestJsonOptions);
             if (dto is null)
                 return Results.BadRequest("Payload inválido.");
 
