@@ -24,6 +24,7 @@ public sealed class ProgrammerAuth
     private readonly ISettingsStore _settings;
     private readonly ConcurrentDictionary<string, DateTime> _sessions = new();
     private readonly ConcurrentDictionary<string, (int Count, DateTime LockoutUntil)> _attempts = new();
+    private readonly SemaphoreSlim _loginGate = new(1, 1);
 
     public ProgrammerAuth(ISettingsStore settings) => _settings = settings;
 
@@ -51,31 +52,39 @@ public sealed class ProgrammerAuth
     public async Task<string?> LoginAsync(string remote, string pin, Func<DateTime>? now = null)
     {
         var clock = now ?? (() => DateTime.UtcNow);
-        // A locked address is refused before any hash is computed, and the attempt does not extend
-        // the lockout.
-        if (_attempts.TryGetValue(remote, out var a) && a.LockoutUntil > clock())
-            return null;
+        await _loginGate.WaitAsync().ConfigureAwait(false);
+        try
+        {
+            // A locked address is refused before any hash is computed, and the attempt does not extend
+            // the lockout.
+            if (_attempts.TryGetValue(remote, out var a) && a.LockoutUntil > clock())
+                return null;
 
-        var hashB64 = await _settings.GetAsync(PinHashKey).ConfigureAwait(false);
-        var saltB64 = await _settings.GetAsync(PinSaltKey).ConfigureAwait(false);
-        // A login with no PIN set counts as a failure toward lockout.
-        if (string.IsNullOrEmpty(hashB64) || string.IsNullOrEmpty(saltB64) || pin is null)
-            return Fail(remote, clock);
+            var hashB64 = await _settings.GetAsync(PinHashKey).ConfigureAwait(false);
+            var saltB64 = await _settings.GetAsync(PinSaltKey).ConfigureAwait(false);
+            // A login with no PIN set counts as a failure toward lockout.
+            if (string.IsNullOrEmpty(hashB64) || string.IsNullOrEmpty(saltB64) || pin is null)
+                return Fail(remote, clock);
 
-        var expected = Convert.FromBase64String(hashB64);
-        var actual = Hash(pin, Convert.FromBase64String(saltB64));
-        // FixedTimeEquals keeps the comparison time from depending on how many leading bytes
-        // match.
-        if (!CryptographicOperations.FixedTimeEquals(expected, actual))
-            return Fail(remote, clock);
+            var expected = Convert.FromBase64String(hashB64);
+            var actual = Hash(pin, Convert.FromBase64String(saltB64));
+            // FixedTimeEquals keeps the comparison time from depending on how many leading bytes
+            // match.
+            if (!CryptographicOperations.FixedTimeEquals(expected, actual))
+                return Fail(remote, clock);
 
-        // A successful login clears the address's failure count.
-        _attempts.TryRemove(remote, out _);
-        // 32 random bytes become a 64-character hex token.
-        var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-        // Sessions last 12 hours from login and are not extended by use.
-        _sessions[token] = clock().Add(SessionLifetime);
-        return token;
+            // A successful login clears the address's failure count.
+            _attempts.TryRemove(remote, out _);
+            // 32 random bytes become a 64-character hex token.
+            var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
+            // Sessions last 12 hours from login and are not extended by use.
+            _sessions[token] = clock().Add(SessionLifetime);
+            return token;
+        }
+        finally
+        {
+            _loginGate.Release();
+        }
     }
 
     public bool IsLockedOut(string remote) =>
