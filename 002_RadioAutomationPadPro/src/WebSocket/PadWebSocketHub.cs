@@ -84,7 +84,7 @@ public sealed class PadWebSocketHub : IDisposable
 
         var tablet = new ConnectedTablet(device.DeviceId, device.ProfileId, device.Permissions, ws);
         // Keyed by device id: a second connection from the same device replaces the first entry,
-        // and the older connection's finally block then removes the newer one.
+        // and the older connection's finally block removes only its own entry.
         _connections[device.DeviceId] = tablet;
 
         try
@@ -100,7 +100,7 @@ public sealed class PadWebSocketHub : IDisposable
         {
             // Runs even when the snapshot send or read loop throws, so a dead socket never stays
             // in the broadcast set.
-            _connections.TryRemove(device.DeviceId, out _);
+            _connections.TryRemove(new KeyValuePair<string, ConnectedTablet>(device.DeviceId, tablet));
             if (ws.State == WebSocketState.Open || ws.State == WebSocketState.CloseReceived)
                 await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "Conexão encerrada", CancellationToken.None).ConfigureAwait(false);
         }
