@@ -142,6 +142,13 @@ public sealed class AudioWatchdogService : IDisposable
         bool trigger;
         lock (_lock)
         {
+            // While the player is not playing, the window keeps restarting, so a fresh start or
+            // resume gets the full window before it counts as stuck.
+            if (!_playbackEngine.IsPlaying)
+            {
+                _lastPositionChangeUtc = DateTime.UtcNow;
+            }
+
             // The flag keeps one stuck episode from skipping more than one item before the
             // position moves again.
             trigger = _playbackEngine.IsPlaying && (DateTime.UtcNow - _lastPositionChangeUtc) >= StuckDetectionWindow && !_stuckAlertRaised;
