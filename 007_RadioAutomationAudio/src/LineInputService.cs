@@ -102,6 +102,10 @@ public sealed class LineInputService : ILineInputService, IDisposable
         if (onAir && !UsesSchedulerSignal)
         {
             Start();
+            if (monitoring)
+            {
+                SetMonitoring(true);
+            }
         }
         else if (monitoring)
         {
