@@ -35,6 +35,7 @@ public class StreamingOutputService : IStreamingOutputService, IDisposable
 
     private StreamingSource? _activeSource;
     private int _reconnectAttemptsUsed;
+    private DateTime _onlineSinceUtc;
     private bool _stoppingIntentionally;
 
     public event EventHandler<StreamingStatusChangedEventArgs>? StatusChanged;
@@ -188,9 +189,9 @@ public class StreamingOutputService : IStreamingOutputService, IDisposable
         _pumpTask = PumpAudioAsync(channelReader, process, _lifetimeCts.Token);
 
         SetStatus(StreamingStatus.Online);
-        // A successful start resets the counter, so each later drop gets the full retry budget
-        // again.
-        _reconnectAttemptsUsed = 0;
+        // The start time is recorded, so a drop after the stream stayed up longer than the retry
+        // interval gets the full retry budget again.
+        _onlineSinceUtc = DateTime.UtcNow;
         Log.Information("Streaming de saída conectado a '{Name}' ({Host}:{Port}{Mount}).",
             source.Name, source.Host, source.Port, source.Mount);
     }
@@ -292,6 +293,11 @@ public class StreamingOutputService : IStreamingOutputService, IDisposable
         }
 
         // Reached only for the current process when no stop was requested.
+        var source = _activeSource;
+        if (source != null && DateTime.UtcNow - _onlineSinceUtc >= TimeSpan.FromSeconds(source.ReconnectIntervalSec))
+        {
+            _reconnectAttemptsUsed = 0;
+        }
         await HandleDisconnectAsync($"Processo ffmpeg encerrou inesperadamente (código {process.ExitCode}).");
     }
 
