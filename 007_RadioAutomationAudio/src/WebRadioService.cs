@@ -33,6 +33,8 @@ public sealed class WebRadioService : IWebRadioService, IDisposable
     private ISampleProvider? _mixerInput;
     private VolumeSampleProvider? _volume;
     private float _volumeValue = 1f;
+    // Incrementado a cada StartAsync; só a chamada mais recente pode ligar a retransmissão.
+    private int _startGeneration;
 
     // Monitoramento de sinais (DTMF) no áudio da rádio; o flag é volátil porque é lido
     // na thread de áudio do mixer.
@@ -105,6 +107,7 @@ public sealed class WebRadioService : IWebRadioService, IDisposable
     public async Task<bool> StartAsync(string url, string name)
     {
         // Any running relay is removed from the mix first, so only one relay input exists.
+        int generation = Interlocked.Increment(ref _startGeneration);
         Stop();
         LastError = null;
 
@@ -135,6 +138,12 @@ public sealed class WebRadioService : IWebRadioService, IDisposable
 
         lock (_lock)
         {
+            if (generation != Volatile.Read(ref _startGeneration))
+            {
+                // Outra StartAsync começou durante a abertura; esta desiste.
+                reader.Dispose();
+                return false;
+            }
             // Converted to the master format before the DTMF tap, so the detector's sample rate
             // matches the samples it receives.
             var atMasterFormat = buffer.ToSampleProvider().ToMasterFormat();
