@@ -256,9 +256,9 @@ public class MsGenerationService
                  sources.Where(s => s.TemplateId is not null).GroupBy(s => (s.TemplateId!.Value, s.Kind)))
         {
             var folders = group.Select(s => s.FolderPath).ToList();
-            // Template pools filter only by folder, not by kind, so an item of another kind under
-            // the same folder also lands in this group.
-            pools.ByTemplate[group.Key] = validInventory.Where(i => folders.Any(f => InFolder(i.FilePath, f))).ToList();
+            // Template pools filter by kind and by folder, so only items of the group's kind under
+            // these folders land in this group.
+            pools.ByTemplate[group.Key] = validInventory.Where(i => i.Kind == group.Key.Kind && folders.Any(f => InFolder(i.FilePath, f))).ToList();
         }
         return pools;
     }
