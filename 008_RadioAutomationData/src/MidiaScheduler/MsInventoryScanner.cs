@@ -112,6 +112,7 @@ public class MsInventoryScanner
                 try
                 {
                     info = new FileInfo(path);
+                    _ = info.Length; // lê os atributos aqui: arquivo que sumiu lança dentro do try
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
