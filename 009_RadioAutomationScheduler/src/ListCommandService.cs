@@ -1229,6 +1229,7 @@ public sealed class ListCommandService : IListCommandService, IDisposable
         // The file is parsed before anything is deleted, so a read or parse error leaves the
         // current definitions in place.
         var entries = EventsFile.Parse(json);
+        foreach (var entry in entries) _ = TimeSpan.Parse(entry.StartTime);
 
         if (replace)
         {
