@@ -88,7 +88,7 @@ public static class NewsFeedService
         // an empty list, not an error.
         var array = root.ValueKind == JsonValueKind.Array
             ? root
-            : root.TryGetProperty("feeds", out var feeds)
+            : root.ValueKind == JsonValueKind.Object && root.TryGetProperty("feeds", out var feeds)
                 ? feeds
                 : default;
         if (array.ValueKind != JsonValueKind.Array) return list;
