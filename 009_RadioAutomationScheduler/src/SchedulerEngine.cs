@@ -905,6 +905,8 @@ public sealed class SchedulerEngine : IScheduler, IDisposable
         var nextHour = occurrence.OccurrenceAt.AddMinutes(1);
         nextHour = new DateTime(nextHour.Year, nextHour.Month, nextHour.Day,
                                 nextHour.Hour, 0, 0, nextHour.Kind);
+        if (nextHour < occurrence.OccurrenceAt)
+            nextHour = nextHour.AddHours(1);
 
         // This shares the claim with the normal time announcement. Whichever fires first
         // for a given hour wins, and the other is marked Played without audio.
