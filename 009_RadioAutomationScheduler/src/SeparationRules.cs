@@ -65,7 +65,7 @@ public sealed class SeparationRules
     }
 
     public static string SeparatorsToText(IEnumerable<string> separators)
-        => string.Join(Environment.NewLine, separators.Select(s => s.Trim()));
+        => string.Join(Environment.NewLine, separators);
 
     /// Artista de uma faixa: tag Artist; sem ela, o prefixo de "Artista - Título"
     /// do nome do arquivo; sem nada, nenhum (não entra na regra de artista).
