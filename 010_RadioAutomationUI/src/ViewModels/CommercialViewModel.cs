@@ -345,9 +345,13 @@ public partial class CommercialViewModel : ObservableObject
             SpotSelectedTrack = track;
             SpotSelectedFileName = track.Title ?? SpotSelectedFileName;
         }
+        else
+        {
+            SpotSelectedTrack = null;
+        }
 
-        // If neither lookup found a track, SpotSelectedTrack keeps its previous value. A track
-        // picked earlier therefore stays selected, and the status message follows it.
+        // If neither lookup found a track, SpotSelectedTrack is cleared, so a track picked
+        // earlier does not stay selected, and the status message follows it.
         CampaignStatusText = SpotSelectedTrack is not null
             ? $"Arquivo selecionado: {SpotSelectedFileName}"
             : "Arquivo selecionado. Salve o contrato para importar.";
@@ -571,6 +575,7 @@ public partial class CommercialViewModel : ObservableObject
             CampaignFormWindows.Add(new TimeWindowRow { From = "08:00", To = "09:00" });
 
         // Fire-and-forget. It also clears the spot form once the spots arrive.
+        _editingSpot = null;
         _ = ReloadSpotsAsync(value.Id);
     }
 
@@ -875,10 +880,25 @@ public partial class CommercialViewModel : ObservableObject
         BlockInfoStatus = campaign.Active && campaign.EndDate >= DateTime.Today ? "Ativo" : "Encerrado";
 
         // Spots holds only the spots of the campaign last loaded into the form. For a different
-        // campaign the composition is empty, and the spots are loaded for next time.
+        // campaign the composition is loaded separately, without touching the form's spots.
         var campaignSpots = Spots.Where(s => s.CampaignId == campaign.Id).ToList();
+        AddToBlockComposition(campaignSpots);
+
+        if (!campaignSpots.Any())
+            _ = LoadBlockCompositionAsync(value, campaign.Id);
+    }
+
+    private async Task LoadBlockCompositionAsync(CommercialBlockEntry block, int campaignId)
+    {
+        var list = await _campaignRepository.GetSpotsAsync(campaignId);
+        if (ReferenceEquals(SelectedBlock, block) && BlockComposition.Count == 0)
+            AddToBlockComposition(list);
+    }
+
+    private void AddToBlockComposition(IEnumerable<CommercialSpot> spots)
+    {
         var order = 1;
-        foreach (var spot in campaignSpots)
+        foreach (var spot in spots)
         {
             BlockComposition.Add(new CommercialBlockSpot
             {
@@ -888,9 +908,6 @@ public partial class CommercialViewModel : ObservableObject
                 DurationText = FormatDuration(spot.Track?.DurationMs / 1000)
             });
         }
-
-        if (!campaignSpots.Any())
-            _ = ReloadSpotsAsync(campaign.Id);
     }
 
     [RelayCommand]
