@@ -288,7 +288,19 @@ public partial class SettingsViewModel : ObservableObject
 
         // Starts the load without awaiting it. Until it completes, the fields show their
         // initializer defaults.
-        _ = InitializeAsync();
+        _ = LoadSettingsAsync();
+    }
+
+    private bool _loadFailed;
+
+    private async Task LoadSettingsAsync()
+    {
+        try { await InitializeAsync(); }
+        catch (Exception ex)
+        {
+            _loadFailed = true;
+            StatusText = $"Não foi possível carregar as configurações: {ex.Message}";
+        }
     }
 
     private async Task InitializeAsync()
@@ -585,6 +597,11 @@ public partial class SettingsViewModel : ObservableObject
     [RelayCommand]
     private async Task Save()
     {
+        if (_loadFailed)
+        {
+            StatusText = "As configurações não foram carregadas; nada foi salvo. Feche e abra as Opções de novo.";
+            return;
+        }
         if (SelectedDevice != null)
         {
             _audioEngine.SetOutputDevice(SelectedDevice.DeviceId);
