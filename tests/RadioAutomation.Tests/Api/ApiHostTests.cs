@@ -181,6 +181,9 @@ public sealed class ApiHostTests : IAsyncLifetime
 
         var body = new StringContent($"[{{\"ItemType\":{(int)PlaylistItemType.Track},\"TrackId\":{track!.Id}}}]", Encoding.UTF8, "application/json");
         Assert.Equal(HttpStatusCode.OK, (await _http.PostAsync("/api/playlist", body)).StatusCode);
+        // The API's own camelCase names and enum names are read too; this list replaces the first.
+        body = new StringContent($"[{{\"itemType\":\"Track\",\"trackId\":{track.Id}}}]", Encoding.UTF8, "application/json");
+        Assert.Equal(HttpStatusCode.OK, (await _http.PostAsync("/api/playlist", body)).StatusCode);
 
         var engine = _provider.GetRequiredService<IAudioEngine>();
         await engine.PlayAsync();
@@ -248,8 +251,9 @@ public sealed class ApiHostTests : IAsyncLifetime
             new { label = "Vinheta", actionType = "PlayCart", targetId = cartId });
         Assert.Equal(HttpStatusCode.OK, bound.StatusCode);
 
+        var socketUri = new Uri($"ws://127.0.0.1:{_port}/pad/ws?token={Uri.EscapeDataString(token!)}");
         using var ws = new ClientWebSocket();
-        await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{_port}/pad/ws?token={Uri.EscapeDataString(token!)}"), CancellationToken.None);
+        await ws.ConnectAsync(socketUri, CancellationToken.None);
         var snapshot = (await Receive(ws, "SNAPSHOT")).GetProperty("payload");
         Assert.Equal("b1", snapshot.GetProperty("banks")[0].GetProperty("buttons")[0].GetProperty("buttonId").GetString());
         Assert.Contains(snapshot.GetProperty("channels").EnumerateArray(), c => c.GetProperty("sourceRef").GetString() == "master");
@@ -260,8 +264,13 @@ public sealed class ApiHostTests : IAsyncLifetime
         while ((await Receive(ws, "BUTTON_STATE_CHANGED")).GetProperty("payload").GetProperty("state").GetString() != "confirmed") { }
         Assert.True(_provider.GetRequiredService<ICartPlaybackController>().IsPlaying(cartId));
 
-        await Send(ws, new { type = "SET_CHANNEL_VOLUME", profileId = "default", channelId = "ch8", channelPayload = new { volume = 0.4 } });
-        await Receive(ws, "MIXER_CHANGED");
+        // The tablet reconnects before its first connection ends; the newer one keeps the broadcasts.
+        using var again = new ClientWebSocket();
+        await again.ConnectAsync(socketUri, CancellationToken.None);
+        await Receive(again, "SNAPSHOT");
+        await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+        await Send(again, new { type = "SET_CHANNEL_VOLUME", profileId = "default", channelId = "ch8", channelPayload = new { volume = 0.4 } });
+        await Receive(again, "MIXER_CHANGED");
         Assert.Equal(0.4f, _provider.GetRequiredService<IAudioEngine>().MasterVolume, 3);
     }
 
