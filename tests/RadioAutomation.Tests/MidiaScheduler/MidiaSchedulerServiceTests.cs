@@ -108,6 +108,17 @@ public class MidiaSchedulerServiceTests
     }
 
     [Fact]
+    public void TemplatePoolHoldsOnlyItsOwnKindUnderItsFolder()
+    {
+        var pools = MsGenerationService.BuildPools(
+            [new MsSource { Kind = MsSourceKind.Entry, TemplateId = 7, FolderPath = "/acervo/vinhetas" }],
+            [new MsInventoryItem { FilePath = "/acervo/vinhetas/abertura.wav", Kind = MsSourceKind.Entry },
+             new MsInventoryItem { FilePath = "/acervo/vinhetas/musicas/canção.wav", Kind = MsSourceKind.Music }]);
+
+        Assert.Equal(["/acervo/vinhetas/abertura.wav"], pools.ByTemplate[(7, MsSourceKind.Entry)].Select(i => i.FilePath));
+    }
+
+    [Fact]
     public async Task GridIsDeliveredToTheExchangeFolderWithTheStudioPaths()
     {
         using var host = new MsHost();

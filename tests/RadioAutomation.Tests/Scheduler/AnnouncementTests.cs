@@ -91,6 +91,36 @@ public class AnnouncementTests
         Assert.Equal(2, (await host.OnAirItemsAsync()).Count);
     }
 
+    [Fact]
+    public async Task Announcement_before_the_hour_set_at_minute_50_speaks_the_next_hour()
+    {
+        using var host = new SchedulerHost();
+        host.Wav("hora/HRS09.wav", 800);
+        host.Wav("hora/HRS10.wav", 800);
+        var engine = host.Get<SchedulerEngine>();
+        var day = DateTime.Today.AddDays(1);
+        engine.Clock = () => day.AddHours(8);
+        engine.HoraCertaDefaultFolder = () => Path.Combine(host.Dir, "hora");
+        await engine.CreateDefinitionAsync(new SchedulerDefinition
+        {
+            Name = "antes da hora", ItemType = SchedulerItemType.Command, RecurrenceType = SchedulerRecurrenceType.Daily,
+            TargetPayload = SchedulerCommandPayload.Build(SchedulerCommand.HoraCertaAntes),
+            StartTime = new TimeSpan(9, 50, 0), Priority = 50, Enabled = true
+        });
+
+        // Due since 09:50 and ticked two seconds before 10:00, so the wait for the hour is short.
+        engine.Clock = () => day.AddHours(10).AddSeconds(-2);
+        await engine.RunTickAsync();
+
+        IReadOnlyList<PlaylistItem> items = [];
+        for (var i = 0; i < 50 && items.Count == 0; i++)
+        {
+            await Task.Delay(100);
+            items = await host.OnAirItemsAsync();
+        }
+        Assert.Equal("HRS10", Path.GetFileNameWithoutExtension(Assert.Single(items).Track!.FilePath));
+    }
+
     [Theory]
     [InlineData("HRS10_O,HRS10,MIN15,TIME_JINGLE", 10, 0, "TIME_JINGLE,HRS10_O")]
     [InlineData("HRS10_O,HRS10,MIN15,TIME_JINGLE", 10, 15, "TIME_JINGLE,HRS10,MIN15")]

@@ -1,6 +1,7 @@
 using RadioAutomation.Core.Enums;
 using RadioAutomation.Core.Interfaces;
 using RadioAutomation.Core.Models;
+using RadioAutomation.Scheduler;
 
 namespace RadioAutomation.Tests.Scheduler;
 
@@ -36,6 +37,19 @@ public class ListAndProgrammingTests
         // The folder command keeps its line and gets the track; the category command becomes the track.
         Assert.Equal((folderItem.Id, freeFile), (items[0].Id, items[0].Track!.FilePath));
         Assert.Equal((PlaylistItemType.Track, free.Id), (items[1].ItemType, items[1].TrackId!.Value));
+    }
+
+    [Fact]
+    public void Separators_saved_as_text_split_the_same_artists()
+    {
+        // As the settings window saves the default list and the scheduler loads it back.
+        var rules = new SeparationRules
+        {
+            Separators = SeparationRules.ParseSeparators(SeparationRules.SeparatorsToText(SeparationRules.DefaultSeparators)),
+        };
+
+        Assert.Equal(["ac/dc"], rules.ArtistsOf("AC/DC", "x.wav"));
+        Assert.Equal(["ana", "bia"], rules.ArtistsOf("Ana & Bia", "x.wav"));
     }
 
     [Fact]

@@ -89,6 +89,26 @@ public class ScheduledEventsTests
     }
 
     [Fact]
+    public async Task Events_file_replaces_the_events_and_one_with_a_bad_time_changes_nothing()
+    {
+        using var host = new SchedulerHost();
+        var engine = host.Get<SchedulerEngine>();
+        var jingle = await host.TrackAsync("vinheta.wav");
+        await engine.CreateDefinitionAsync(Def("vinheta", jingle.Id, SchedulerRecurrenceType.Daily, TimeSpan.FromHours(10)));
+        var lists = host.ListCommands();
+        var file = Path.Combine(host.Dir, "grade.eventos");
+        await lists.ExportEventsAsync(file);
+        await engine.CreateDefinitionAsync(Def("extra", jingle.Id, SchedulerRecurrenceType.Daily, TimeSpan.FromHours(11)));
+
+        Assert.Equal(1, await lists.ImportEventsAsync(file, replace: true));
+        Assert.Equal(["vinheta"], (await engine.GetDefinitionsAsync()).Select(d => d.Name));
+
+        await File.WriteAllTextAsync(file, (await File.ReadAllTextAsync(file)).Replace("10:00:00", "dez horas"));
+        await Assert.ThrowsAsync<FormatException>(() => lists.ImportEventsAsync(file, replace: true));
+        Assert.Equal(["vinheta"], (await engine.GetDefinitionsAsync()).Select(d => d.Name));
+    }
+
+    [Fact]
     public void Every_recurrence_type_other_code_creates_resolves_to_a_strategy()
     {
         foreach (var type in Enum.GetValues<SchedulerRecurrenceType>())
