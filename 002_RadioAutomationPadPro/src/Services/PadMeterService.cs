@@ -89,15 +89,13 @@ public sealed class PadMeterService : BackgroundService
 
         try
         {
-            (float pL, float pR) = _engine.ReadPeakLevels();
-            peakL = pL; peakR = pR;
+            (peakL, peakR) = _engine.ReadPeakLevels();
         }
         catch { }
 
         try
         {
-            (float rL, float rR) = _engine.ReadRmsLevels();
-            rmsL = rL; rmsR = rR;
+            (rmsL, rmsR) = _engine.ReadRmsLevels();
         }
         catch { }
 

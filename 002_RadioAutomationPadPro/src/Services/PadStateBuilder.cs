@@ -47,7 +47,7 @@ public sealed class PadStateBuilder
 
         var channelDtos = channels.Select(ch => BuildChannelDto(ch)).ToList();
 
-        var snapshot = new SnapshotPayload
+        return new SnapshotPayload
         {
             ProfileId       = profileId,
             LayoutRevision  = revision,
@@ -81,8 +81,6 @@ public sealed class PadStateBuilder
             MeterR          = peakR,
             ServerTimeMs    = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds(),
         };
-
-        return snapshot;
     }
 
     private static ChannelStateDto BuildChannelDto(PadChannel ch) => new()
