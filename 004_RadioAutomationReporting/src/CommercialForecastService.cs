@@ -43,12 +43,11 @@ public class CommercialForecastService
 
             // Spots temporários (`IsTemporary`) não entram na previsão; o realizado conta o que tocou.
             var campaignSpots = await _campaignRepository.GetSpotsAsync(campaign.Id);
-            // Despite the name, this is insertions per day summed over the permanent spots, e.g.
-            // spots of 3 and 2 give 5.
-            var spotsPerWeek = campaignSpots.Where(s => !s.IsTemporary).Sum(s => s.InsertionsPerDay);
+            // Insertions per day summed over the permanent spots, e.g. spots of 3 and 2 give 5.
+            var forecastPerDay = campaignSpots.Where(s => !s.IsTemporary).Sum(s => s.InsertionsPerDay);
 
             // For example, 5 insertions per day over 12 active days gives a forecast of 60.
-            var forecastTotal = spotsPerWeek * activeDays;
+            var forecastTotal = forecastPerDay * activeDays;
             // Campaigns with no logs leave realized at 0. Logs count over the whole requested
             // period, not only the clipped effective range.
             logsByCampaign.TryGetValue(campaign.Id, out var realized);
@@ -62,7 +61,7 @@ public class CommercialForecastService
                 PeriodFrom = effectiveFrom,
                 PeriodTo = effectiveTo,
                 ActiveDays = activeDays,
-                ForecastPerDay = spotsPerWeek,
+                ForecastPerDay = forecastPerDay,
                 ForecastTotal = forecastTotal,
                 Contracted = campaign.InsertionsContractedTotal,
                 Realized = realized,
