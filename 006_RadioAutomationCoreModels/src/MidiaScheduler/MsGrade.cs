@@ -41,14 +41,14 @@ public sealed class MsNaturalComparer : IComparer<string>
         {
             if (char.IsDigit(x[i]) && char.IsDigit(y[j]))
             {
-                int is0 = i, js0 = j;
+                int xDigitStart = i, yDigitStart = j;
                 while (i < x.Length && char.IsDigit(x[i])) i++;
                 while (j < y.Length && char.IsDigit(y[j])) j++;
                 // Leading zeros are ignored, so "007" equals "7". After that, a longer digit run
                 // is the larger number, which avoids overflow when parsing. For example, "track2"
                 // sorts before "track10".
-                string a = x[is0..i].TrimStart('0');
-                string b = y[js0..j].TrimStart('0');
+                string a = x[xDigitStart..i].TrimStart('0');
+                string b = y[yDigitStart..j].TrimStart('0');
                 int result = a.Length == b.Length ? string.CompareOrdinal(a, b) : a.Length.CompareTo(b.Length);
                 // Equal numbers, such as "01" and "1", carry on to the next character rather than
                 // deciding the order.
