@@ -11,7 +11,7 @@ public sealed class EndOfSongDetector
     /// <summary>
     /// This gate's own 0.003 level is separate from _threshold, which is passed on each call.
     /// </summary>
-    private readonly SilenceGate _gate = new(0.003f);
+    private readonly SilenceGate _gate = new(SilenceGate.DefaultThreshold);
 
     /// <param name="threshold">Nível de áudio (pico normalizado) que conta como som presente.</param>
     public EndOfSongDetector(float threshold = 0.01f)
