@@ -14,11 +14,11 @@ public sealed class AuxiliaryPlayers : IDisposable
     /// <summary>
     /// Slots and players share the index: slot i drives player i, always exactly four.
     /// </summary>
-    private readonly PreviewPlayer[] _players = Enumerable.Range(0, 4).Select(_ => new PreviewPlayer()).ToArray();
+    private readonly PreviewPlayer[] _players = Enumerable.Range(0, AuxPlayerSlot.Count).Select(_ => new PreviewPlayer()).ToArray();
     /// <summary>
     /// Slots start empty with volume 100, so Toggle reports a missing file until Configure runs.
     /// </summary>
-    private AuxPlayerSlot[] _slots = Enumerable.Range(0, 4).Select(_ => new AuxPlayerSlot("", null, 100)).ToArray();
+    private AuxPlayerSlot[] _slots = Enumerable.Range(0, AuxPlayerSlot.Count).Select(_ => new AuxPlayerSlot("", null, 100)).ToArray();
 
     public AuxiliaryPlayers()
     {
@@ -35,7 +35,7 @@ public sealed class AuxiliaryPlayers : IDisposable
     public void Configure(IReadOnlyList<AuxPlayerSlot> slots)
     {
         // A shorter list only reconfigures the first entries; extra entries past four are ignored.
-        for (var i = 0; i < 4 && i < slots.Count; i++)
+        for (var i = 0; i < AuxPlayerSlot.Count && i < slots.Count; i++)
         {
             var slot = slots[i];
             // The device is reopened only when it changes, so a volume-only change does not
@@ -97,7 +97,7 @@ public sealed class AuxiliaryPlayers : IDisposable
         }
     }
 
-    private static bool Valid(int index) => index is >= 0 and < 4;
+    private static bool Valid(int index) => index is >= 0 and < AuxPlayerSlot.Count;
 
     public void Dispose()
     {
