@@ -262,12 +262,12 @@ public sealed class PlaybackEngine : IAudioEngine, IDisposable
         }
     }
 
-    public void RequestDuck(float duckDb, int fadeToMs = 300, int releaseMs = 500)
+    public void RequestDuck(float targetVolume, int fadeToMs = 300, int releaseMs = 500)
     {
-        // duckDb é o volume alvo da música, de 0 a 1.
+        // targetVolume é o volume alvo da música, de 0 a 1.
         Run((now, _) =>
         {
-            StartDuckRamp(Math.Clamp(duckDb, 0f, 1f), fadeToMs, now);
+            StartDuckRamp(Math.Clamp(targetVolume, 0f, 1f), fadeToMs, now);
             _duckReleaseMs = releaseMs;
             _isDucked = true;
         });

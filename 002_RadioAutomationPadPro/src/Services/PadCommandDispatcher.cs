@@ -74,7 +74,7 @@ public sealed class PadCommandDispatcher
                 break;
 
             case PadCommandType.START_VOICE_FADE:
-                _engine.RequestDuck(duckDb: 0.2f, fadeToMs: 300, releaseMs: 500);
+                _engine.RequestDuck(targetVolume: 0.2f, fadeToMs: 300, releaseMs: 500);
                 _hub.EnqueueEvent(PadEvent.Ok(PadEventType.MIXER_CHANGED, new { VoiceActive = true }));
                 break;
 
@@ -250,7 +250,7 @@ public sealed class PadCommandDispatcher
                 break;
 
             case PadActionType.Duck:
-                _engine.RequestDuck(duckDb: binding.GainDb.HasValue ? binding.GainDb.Value / 100f : 0.2f);
+                _engine.RequestDuck(targetVolume: binding.GainDb.HasValue ? binding.GainDb.Value / 100f : 0.2f);
                 break;
 
             case PadActionType.ReleaseDuck:

@@ -26,7 +26,7 @@ public interface IAudioEngine
     void SetQueue(IReadOnlyList<PlaylistItem> items);
     void SetNext(int playlistItemId);
     void RequestNoNext();
-    void RequestDuck(float duckDb, int fadeToMs = 300, int releaseMs = 500);
+    void RequestDuck(float targetVolume, int fadeToMs = 300, int releaseMs = 500);
     void ReleaseDuck();
     void RequestFadeOut(int? fadeMs = null);
     void SeekTo(TimeSpan position);
