@@ -3,7 +3,7 @@ using RadioAutomation.Core.Models.MidiaScheduler;
 using RadioAutomation.Core.Services.MidiaScheduler;
 namespace RadioAutomation.Data.MidiaScheduler;
 
-/// <summary>Orquestra inventário → geração → gravação → exportação (MEN-9).</summary>
+/// <summary>Orquestra inventário → geração → gravação → exportação.</summary>
 public class MsGenerationService
 {
     private readonly IMidiaSchedulerRepository _repository;
@@ -122,7 +122,7 @@ public class MsGenerationService
         return outcome;
     }
 
-    /// <summary>O contexto do calendário para gerar o período: eventos, modelos e áudios abertos (MEN-14).</summary>
+    /// <summary>O contexto do calendário para gerar o período: eventos, modelos e áudios abertos.</summary>
     /// <param name="inventory">Se o chamador já leu o acervo, para não ler duas vezes; sem ele, lê agora.</param>
     public async Task<MsEventContext> BuildEventContextAsync(DateOnly firstDay, int days,
         IReadOnlyList<MsInventoryItem>? inventory = null, IProgress<string>? progress = null)
@@ -149,7 +149,7 @@ public class MsGenerationService
         return context;
     }
 
-    /// <summary>Entrega o automático sob demanda (MEN-16), na mesma pasta da grade.
+    /// <summary>Entrega o automático sob demanda, na mesma pasta da grade.
     /// Devolve o motivo da falha para o chamador mostrar, ou nulo quando entregou.</summary>
     public async Task<string?> ExportAutopilotAsync()
     {
@@ -203,7 +203,7 @@ public class MsGenerationService
         return (exported, null);
     }
 
-    /// <summary>A cópia que vai para o Studio, com os caminhos do Mídia Rádio (MEN-5).</summary>
+    /// <summary>A cópia que vai para o Studio, com os caminhos do Mídia Rádio.</summary>
     public static MsGradeFile ForStudio(MsGradeFile grade, IReadOnlyList<MsPathMapping> mappings)
     {
         // With no valid mapping the same instance is returned, not a copy; callers must not change
@@ -235,7 +235,7 @@ public class MsGenerationService
 
     public Task<MsGradeFile?> GetGridAsync(DateOnly day) => _store.GetGridAsync(day);
 
-    /* ---------------- Áudios e prefixos (MEN-13) ---------------- */
+    /* ---------------- Áudios e prefixos ---------------- */
 
     /// <summary>Divide o acervo nos grupos que a grade usa, a partir das regras das fontes cadastradas.</summary>
     public static MsPools BuildPools(IReadOnlyList<MsSource> sources, IReadOnlyList<MsInventoryItem> inventory)
