@@ -31,7 +31,7 @@ public class MsExchangeStore
     public Task WriteGradeAsync(string folder, MsGradeFile grade)
     {
         // Every write stamps version 1, overwriting whatever the caller set.
-        grade.FormatVersion = 1;
+        grade.FormatVersion = MsGradeFile.CurrentFormatVersion;
         // GeneratedAt is kept when already set and only filled in if left at the default value.
         if (grade.GeneratedAt == default) grade.GeneratedAt = DateTime.Now;
         return WriteAtomicAsync(folder, MsGradeFile.FileName(grade.Date), JsonSerializer.Serialize(grade, Json));
@@ -54,7 +54,7 @@ public class MsExchangeStore
         if (grade is null) throw new MsExchangeException($"A grade de {date:dd/MM/yyyy} está vazia.");
         // Newer format versions are refused rather than read partially; version 1 and lower are
         // accepted.
-        if (grade.FormatVersion > 1)
+        if (grade.FormatVersion > MsGradeFile.CurrentFormatVersion)
             throw new MsExchangeException(
                 $"A grade de {date:dd/MM/yyyy} foi feita por uma versão mais nova do Mídia Scheduler. Atualize o Mídia Rádio Studio.");
         // The name and content must agree; a copied or renamed file with another date inside is
