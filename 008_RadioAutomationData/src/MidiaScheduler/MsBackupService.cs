@@ -215,7 +215,7 @@ public class MsBackupService
             // Conexões ociosas poderiam reabrir arquivos antigos do WAL.
             SqliteConnection.ClearAllPools();
             // Runs after the restore so an older copy gets any migrations it lacks.
-            new MigrationRunner(_connectionFactory, "MsMigrations").ApplyPendingMigrations();
+            new MigrationRunner(_connectionFactory, MigrationRunner.MidiaSchedulerMigrations).ApplyPendingMigrations();
         });
 
         return safety;
