@@ -98,12 +98,12 @@ public class MsExchangeStore
     public Task WriteStatusAsync(string folder, MsStudioStatus status)
     {
         if (status.UpdatedAt == default) status.UpdatedAt = DateTime.Now;
-        return WriteAtomicAsync(folder, "status.json", JsonSerializer.Serialize(status, Json));
+        return WriteAtomicAsync(folder, MsStudioStatus.FileName, JsonSerializer.Serialize(status, Json));
     }
 
     public async Task<MsStudioStatus?> ReadStatusAsync(string folder)
     {
-        var content = await ReadSharedAsync(Path.Combine(folder, "status.json"));
+        var content = await ReadSharedAsync(Path.Combine(folder, MsStudioStatus.FileName));
         if (content is null) return null;
         // A status file caught mid-replace or corrupt reads as null instead of an error.
         try { return JsonSerializer.Deserialize<MsStudioStatus>(content, Json); }
@@ -118,12 +118,12 @@ public class MsExchangeStore
         // UpdatedAt is always overwritten with the current time, unlike status where a set value
         // is kept.
         autopilot.UpdatedAt = DateTime.Now;
-        return WriteAtomicAsync(folder, "piloto.json", JsonSerializer.Serialize(autopilot, Json));
+        return WriteAtomicAsync(folder, MsAutopilotFile.FileName, JsonSerializer.Serialize(autopilot, Json));
     }
 
     public async Task<MsAutopilotFile?> ReadAutopilotAsync(string folder)
     {
-        var content = await ReadSharedAsync(Path.Combine(folder, "piloto.json"));
+        var content = await ReadSharedAsync(Path.Combine(folder, MsAutopilotFile.FileName));
         if (content is null) return null;
         try { return JsonSerializer.Deserialize<MsAutopilotFile>(content, Json); }
         catch (JsonException) { return null; }
