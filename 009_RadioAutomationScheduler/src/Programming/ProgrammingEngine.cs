@@ -5,7 +5,7 @@ using RadioAutomation.Core.Models;
 namespace RadioAutomation.Scheduler.Programming;
 
 /// <summary>
-/// Programming engine (§14.4).
+/// Programming engine.
 ///
 /// Each grid hour is filled, at the moment it enters the window, from the clock
 /// of the program that covers it — or, when no program covers that hour, from the
@@ -107,7 +107,7 @@ public sealed class ProgrammingEngine : IProgrammingService
 
     /// <summary>
     /// Builds the programming the planner would produce from `from` for the
-    /// given span, without touching the playlist (the §14.3 preview).
+    /// given span, without touching the playlist.
     /// </summary>
     public async Task<IReadOnlyList<PlannedItem>> PreviewAsync(DateTime from, TimeSpan span)
     {
@@ -161,9 +161,9 @@ public sealed class ProgrammingEngine : IProgrammingService
 
     /// <summary>
     /// Keeps the pending part of the playlist programmed at least
-    /// <paramref name="minimumAhead"/> beyond what is already committed
-    /// (§14.4, §14.5). The commitment includes the remainder of the track that
-    /// is on the air (§7.5.6), because new items only start after it ends. It
+    /// <paramref name="minimumAhead"/> beyond what is already committed.
+    /// The commitment includes the remainder of the track that
+    /// is on the air, because new items only start after it ends. It
     /// does nothing while an "Automação mínima" marker is pending and honors the
     /// temporary suspension. Returns how many planned items were appended this pass.
     /// </summary>
@@ -181,7 +181,7 @@ public sealed class ProgrammingEngine : IProgrammingService
         await _fillLock.WaitAsync();
         try
         {
-            // Automação mínima pause marker (§7.5.6): manual insertions further
+            // Automação mínima pause marker: manual insertions further
             // down the list must not stop the filling by themselves.
             var playlist = await _playlistRepository.GetOrCreateOnAirPlaylistAsync();
             var autoVinhetas = ListCommandService.PickVinhetasFolder(null);
@@ -215,7 +215,7 @@ public sealed class ProgrammingEngine : IProgrammingService
                 committed += onAir.Remaining;
             }
 
-            // Explicit exclusions (§15.1): tracks whose Categoria é Exclusão are
+            // Explicit exclusions: tracks whose Categoria é Exclusão are
             // never auto-filled. The insertion dialogue still allows them.
             var exclusions = _categories is null
                 ? new HashSet<int>()
@@ -254,7 +254,7 @@ public sealed class ProgrammingEngine : IProgrammingService
                 {
                     // Category slots are inserted as UNRESOLVED: the real track
                     // is only chosen when the console is about to play them and
-                    // reflects what actually went on the air (§14.4). The new
+                    // reflects what actually went on the air. The new
                     // item is added through the backend, not the console, so it
                     // is not flagged as a manual insertion.
                     await _playlistRepository.AddItemAsync(new PlaylistItem
@@ -280,7 +280,7 @@ public sealed class ProgrammingEngine : IProgrammingService
                 else if (planned.SlotKind is ClockItemKind.Folder && planned.SlotFolderPath is { } folder)
                 {
                     // Folder slots likewise resolve at execution time, one file
-                    // from the folder (§15.2) — not a pre-baked track.
+                    // from the folder — not a pre-baked track.
                     await _playlistRepository.AddItemAsync(new PlaylistItem
                     {
                         PlaylistId = playlist.Id,
@@ -314,8 +314,8 @@ public sealed class ProgrammingEngine : IProgrammingService
                 appended++;
             }
 
-            // Hand AudioEngine the new queue so the runup has 5 items loaded
-            // (§20.7). Without this the runup only ever sees whatever the
+            // Hand AudioEngine the new queue so the runup has 5 items loaded.
+            // Without this the runup only ever sees whatever the
             // planner managed to gather at start-up.
             if (appended > 0)
             {
@@ -421,7 +421,7 @@ public sealed class ProgrammingEngine : IProgrammingService
         };
 
     /// <summary>"Hora certa": the recorded file for the hour being programmed.
-    /// Missing files are skipped silently by the walk (§6.2).</summary>
+    /// Missing files are skipped silently by the walk.</summary>
     private async Task<Track?> PickHoraCertaAsync(DateTime at)
     {
         var folder = MediaFolders.PathOf("Hora_Certa", null);
@@ -443,7 +443,7 @@ public sealed class ProgrammingEngine : IProgrammingService
     }
 
     /// <summary>
-    /// Weather jingles (§15.5): reads the current temperature and imports the
+    /// Weather jingles: reads the current temperature and imports the
     /// file the temperature service resolves for it. Null when either step
     /// fails, which skips the slot silently.
     /// </summary>
@@ -543,7 +543,7 @@ public sealed class ProgrammingEngine : IProgrammingService
     /// <summary>Random file from a folder, recursive over subfolders, skipping
     /// the files this folder handed out recently until none is left.
     /// Returns null when the folder is missing or holds no file, which makes
-    /// the walk move to the next slot without blocking (§6.2).</summary>
+    /// the walk move to the next slot without blocking.</summary>
     private async Task<Track?> PickFromFolderAsync(string? folder, RotationState state)
     {
         if (string.IsNullOrWhiteSpace(folder) || !Directory.Exists(folder))
@@ -599,7 +599,7 @@ public sealed class ProgrammingEngine : IProgrammingService
     // ---------------------------------------------------------------- helpers
 
     /// <summary>
-    /// §15.1 rotation seed: playlist tracks played earlier today (typically the
+    /// Rotation seed: playlist tracks played earlier today (typically the
     /// morning automation) must not replay the same songs.
     /// </summary>
     private async Task SeedFromPlaylistAsync()
