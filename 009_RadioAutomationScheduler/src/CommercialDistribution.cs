@@ -19,7 +19,7 @@ public static class CommercialDistribution
         // floored to 1 and 3; the larger remainder goes to the first window, giving 2 and 3.
         var totalMinutes = wins.Sum(w => (w.To - w.From).TotalMinutes);
         var exact = wins.Select(w =>
-            (double)insertionsPerDay * (w.To - w.From).TotalMinutes / totalMinutes).ToArray();
+            insertionsPerDay * (w.To - w.From).TotalMinutes / totalMinutes).ToArray();
         var counts = exact.Select(e => (int)Math.Floor(e)).ToArray();
 
         var allocated = counts.Sum();

@@ -530,7 +530,7 @@ public sealed class ProgrammingEngine : IProgrammingService
                 || !unplayedByArtist.TryGetValue(t.Artist.Trim(), out var unplayed)
                     ? 1
                     : unplayed)
-            .ThenBy(t => (DateTime?)t.LastPlayedAt ?? DateTime.MinValue)
+            .ThenBy(t => t.LastPlayedAt ?? DateTime.MinValue)
             .ToList();
 
         // Pick randomly among the leading quarter (at least three) so ties
