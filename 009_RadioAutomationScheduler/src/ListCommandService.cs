@@ -582,9 +582,7 @@ public sealed class ListCommandService : IListCommandService, IDisposable
             var target = await _playlists.GetItemAsync(commandItemId);
             if (target == null) return null;
 
-            // Only the Id of this stub playlist is used below.
-            var playlist = new Playlist { Id = target.PlaylistId };
-            var items = (await _playlists.GetItemsAsync(playlist.Id)).ToList();
+            var items = (await _playlists.GetItemsAsync(target.PlaylistId)).ToList();
             var item = items.FirstOrDefault(i => i.Id == commandItemId);
             if (item == null) return null;
 
@@ -604,7 +602,7 @@ public sealed class ListCommandService : IListCommandService, IDisposable
                 return null;
             }
 
-            return await ReplaceWithTracksAsync(playlist.Id, items, item, tracks, command);
+            return await ReplaceWithTracksAsync(target.PlaylistId, items, item, tracks, command);
         }
         catch (Exception ex) { Log.Warning(ex, "Comandos da lista: erro ao resolver o comando escolhido"); return null; }
         finally { _gate.Release(); }
@@ -1056,17 +1054,16 @@ public sealed class ListCommandService : IListCommandService, IDisposable
             if (track != null) newItems.Add(new PlaylistItem { PlaylistId = playlistForNew.Id, ItemType = PlaylistItemType.Track, TrackId = track.Id, Track = track });
         }
 
-        var tracks = newItems;
         // Command items count here too, so a file with commands and no music still replaces the
         // list.
-        if (tracks.Count == 0)
+        if (newItems.Count == 0)
         {
             Message?.Invoke(this, "Carregar lista: nenhuma música encontrada no arquivo.");
             return;
         }
 
         var playlist = await _playlists.GetOrCreateOnAirPlaylistAsync();
-        await _playlists.ReplacePlaylistAsync(playlist.Id, tracks);
+        await _playlists.ReplacePlaylistAsync(playlist.Id, newItems);
 
         var items = await _playlists.GetItemsAsync(playlist.Id);
         // A first item without a track would not play, so it is expanded before the engine starts.

@@ -224,7 +224,6 @@ public sealed class ProgrammingEngine : IProgrammingService
                     .Select(c => c.Id)
                     .ToHashSet();
 
-            var state = _state;
             var misses = 0;
             var appended = 0;
             // Each pass appends at most 30 items, even if minimumAhead is not yet reached, so one
@@ -233,7 +232,7 @@ public sealed class ProgrammingEngine : IProgrammingService
             {
                 // Items are planned for the moment they would start, which is now plus everything
                 // already queued. A deep queue can therefore plan into the next hour's clock.
-                var planned = await PlanNextAsync(context, state, DateTime.Now + committed);
+                var planned = await PlanNextAsync(context, _state, DateTime.Now + committed);
                 if (planned.Track is null)
                 {
                     // More than three misses means four trackless results in a row. The cursor
@@ -321,9 +320,8 @@ public sealed class ProgrammingEngine : IProgrammingService
             {
                 // The queue is handed over only when something was appended, so a pass that adds
                 // nothing leaves the engine's queue untouched.
-                var audio = _audioEngine;
                 var fresh = await _playlistRepository.GetItemsAsync(playlist.Id);
-                audio.SetQueue(fresh);
+                _audioEngine.SetQueue(fresh);
             }
 
             return appended;

@@ -12,7 +12,7 @@ internal static class RecurrenceStrategyResolver
 
     public static IRecurrenceStrategy Resolve(SchedulerRecurrenceType type)
     {
-        IRecurrenceStrategy strategy = type switch
+        return type switch
         {
             SchedulerRecurrenceType.Once => Once,
             SchedulerRecurrenceType.Daily => Daily,
@@ -24,7 +24,5 @@ internal static class RecurrenceStrategyResolver
             SchedulerRecurrenceType.SpecificDate => SpecificDate,
             _ => throw new ArgumentOutOfRangeException(nameof(type))
         };
-
-        return strategy;
     }
 }
