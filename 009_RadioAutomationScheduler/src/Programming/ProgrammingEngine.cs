@@ -612,7 +612,7 @@ public sealed class ProgrammingEngine : IProgrammingService
         // engine instance, because Seeded stays true afterwards.
         foreach (var item in (await _playlistRepository.GetItemsAsync(playlist.Id))
             .Where(i => i.Track is not null)
-            .TakeLast(40))
+            .TakeLast(RotationState.RecentTracksToAvoid))
         {
             _state.Remember(item.Track!.Id, item.Track.Artist);
         }
