@@ -788,10 +788,10 @@ public sealed class ListCommandService : IListCommandService, IDisposable
     /// </summary>
     public static string? PickVinhetasFolder(string? root = null)
     {
-        var nominals = new[] { "Vinhetas_Radio", "Vinhetas" };
-        foreach (var nominal in nominals)
+        var folderNames = new[] { "Vinhetas_Radio", "Vinhetas" };
+        foreach (var folderName in folderNames)
         {
-            var folder = RadioAutomation.Core.Models.MediaFolders.PathOf(nominal, root);
+            var folder = RadioAutomation.Core.Models.MediaFolders.PathOf(folderName, root);
             if (FolderHasAudio(folder)) return folder;
         }
         return null;

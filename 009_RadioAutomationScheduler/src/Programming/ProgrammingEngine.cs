@@ -522,7 +522,7 @@ public sealed class ProgrammingEngine : IProgrammingService
         // Artists with more unplayed tracks left sort first. A blank artist, or one with nothing
         // unplayed, ranks as if it had 1. Inside a rank, tracks never played (null LastPlayedAt,
         // read as MinValue) come before older plays.
-        var lesserArtists = fresh
+        var ranked = fresh
             .OrderByDescending(t =>
                 string.IsNullOrWhiteSpace(t.Artist)
                 || !unplayedByArtist.TryGetValue(t.Artist.Trim(), out var unplayed)
@@ -533,9 +533,9 @@ public sealed class ProgrammingEngine : IProgrammingService
 
         // Pick randomly among the leading quarter (at least three) so ties
         // spread the programming across the category.
-        var pool = Math.Max(3, lesserArtists.Count / 4);
-        var picked = lesserArtists.Take(pool).ToList();
-        return picked[_random.Next(picked.Count)];
+        var take = Math.Max(3, ranked.Count / 4);
+        var top = ranked.Take(take).ToList();
+        return top[_random.Next(top.Count)];
     }
 
     /// <summary>Random file from a folder, recursive over subfolders, skipping
