@@ -94,8 +94,7 @@ public partial class NewsReaderWindow : Window
             // stays.
             if (selectedFeedIndex >= 0 && FeedBox.Items.Count > selectedFeedIndex) FeedBox.SelectedIndex = selectedFeedIndex;
             // Items with no publish date show "--/-- --:--" so every line keeps the same layout.
-            var lines = items.Select(i => $"{i.Published?.ToString("dd/MM HH:mm") ?? "--/-- --:--"}  ·  {i.Title}").ToList();
-            HeadlineList.ItemsSource = lines;
+            HeadlineList.ItemsSource = items.Select(i => $"{i.Published?.ToString("dd/MM HH:mm") ?? "--/-- --:--"}  ·  {i.Title}").ToList();
             FeedStatus.Text = status;
         });
 
@@ -140,8 +139,7 @@ public partial class NewsReaderWindow : Window
         // a repaint.
         if (i >= 0 && i < _items.Count)
         {
-            var text = _items[i].ToReadingText();
-            Body.Text = text;
+            Body.Text = _items[i].ToReadingText();
             TitleLabel.Text = _items[i].Title;
         }
     }
