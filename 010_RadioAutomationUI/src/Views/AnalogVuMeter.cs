@@ -59,7 +59,7 @@ public sealed class AnalogVuMeter : FrameworkElement
     /// Frozen brushes and pens are immutable and can be shared across every meter instance and
     /// render pass.
     /// </summary>
-    private static Brush Frozen(byte r, byte g, byte b) { var b2 = new SolidColorBrush(Color.FromRgb(r, g, b)); b2.Freeze(); return b2; }
+    private static Brush Frozen(byte r, byte g, byte b) { var brush = new SolidColorBrush(Color.FromRgb(r, g, b)); brush.Freeze(); return brush; }
     private static Pen FrozenPen(Brush brush, double thickness) { var p = new Pen(brush, thickness); p.Freeze(); return p; }
 
     protected override void OnRender(DrawingContext dc)
