@@ -43,7 +43,7 @@ public sealed class AnalogVuMeter : FrameworkElement
     /// </summary>
     private static readonly (int Db, double Fraction)[] Ticks =
     {
-        (-20, 0.0), (-10, 0.34), (-5, 0.58), (0, 0.88), (3, 1.0),
+        (-20, 0.0), (-10, 0.34), (-5, 0.58), (0, RedStart), (3, 1.0),
     };
 
     private static readonly Brush Face = Frozen(233, 226, 200);
