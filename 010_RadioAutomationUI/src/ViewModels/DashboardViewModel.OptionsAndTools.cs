@@ -25,7 +25,7 @@ namespace RadioAutomation.UI.ViewModels;
 /// ViewModel principal do Dashboard (tela do player).</summary>
 public partial class DashboardViewModel : ObservableObject
 {
-    // === ETAPA 4: Microfone com atenuação ===
+    // === Microfone com atenuação ===
 
     private async Task LoadLiveMicAsync(ISettingsStore store)
     {
@@ -40,7 +40,7 @@ public partial class DashboardViewModel : ObservableObject
     }
 
     /// <summary>Ligar/desligar o microfone.
-    /// ETAPA 4 — abaixa a música pelo volume configurado (nunca silêncio total).
+    /// Abaixa a música pelo volume configurado (nunca silêncio total).
     /// Só desce quando o microfone abriu, há música tocando e ela ainda não está atenuada.</summary>
     [RelayCommand]
     private void ToggleMic()
@@ -73,13 +73,13 @@ public partial class DashboardViewModel : ObservableObject
         }
     }
 
-    // === ETAPA 1-2: Normalização de volume (sonoridade consistente, estilo Optimod/Jetaudio) ===
+    // === Normalização de volume (sonoridade consistente, estilo Optimod/Jetaudio) ===
     private LoudnessService Loudness => _serviceProvider.GetRequiredService<LoudnessService>();
 
-    /// <summary>ETAPA 2 — rótulo do controle de normalização na barra superior.</summary>
+    /// <summary>Rótulo do controle de normalização na barra superior.</summary>
     public string NormalizeLevelLabel => $"{NormalizeTargetLufs:0} LUFS";
 
-    /// <summary>ETAPA 2 — define o nível de loudness alvo (entre -30 e -8 LUFS).</summary>
+    /// <summary>Define o nível de loudness alvo (entre -30 e -8 LUFS).</summary>
     [RelayCommand]
     private void SetNormalizeLevel(string lufs)
     {
@@ -90,7 +90,7 @@ public partial class DashboardViewModel : ObservableObject
             NormalizeTargetLufs = Math.Clamp(value, -30.0, -8.0);
     }
 
-    /// <summary>ETAPA 2 — medição dos LUFS integrados (usados pela normalização), em segundo
+    /// <summary>Medição dos LUFS integrados (usados pela normalização), em segundo
     /// plano: enfileira as músicas que ainda não foram medidas, sem travar a tela do player.</summary>
     [RelayCommand]
     private async Task AnalyzeLibraryNow()
@@ -132,7 +132,7 @@ public partial class DashboardViewModel : ObservableObject
         ExplorerRefreshTick = unchecked(ExplorerRefreshTick + 1);
     }
 
-    // ===== ETAPA 2: Funções de lista e locução rápida =====
+    // ===== Funções de lista e locução rápida =====
 
     [RelayCommand]
     private Task AddLoadEvents() =>
@@ -274,7 +274,7 @@ public partial class DashboardViewModel : ObservableObject
         await PlayCartSafelyAsync(cart.Model);
     }
 
-    // ===== ETAPA 6: Mídia Scheduler — grade do dia gerada por outro aplicativo =====
+    // ===== Mídia Scheduler — grade do dia gerada por outro aplicativo =====
 
     private MidiaSchedulerBridge? MidiaBridge => _serviceProvider.GetService<MidiaSchedulerBridge>();
 
