@@ -180,12 +180,12 @@ public partial class DashboardViewModel : ObservableObject
     /// <summary>Recalcula as vinhetas (slots 1-9) a partir dos cartuchos dados.</summary>
     private void RebuildJingles(IEnumerable<CartViewModel> slots)
     {
-        // Take(9) keeps only the first match when two carts share a slot number, because OrderBy
+        // Take(JingleCount) keeps only the first match when two carts share a slot number, because OrderBy
         // is stable.
         Jingles = new ObservableCollection<CartViewModel>(slots
-            .Where(c => c.Model.SlotNumber is >= 1 and <= 9)
+            .Where(c => c.Model.SlotNumber is >= 1 and <= JingleCount)
             .OrderBy(c => c.Model.SlotNumber)
-            .Take(9));
+            .Take(JingleCount));
     }
 
     /// <summary>Próxima aba da cartucheira.</summary>
@@ -214,7 +214,7 @@ public partial class DashboardViewModel : ObservableObject
     private async Task AddPage()
     {
         // In demo mode the check below blocks every new page, even when only one exists.
-        if (CartBanks.Count >= 10)
+        if (CartBanks.Count >= MaxJinglePages)
         {
             LastErrorMessage = "Máximo de 10 páginas de vinhetas.";
             return;
@@ -299,7 +299,7 @@ public partial class DashboardViewModel : ObservableObject
     /// <summary>Teclas 1..9: dispara a vinheta do slot correspondente.</summary>
     private bool TryTriggerJingleByNumber(string keyName)
     {
-        if (!int.TryParse(keyName, out var n) || n < 1 || n > 9) return false;
+        if (!int.TryParse(keyName, out var n) || n < 1 || n > JingleCount) return false;
         // Empty slots return false, so the key is not treated as handled.
         var cart = Jingles.FirstOrDefault(c => c.Model.SlotNumber == n && !c.IsEmpty);
         if (cart == null) return false;

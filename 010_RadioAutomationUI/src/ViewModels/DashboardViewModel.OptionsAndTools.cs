@@ -264,7 +264,7 @@ public partial class DashboardViewModel : ObservableObject
     private async Task TriggerJingle(string number)
     {
         // Only slots 1 to 9 are accepted. Anything else is ignored without a message.
-        if (!int.TryParse(number, out var n) || n < 1 || n > 9) return;
+        if (!int.TryParse(number, out var n) || n < 1 || n > JingleCount) return;
         var cart = Jingles.FirstOrDefault(c => c.Model.SlotNumber == n);
         if (cart is null || cart.IsEmpty)
         {
