@@ -315,14 +315,14 @@ public partial class SettingsViewModel : ObservableObject
         await ReloadBackupHistoryAsync();
 
         // mixagem
-        CrossfadeSeconds = tn(await _settingsStore.GetAsync(CrossfadeMsKey), 3);
-        FadeOutSeconds = tn(await _settingsStore.GetAsync(FadeOutMsKey), 2);
-        NextFadeSeconds = tn(await _settingsStore.GetAsync(NextFadeMsKey), 3);
+        CrossfadeSeconds = MillisecondsToSeconds(await _settingsStore.GetAsync(CrossfadeMsKey), 3);
+        FadeOutSeconds = MillisecondsToSeconds(await _settingsStore.GetAsync(FadeOutMsKey), 2);
+        NextFadeSeconds = MillisecondsToSeconds(await _settingsStore.GetAsync(NextFadeMsKey), 3);
         // Mirrors the 400 ms mapping in ApplyMixing, so the field never shows 0.4 s and writes it
         // back on Save.
         if (Math.Abs(NextFadeSeconds - 0.4) < 0.001) NextFadeSeconds = 3;   // valor antigo muito rápido
-        StopFadeSeconds = tn(await _settingsStore.GetAsync(StopFadeMsKey), 1.5);
-        PauseFadeSeconds = tn(await _settingsStore.GetAsync(PauseFadeMsKey), 0.8);
+        StopFadeSeconds = MillisecondsToSeconds(await _settingsStore.GetAsync(StopFadeMsKey), 1.5);
+        PauseFadeSeconds = MillisecondsToSeconds(await _settingsStore.GetAsync(PauseFadeMsKey), 0.8);
         SilenceSeconds = int.TryParse(await _settingsStore.GetAsync(SilenceSecondsKey), out var sil) ? sil : 0;
         EndDetectSeconds = int.TryParse(await _settingsStore.GetAsync(EndDetectSecondsKey), out var ed) ? ed : 0;
         ProcessorPreset = int.TryParse(await _settingsStore.GetAsync(ProcessorPresetKey), out var pp) ? pp : 2;
@@ -350,12 +350,12 @@ public partial class SettingsViewModel : ObservableObject
         SeparationMainArtistOnly = rules.MainArtistOnly;
         SingleKeyShortcuts = await _settingsStore.GetAsync("hotkeys.single_keys") == "1";
         MicDuckPercent = double.TryParse(await _settingsStore.GetAsync(MicDuckPercentKey), out var md) ? md : 30;
-        MicDuckFadeDownSeconds = tn(await _settingsStore.GetAsync(MicDuckFadeDownMsKey), 0.5);
-        MicDuckFadeUpSeconds = tn(await _settingsStore.GetAsync(MicDuckFadeUpMsKey), 1.2);
+        MicDuckFadeDownSeconds = MillisecondsToSeconds(await _settingsStore.GetAsync(MicDuckFadeDownMsKey), 0.5);
+        MicDuckFadeUpSeconds = MillisecondsToSeconds(await _settingsStore.GetAsync(MicDuckFadeUpMsKey), 1.2);
         // A missing key counts as on. Only a stored "0" turns it off.
         MicApplyToAnnouncements = (await _settingsStore.GetAsync(MicApplyToAnnouncementsKey) ?? "1") == "1";
-        CartDuckFadeDownSeconds = tn(await _settingsStore.GetAsync(CartDuckFadeDownMsKey), 0.5);
-        CartDuckFadeUpSeconds = tn(await _settingsStore.GetAsync(CartDuckFadeUpMsKey), 1.2);
+        CartDuckFadeDownSeconds = MillisecondsToSeconds(await _settingsStore.GetAsync(CartDuckFadeDownMsKey), 0.5);
+        CartDuckFadeUpSeconds = MillisecondsToSeconds(await _settingsStore.GetAsync(CartDuckFadeUpMsKey), 1.2);
         CartDuckPercent = double.TryParse(await _settingsStore.GetAsync(CartDuckPercentKey), out var cd) ? cd : 40;
         NowPlayingEnabled = await _settingsStore.GetAsync("nowplaying.enabled") == "1";
         // Only a missing key falls back to the default path. A stored empty string stays empty.
@@ -826,7 +826,7 @@ public partial class SettingsViewModel : ObservableObject
     }
 
     /// <summary>Milissegundos guardados → o que o campo mostra em segundos.</summary>
-    internal static double tn(string? ms, double fallback)
+    internal static double MillisecondsToSeconds(string? ms, double fallback)
         => int.TryParse(ms, out var v) ? v / 1000.0 : fallback;
 
     /// <summary>
