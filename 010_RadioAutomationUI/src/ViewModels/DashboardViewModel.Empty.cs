@@ -1,7 +1,0 @@
-using CommunityToolkit.Mvvm.ComponentModel;
-
-namespace RadioAutomation.UI.ViewModels;
-
-public partial class DashboardViewModel : ObservableObject
-{
-}
