@@ -65,7 +65,7 @@ public static partial class ProgrammerEndpoints
             {
                 return Results.Json(new { error = "PIN incorreto." }, statusCode: 401);
             }
-            ctx.Response.Cookies.Append("mrs_sess", token, new CookieOptions
+            ctx.Response.Cookies.Append(ProgrammerAuth.CookieName, token, new CookieOptions
             {
                 HttpOnly = true,
                 SameSite = SameSiteMode.Strict,
@@ -77,8 +77,8 @@ public static partial class ProgrammerEndpoints
 
         api.MapPost("/logout", (HttpContext ctx, ProgrammerAuth auth) =>
         {
-            auth.Logout(ctx.Request.Cookies["mrs_sess"]);
-            ctx.Response.Cookies.Delete("mrs_sess");
+            auth.Logout(ctx.Request.Cookies[ProgrammerAuth.CookieName]);
+            ctx.Response.Cookies.Delete(ProgrammerAuth.CookieName);
             return Results.Ok();
         });
 
