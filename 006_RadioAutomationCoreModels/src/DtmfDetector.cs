@@ -81,9 +81,8 @@ public sealed class DtmfDetector
         var digit = Analyze();
         if (digit == '\0')
         {
-            // A silent block resets the candidate, so a tone interrupted by one silent block must
-            // build up its two blocks again.
-            _candidate = '\0';
+            // A silent block resets the count, so a tone interrupted by one silent block must
+            // build up its two blocks again; the same digit is not re-armed by it.
             _candidateBlocks = 0;
             // Rearma só depois de dois blocos de silêncio entre toques.
             if (++_quietBlocks >= 2)

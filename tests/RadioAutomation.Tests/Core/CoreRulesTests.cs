@@ -23,6 +23,14 @@ public class CoreRulesTests
         detector.Process(DtmfDetector.GenerateTone('7', rate, 120), heard.Add);
 
         Assert.Equal("15#D*077", new string(heard.ToArray()));
+
+        // A held tone that drops out for one 25 ms block is still one press.
+        var held = new DtmfDetector(rate);
+        var once = new List<char>();
+        held.Process(DtmfDetector.GenerateTone('9', rate, 100), once.Add);
+        held.Process(new float[rate / 40], once.Add);
+        held.Process(DtmfDetector.GenerateTone('9', rate, 100), once.Add);
+        Assert.Equal("9", new string(once.ToArray()));
     }
 
     [Fact]
