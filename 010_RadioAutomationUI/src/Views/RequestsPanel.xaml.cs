@@ -185,9 +185,9 @@ public partial class RequestsPanel : UserControl
             // Saved before the acknowledgement, so a request the panel has already confirmed is
             // never lost if the app closes between the two calls.
             Save();
+            Refresh();
             // Confirma no painel para não chegar de novo.
             await StudioLinkService.AckAsync(link, fresh.Select(r => r.Id));
-            Refresh();
             System.Media.SystemSounds.Asterisk.Play();
             StatusText.Text = fresh.Count == 1
                 ? "Chegou 1 pedido novo."
